@@ -1,0 +1,5 @@
+namespace Lorrazo.Api;
+
+public sealed partial class DemoSeed
+{
+}

@@ -1,0 +1,3 @@
+namespace Lorrazo.Calc;
+
+public sealed record MiscResult(decimal? Cost, decimal? Total, decimal Profit);

@@ -1,0 +1,3 @@
+namespace Lorrazo.Calc;
+
+public sealed record SubResult(decimal? Total, decimal Profit);

@@ -1,0 +1,2 @@
+namespace Lorrazo.Calc;
+public sealed record CoAdjust(decimal Amount, decimal ProfitPct);
