@@ -243,7 +243,7 @@ public static class FieldMap
         }
 
         var s = new EstimateSheet();
-        s.Mode = Enum.TryParse<ProfitMode>(Get("sheet.mode"), out var pm) ? pm : ProfitMode.Default;
+        s.Mode = Enum.TryParse<ProfitMode>(Get("sheet.mode"), out var pm) ? pm : ProfitMode.Margin;
         s.NetArea = Get("sheet.net_area") == "1";
 
         var lineCount = int.TryParse(Get("line.count"), out var lc) ? lc : 0;
@@ -321,7 +321,7 @@ public static class FieldMap
         s.ContingencyPct = PN(Get("proposal.contingency_pct") ?? "");
         s.BurdenPct = PN(Get("proposal.burden_pct") ?? "");
         s.Commission = Enum.TryParse<CommissionSystem>(Get("commission.system"), out var cm)
-            ? cm : CommissionSystem.Flat;
+            ? cm : CommissionSystem.TierIncentive;
 
         // Project notes — notes[01].. in the map, read until the first gap
         // (a missing first slot is skipped)

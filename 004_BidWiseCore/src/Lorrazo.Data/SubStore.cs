@@ -88,4 +88,10 @@ public sealed class CompanyPaper
 }
 
 /// <summary>One checklist row. `Kind` drives which widgets the sub sees.</summary>
-public sealed record SubRequirement(string Key, string Label, string Kind = "", bool Expires = false);
+public sealed record SubRequirement(string Key, string Label, string Kind = "", bool Expires = false, bool HasValue = false);
+
+/// <summary>Sub-quote fields are stored as `sub[n].…`: this marks them among an estimate's fields.</summary>
+public static class SubKeyMigrator
+{
+    public const string Tag = "sub[";
+}

@@ -11,7 +11,7 @@ public static class EstimateCalculator
 
     public static decimal? Sell(decimal? cost, decimal? gp, ProfitMode mode) => cost is null
         ? null
-        : mode == ProfitMode.MarkUp ? cost * (1 + Pct(gp)) : (Pct(gp) < 1 ? cost / (1 - Pct(gp)) : null);
+        : mode == ProfitMode.Markup ? cost * (1 + Pct(gp)) : (Pct(gp) < 1 ? cost / (1 - Pct(gp)) : null);
 
     private static decimal? Mul(decimal? a, decimal? b) => a is not null && b is not null ? a * b : null;
     private static decimal? Add(params decimal?[] xs) => xs.All(x => x is null) ? null : xs.Sum(x => x ?? 0);
@@ -82,7 +82,7 @@ public static class EstimateCalculator
 
     /// <param name="manDayRate">Quantity one man-day installs, looked up by each line's labor
     /// description; null where unknown.</param>
-    public static SheetResult Calculate(EstimateSheet sheet, Func<string?, decimal?>? manDayRate = null,
+    public static SheetResult Calculate(this EstimateSheet sheet, Func<string?, decimal?>? manDayRate = null,
         decimal? taxOverride = null)
     {
         var mode = sheet.Mode;
@@ -126,20 +126,20 @@ public static class EstimateCalculator
         var miscProfit = misc.Sum(x => x.Profit);
         var totalProfit = laborProfit + matProfit + subProfit + miscProfit;
         var subsSell = laborSub + matSub + subsCost + miscCost;        // total cost
-        var totalProfitPct = mode == ProfitMode.MarkUp
+        var totalProfitPct = mode == ProfitMode.Markup
             ? (subsSell == 0 ? (decimal?)null : totalProfit / subsSell)
             : (subTotalJobCost == 0 ? null : totalProfit / subTotalJobCost);
         var ownProfit = laborProfit + matProfit + miscProfit;
         var ownSell = laborTotal + matTotal + miscTotal;
         var ownCost = laborSub + matSub + miscCost;
-        var ownProfitPct = mode == ProfitMode.MarkUp
+        var ownProfitPct = mode == ProfitMode.Markup
             ? (ownCost == 0 ? (decimal?)null : ownProfit / ownCost)
             : (ownSell == 0 ? null : ownProfit / ownSell);
         // Markup divides by cost, margin by sell.
-        var laborProfitPct = mode == ProfitMode.MarkUp
+        var laborProfitPct = mode == ProfitMode.Markup
             ? (laborSub == 0 ? (decimal?)null : (laborTotal - laborSub) / laborSub)
             : (laborTotal == 0 ? null : (laborTotal - laborSub) / laborTotal);
-        var matProfitPct = mode == ProfitMode.MarkUp
+        var matProfitPct = mode == ProfitMode.Markup
             ? (matSub == 0 ? (decimal?)null : (matTotal - matSub) / matSub)
             : (matTotal == 0 ? null : (matTotal - matSub) / matTotal);
 

@@ -6,16 +6,27 @@ namespace Lorrazo.Contracts;
 /// </summary>
 public sealed record FieldDef(string Key, string? ExcelCell, string Label, FieldType Type, bool Locked, string Sheet);
 
+/// <summary>A line-item column: its key suffix, Quote-sheet column, label and type.</summary>
+public readonly record struct LineColumn(string Suffix, string Col, string Label, FieldType Type, bool Locked, bool Deprecated = false)
+{
+    public string Key => Suffix;
+    public string ExcelColumn => Col;
+    public bool Item5 => Locked;
+    public void Deconstruct(out string suffix, out string col, out string label, out FieldType type, out bool locked)
+        => (suffix, col, label, type, locked) = (Suffix, Col, Label, Type, Locked);
+    public static implicit operator LineColumn((string, string, string, FieldType, bool) c) => new(c.Item1, c.Item2, c.Item3, c.Item4, c.Item5);
+}
+
 public static class FieldRegistry
 {
     public const string EQ = "Estimate Quote";
 
-    public static readonly (string Suffix, string Col, string Label, FieldType Type, bool Locked)[] LineColumns =
+    public static readonly LineColumn[] LineColumns =
     [
         ("description", "A", "Material Description", FieldType.Text, false),
         ("qty", "E", "Qty", FieldType.Number, false),
         ("units", "F", "Units", FieldType.Enum, false),
-        ("evdalio_gross", "H", "Evdalio Gross", FieldType.Number, false),
+        ("callidus_gross", "H", "Evdalio Gross", FieldType.Number, false),
         ("lf_measure", "I", "L/F Measure", FieldType.Number, false),
         ("seam_weld", "J", "Seam/Weld", FieldType.Number, false),
         ("net_qty", "K", "Net Qty", FieldType.Number, false),
@@ -51,7 +62,7 @@ public static class FieldRegistry
         new("project.salesman", "B12", "Salesman", FieldType.Text, false, EQ),
         new("project.initials", "B13", "Initials", FieldType.Text, false, EQ),
         new("project.estimator", "B14", "Estimator", FieldType.Text, false, EQ),
-        new("project.evdalio_estimator", "B15", "Evdalio Estimator", FieldType.Text, false, EQ),
+        new("project.callidus_estimator", "B15", "Evdalio Estimator", FieldType.Text, false, EQ),
         new("gc.company", "E8", "Company", FieldType.Text, false, EQ),
         new("gc.contact", "E9", "Contact", FieldType.Text, false, EQ),
         new("gc.phone", "E11", "Phone No", FieldType.Text, false, EQ),

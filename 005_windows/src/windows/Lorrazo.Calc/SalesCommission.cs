@@ -9,7 +9,7 @@ public static class SalesCommission
         v.AddRange(cos.Select(x => (x.Amount, Math.Abs(EstimateCalculator.Pct(x.ProfitPct)))));
         var legs = v.Where(x => x.A > 0m && x.P > 0m).ToList();
 
-        if (type == ProfitMode.ProfitOverSale)
+        if (type == ProfitMode.Margin)
         {
             var den = legs.Sum(x => x.A);
             return den == 0 ? null : legs.Sum(x => x.A * x.P) / den;
@@ -35,7 +35,7 @@ public static class SalesCommission
         decimal? pct = ProfitAtClose(jobCost, jobProfitPct, cos, s.ProfitType);
         decimal? gross = pct == null
             ? null
-            : Math.Round(s.ProfitType == ProfitMode.ProfitOverCost
+            : Math.Round(s.ProfitType == ProfitMode.Markup
                 ? jobTotal * pct.Value
                 : jobTotal * pct.Value / (1m + pct.Value), 0, MidpointRounding.AwayFromZero);
         decimal jobPct = (jobProfitPct ?? 0m) * 100m;
@@ -55,9 +55,9 @@ public static class SalesCommission
         {
             new(CommissionSystem.TierIncentive, jobTotal, pct, gross, null, gross, null, mul, tier),
             new(CommissionSystem.PointForPoint,  jobTotal, pct, gross, null, gross, null, 1m, pfp),
-            new(CommissionSystem.PerOverallWorking, jobTotal, pct, gross, null, gross, s.PerJobTotalPct, null, perJob),
-            new(CommissionSystem.PerGrossProfit, jobTotal, pct, gross, null, gross, s.PerGrossProfitPct, null, pog),
-            new(CommissionSystem.ShopCutWithSplit, jobTotal, pct, gross, shopTake, net, s.ShopSplitPct, null, split),
+            new(CommissionSystem.PerOverallJobTotal, jobTotal, pct, gross, null, gross, s.PerJobTotalPct, null, perJob),
+            new(CommissionSystem.PerOverallGrossProfit, jobTotal, pct, gross, null, gross, s.PerGrossProfitPct, null, pog),
+            new(CommissionSystem.ShopCut, jobTotal, pct, gross, shopTake, net, s.ShopSplitPct, null, split),
         };
     }
 
@@ -65,8 +65,8 @@ public static class SalesCommission
     {
         CommissionSystem.TierIncentive     => "Tier Incentive System",
         CommissionSystem.PointForPoint     => "Point For Point System",
-        CommissionSystem.PerOverallWorking => "Per Overall Job Sub Total",
-        CommissionSystem.PerGrossProfit    => "Per Overall Gross Profit",
+        CommissionSystem.PerOverallJobTotal => "Per Overall Job Sub Total",
+        CommissionSystem.PerOverallGrossProfit    => "Per Overall Gross Profit",
         _                                  => "Shop Cut - w/ Split Remainder"
     };
 }
