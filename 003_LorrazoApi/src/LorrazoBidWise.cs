@@ -146,13 +146,14 @@ public sealed partial class ApiHost
             {
                 var me = Me;
                 var list = core.Estimates.AllFor(me.Id).Where(e => !e.IsSample).ToList();
-                var f = core.Estimates.Fields(list.Select(r => r.Id), "bid.award.amount", "bid.award.date");
+                var f = core.Estimates.Fields(list.Select(r => r.Id), "bid.award.amount", "bid.award.date",
+                                              BidWindow.StatusField, BidWindow.ContractField);
                 return list.Select(e => new
                 {
                     id = e.Id,
                     no = e.BidNumber ?? "",
                     project = e.ProjectName ?? "",
-                    owner = e.OwnerName ?? "",
+                    owner = me.FullName,
                     status = (f.TryGetValue(e.Id, out var b0) ? b0 : null)?.TryGetValue(BidWindow.StatusField, out var v0) == true ? v0 : "",
                     stage = (f.TryGetValue(e.Id, out var b1) && b1.TryGetValue(BidWindow.StatusField, out var v1) ? v1 : null) is { Length: > 0 } s ? s : "",
                     amount = ParseAmount(f.TryGetValue(e.Id, out var b) ? b : null),

@@ -31,7 +31,7 @@ public sealed partial class ApiHost
                 if ((before?.Status ?? "") != (sub.Status ?? ""))
                 {
                     sub.StatusBy = Me.FullName;
-                    sub.StatusAt = Now();
+                    sub.StatusAt = NowText();
                     if (sub.Status != "Approved") sub.ApprovedMissing = null;
                 }
                 else
@@ -110,7 +110,7 @@ public sealed partial class ApiHost
                 if (to.Length == 0 || !to.Contains('@')) throw new UserError("Type the sub's email in the profile (Email) first.");
                 var err = core.SendMail(to, S(a, "subject"), WithAway(WithCoverLine(S(a, "subject"), S(a, "body"))));
                 if (err != null) throw new UserError(err);
-                sub.LastReminderAt = Now();
+                sub.LastReminderAt = NowText();
                 sub.LastReminderBy = Me.FullName;   // shown to the team in the Sub Library
                 core.Subs.Save(sub);
                 Serilog.Log.Information("Sub reminder emailed to {Company}", sub.Company);
@@ -124,7 +124,7 @@ public sealed partial class ApiHost
 
     object SubOut(SubProfile? s)
     {
-        var used = s == null ? new Dictionary<Guid, (string BidNumber, HashSet<string> Instances)>() : core.Subs.UsedOn(s.Company);
+        Dictionary<Guid, (string BidNumber, HashSet<string> Instances)> used = s == null ? new() : core.Subs.UsedOn(s.Company);
         return new
         {
             sub = s,
@@ -162,7 +162,7 @@ public sealed partial class ApiHost
             SubId = sub.Id, QuoteNumber = no,
             Date = Arg<string>(a, "date"), Project = Arg<string>(a, "project"), Address = Arg<string>(a, "address"),
             BidNumber = Arg<string>(a, "bidNumber"), Amount = Arg<decimal?>(a, "amount"),
-            UploadedBy = Me.FullName, UploadedAt = Now(),
+            UploadedBy = Me.FullName, UploadedAt = NowText(),
         };
         // The quote PDF is copied into Sub Quotes, in a folder per sub, so every bid can open it.
         // "data" is the file the browser sent (base64); "path" is used when the File dialog gave a path.

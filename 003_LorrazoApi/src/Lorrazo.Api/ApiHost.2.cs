@@ -398,7 +398,7 @@ public sealed partial class ApiHost
         {
             if (File.Exists(index)
                 && JsonSerializer.Deserialize<JfIndex>(File.ReadAllText(index),
-                       new(JsonSerializerDefaults.Web))?.Owner is { Length: > 0 } owner)
+                       new JsonSerializerOptions(JsonSerializerDefaults.Web))?.Owner is { Length: > 0 } owner)
                 return string.Equals(owner, key, StringComparison.OrdinalIgnoreCase);
         }
         catch (Exception ex) when (ex is IOException || ex is JsonException or UnauthorizedAccessException)

@@ -62,7 +62,7 @@ public sealed partial class ApiHost
 
         // Who the bid is for.
         var companyKey = CompanyBook.CleanKey(header.Company);
-        var client = core.Companies.All("gc").FirstOrDefault(c => CompanyBook.CleanKey(c.Name) == companyKey);
+        var client = core.Companies.All("gc").FirstOrDefault(c => CompanyBook.CleanKey(c.Company) == companyKey);
 
         var lines = new List<object>();
         for (int i = 0; i < d.Main.Lines.Count; i++)

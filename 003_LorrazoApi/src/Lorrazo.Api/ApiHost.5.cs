@@ -331,11 +331,11 @@ public sealed partial class ApiHost
                     .OrderBy(e => e.BidNumber).ThenByDescending(e => e.Version)
                     .Select(e => new
                     {
-                        e.Id, e.BidNumber, project = e.ProjectName, gc = e.GcName, g = e.Gameplan, status = e.Status,
-                        e.Version, e.UpdatedAt, by = e.LastEditedBy, path = e.FilePath, created = e.Created.Date,
-                        // The add number this version was built with: what its scope-add passwords are computed from.
-                        ver = db.EstimateHistory.Where(h => h.EstimateId == e.Id && h.Version == e.Version)
-                            .Select(h => h.ChangeAdd).FirstOrDefault()
+                        e.Id, e.BidNumber, project = e.ProjectName, gc = e.GcName, status = e.Status,
+                        e.Version, e.UpdatedAt, by = e.UpdatedBy, created = e.CreatedAt.Date,
+                        // The file this version was saved as: its entry in the bid's change log.
+                        path = db.ChangeLog.Where(h => h.EstimateId == e.Id && h.Version == e.Version)
+                            .Select(h => h.FileName).FirstOrDefault()
                     }).ToList());
             case "restore.estimate":
             {
@@ -344,20 +344,23 @@ public sealed partial class ApiHost
                 var asCopy = S(a, "mode") == "copy";
                 var (doc, owner) = WithBackupDb(stored, db =>
                 {
-                    var r = db.Estimates.Include(e => e.Versions).FirstOrDefault(e => e.Id == id) ?? throw new UserError("That bid is not in the backup.");
-                    // The bid's bytes out of the backup: its newest tape version when it has one (bid and
-                    // history written together), else the stored copy. Files still on the backup disk
-                    // heal in by total.
-                    var old = r.Versions.OrderByDescending(v => v.Version).FirstOrDefault()?.Data;
-                    if (old == null && r.FilePath != null && r.FilePath.Length > 0
-                        && File.Exists(Path.Combine(Path.GetDirectoryName(stored)!, r.FilePath)))
-                        old = EstimateStore.Internalize(old, Path.Combine(Path.GetDirectoryName(stored)!, r.FilePath)!);
+                    var r = db.Estimates.FirstOrDefault(e => e.Id == id) ?? throw new UserError("That bid is not in the backup.");
+                    // The .lorrazo file its newest version was saved as (its change-log entry).
+                    var filePath = db.ChangeLog.Where(h => h.EstimateId == id && h.Version == r.Version)
+                        .Select(h => h.FileName).FirstOrDefault();
+                    // The bid's bytes out of the backup: its newest version as the backup's database holds it
+                    // (bid and history written together), else the stored copy. Files still on the backup disk
+                    // heal in by version.
+                    var old = db.EstimateFields.Any(f => f.EstimateId == id) ? LorrazoFile.ToJson(new EstimateStore(db).Load(id)!) : null;
+                    if (old == null && filePath != null && filePath.Length > 0
+                        && File.Exists(Path.Combine(Path.GetDirectoryName(stored)!, filePath)))
+                        old = EstimateStore.Internalize(old, Path.Combine(Path.GetDirectoryName(stored)!, filePath)!);
                     if (old == null
-                        || Encryption.Total(EstimateStore.Internalize(old, Path.Combine(Path.GetDirectoryName(stored)!, r.FilePath ?? "")))
+                        || Encryption.Total(EstimateStore.Internalize(old, Path.Combine(Path.GetDirectoryName(stored)!, filePath ?? "")))
                            .Item1.GetValueOrDefault(-2) != r.Version)
                         throw new UserError("That bid can't be read back out of the backup. Choose another backup.");
                     var d = core.Estimates.Load(EstimateStore.Internalize(old,
-                        Path.Combine(Path.GetDirectoryName(stored)!, r.FilePath ?? ""))!);
+                        Path.Combine(Path.GetDirectoryName(stored)!, filePath ?? ""))!);
                     return (d ?? throw new UserError("That bid can't be read back out of the backup. Choose another backup."), r.OwnerId);
                 });
                 var file = Path.GetFileName(path);

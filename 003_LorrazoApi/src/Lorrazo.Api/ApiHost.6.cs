@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
@@ -227,10 +228,10 @@ public sealed partial class ApiHost
                 if (a.TryGetProperty("com", out var com) && com.ValueKind == JsonValueKind.Object)
                 {
                     if (Enum.TryParse<CommissionSystem>(D(com, "system"), out var sys)) doc.Main.Commission = sys;
-                    Dc("commission.perjob", D(com, "perJob"));
-                    Dc("commission.pergp", D(com, "perGp"));
-                    Dc("commission.shopcut", D(com, "shopCut"));
-                    Dc("commission.split", D(com, "split"));
+                    Dc("commission.perjob", D(com, "perJob"), doc);
+                    Dc("commission.pergp", D(com, "perGp"), doc);
+                    Dc("commission.shopcut", D(com, "shopCut"), doc);
+                    Dc("commission.split", D(com, "split"), doc);
                     if (com.TryGetProperty("tiers", out var ti) && ti.ValueKind == JsonValueKind.Array)
                     {
                         var i = 0;
@@ -238,8 +239,8 @@ public sealed partial class ApiHost
                         {
                             if (tier.ValueKind == JsonValueKind.Array && tier.GetArrayLength() >= 2)
                             {
-                                Dc($"commission.tier{i}.from", tier[0].GetRawText());
-                                Dc($"commission.tier{i}.points", tier[1].GetRawText());
+                                Dc($"commission.tier{i}.from", tier[0].GetRawText(), doc);
+                                Dc($"commission.tier{i}.points", tier[1].GetRawText(), doc);
                             }
                             i++;
                         }

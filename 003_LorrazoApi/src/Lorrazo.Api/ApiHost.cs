@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using Lorrazo.Data;
-using Lorrazo.Data.JobFolder;
-using Lorrazo.Data.JobFolder.Providers;
 using Lorrazo.Licensing;
 using Serilog;
 

@@ -370,7 +370,7 @@ public sealed partial class ApiHost
 
     private string SubQuotesDir => System.IO.Path.Combine(core.Paths.Root, "Sub Quotes");
 
-    private static string Now() => System.DateTime.Now.ToString("MM/dd/yyyy h:mm tt", System.Globalization.CultureInfo.InvariantCulture);
+    private static string NowText() => System.DateTime.Now.ToString("MM/dd/yyyy h:mm tt", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>The office's saved sub requirements, or the stock list when none are saved or they can't be read.</summary>
     public List<SubRequirement> SubRequirements()

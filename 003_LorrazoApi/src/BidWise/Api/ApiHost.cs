@@ -26,7 +26,7 @@ public sealed class UserError : Exception
 {
     public UserError(string message) : base(message) { }
     // What demo mode switched off, when that is the cause of this error.
-    public string? DemoOff { get; init; }
+    public string? DemoOff { get; set; }
 }
 
 /// <summary>
@@ -47,12 +47,12 @@ internal sealed class DemoUi : IHostUi
     public static UserError Off(string what) =>
         new UserError(DemoMode.Off(what)) { DemoOff = what };
 
-    public string? OpenFile(string title, string filter, string initialDir) => throw Off(ImportWhat);
-    public string[]? OpenFiles(string title, string filter, string initialDir) => throw Off(ImportWhat);
-    public string? SaveFile(string title, string filter, string fileName, string initialDir) => throw Off(ExportWhat);
+    public string? OpenFile(string title, string filter, string? initialDir) => throw Off(ImportWhat);
+    public string[]? OpenFiles(string title, string filter, string? initialDir) => throw Off(ImportWhat);
+    public string? SaveFile(string title, string filter, string? fileName, string? initialDir) => throw Off(ExportWhat);
     public void Open(string pathOrUrl) => dkl.Open(pathOrUrl);
-    public string? PickFolder(string title, string initialDir) => dkl.PickFolder(title, initialDir);
-    public List<string>? OutlookDragged(string droppedName, string saveDir) => throw Off(ImportWhat);
+    public string? PickFolder(string title, string? initialDir) => dkl.PickFolder(title, initialDir);
+    public List<string>? OutlookDragged(string? droppedName, string saveDir) => throw Off(ImportWhat);
     public string? SignerOf(string path) => dkl.SignerOf(path);
     public void RunInstaller(string path) => dkl.RunInstaller(path);
 }

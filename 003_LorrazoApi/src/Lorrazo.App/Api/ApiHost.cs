@@ -1,4 +1,4 @@
-using Lorrazo.Calc;using Lorrazo.Calc.Reports;using Lorrazo.Data;using Lorrazo.Licensing;using System.Text.Json;using Serilog;
+using Lorrazo.Calc;using Lorrazo.Data;using Lorrazo.Licensing;using System.Text.Json;using Serilog;
 namespace Lorrazo.Api;
 
 public sealed partial class ApiHost

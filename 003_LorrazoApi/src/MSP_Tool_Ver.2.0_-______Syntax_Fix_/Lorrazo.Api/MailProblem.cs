@@ -7,7 +7,7 @@ namespace Lorrazo.Api;
 /// A sending problem, translated into plain words: a reason the person can
 /// understand and tips that tell them what to do next.
 /// </summary>
-public sealed record MailProblem(string Reason, string[] Tips)
+public sealed record MailProblem(string Reason, params string[] Tips)
 {
     public override string ToString() => Reason;
 

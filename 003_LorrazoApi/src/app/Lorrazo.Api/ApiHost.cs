@@ -49,7 +49,7 @@ public sealed partial class ApiHost
     }
 
     /// <summary>(name, email) of the salesman with this id in the list, empty strings when there is none.</summary>
-    private static (string name, string email) SalesmanOf(JsonElement d, string id)
+    private static (string Name, string Email) SalesmanOf(JsonElement d, string id)
     {
         foreach (var e in d.GetProperty("salesmen").EnumerateArray())
         {

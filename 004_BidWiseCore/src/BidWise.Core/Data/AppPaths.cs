@@ -18,6 +18,9 @@ public sealed class AppPaths
         set => Wing = value ? "sales" : Wing == "sales" ? null : Wing;
     }
 
+    /// <summary>The personal edition: one estimator, no team.</summary>
+    public static bool Personal => Wing == "personal";
+
     public static bool SalesDemo => Demo && Sales;
 
     public static string FolderName => Demo ? "LORRAZO BidWise Demo" : Sales ? "BidWise Sales" : "LORRAZO Estimating";

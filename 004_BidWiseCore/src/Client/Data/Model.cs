@@ -187,6 +187,10 @@ public sealed class SettingsService(LorrazoDb db)
             db.Settings.FirstOrDefault(s => s.UserId == user && s.Key == key)?.Value)
         ?? db.Settings.FirstOrDefault(s => s.UserId == null && s.Key == key)?.Value;
 
+    /// <summary>Same as the one above. Declared so a user's id keeps reading the text: without it,
+    /// <c>Get(key, user.Id)</c> would bind to the typed <see cref="Get{T}(string, T)"/> below.</summary>
+    public string? Get(string key, Guid user) => Get(key, (Guid?)user);
+
     public void Set(string key, string value, Guid? user = null)
     {
         var row = db.Settings.FirstOrDefault(s => s.UserId == user && s.Key == key);
@@ -203,6 +207,9 @@ public sealed class SettingsService(LorrazoDb db)
             .Where(s => string.Equals(s.Value, value, StringComparison.OrdinalIgnoreCase))
             .Select(s => s.Key).ToList();
 
+    /// <summary>An app-wide setting as a number; 0 when absent or not a number.</summary>
+    public decimal GetDecimal(string key) => GetDecimal(key, 0);
+
     public decimal GetDecimal(string key, decimal fallback, Guid? user = null) =>
         decimal.TryParse(Get(key, user), System.Globalization.NumberStyles.Any,
             System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : fallback;
@@ -216,6 +223,20 @@ public sealed class SettingsService(LorrazoDb db)
     {
         var v = Get(key, user);
         return v == null ? fallback : v == "1";
+    }
+
+    /// <summary>An app-wide flag that is off unless set.</summary>
+    public bool GetBool(string key) => GetBool(key, false);
+
+    /// <summary>An app-wide setting read as <typeparamref name="T"/> (a Guid, a number, a date…);
+    /// the fallback when it is absent or does not read as one.</summary>
+    public T Get<T>(string key, T fallback)
+    {
+        var v = Get(key);
+        if (string.IsNullOrWhiteSpace(v)) return fallback;
+        var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+        try { return (T)System.ComponentModel.TypeDescriptor.GetConverter(type).ConvertFromInvariantString(v.Trim())!; }
+        catch (Exception e) when (e is FormatException or ArgumentException or NotSupportedException) { return fallback; }
     }
 
     public void SetBool(string key, bool v, Guid? user = null) =>

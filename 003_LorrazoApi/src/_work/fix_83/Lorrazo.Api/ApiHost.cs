@@ -183,7 +183,7 @@ public sealed partial class ApiHost
         if (file == null) return null!;
         var sb = new StringBuilder();
         void row(params object?[] c) => sb.AppendLine(
-            string.Join(',', c.Select(v => CsvIo.Escape(v?.ToString() ?? "").Replace("\n", " ").Replace("\r", "")))
+            string.Join(',', c.Select(v => CsvIo.Q(v?.ToString() ?? "").Replace("\n", " ").Replace("\r", "")))
             .Replace("\r\n", "\n").Replace("\n", "\r\n"));
         row("Company", "Type / Trade", "Address", "City / State / Zip", "Phone", "Website",
             "Contact", "Title", "Office", "Mobile", "Email", "Main contact", "Notes");

@@ -277,6 +277,8 @@ public sealed partial class ApiHost
             h.BidDueDate = due;
         if (b.Sections.Count > 0)
             h.Sections = string.Join(", ", b.Sections);
+        // The rest of the card: the details typed on it, by name.
+        string? Dit(string k) => MoreValue(b.More, k);
         h.Architect = Dit("architect") ?? h.Architect;
         h.InteriorDesigner = Dit("designer") ?? h.InteriorDesigner;
         h.Addendums = Dit("addendum") ?? h.Addendums;
@@ -327,8 +329,10 @@ public sealed partial class ApiHost
             name = me.FullName,
             bids = mine.Select(e => new
             {
-                e.Id, e.BidNumber, e.Project, e.Gc, e.Contact, e.Status, e.BidDueDate, e.SentDate,
-                me = e.MyTotal,
+                e.Id, e.BidNumber, Project = e.ProjectName, Gc = e.GcName, Contact = e.GcContact, e.Status, e.BidDueDate,
+                SentDate = DateTime.TryParse(extras.GetValueOrDefault(e.Id, new()).GetValueOrDefault(EstimateStore.SentKey),
+                    System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var sentOn) ? sentOn : (DateTime?)null,
+                me = e.Amount,
                 sent = extras.GetValueOrDefault(e.Id, new()).GetValueOrDefault("bid.sent.date") ?? "",
                 gcEmail = extras.GetValueOrDefault(e.Id, new()).GetValueOrDefault("gc.email") ?? "",
                 assigned = extras.GetValueOrDefault(e.Id, new()).GetValueOrDefault("project.estimator") ?? "",

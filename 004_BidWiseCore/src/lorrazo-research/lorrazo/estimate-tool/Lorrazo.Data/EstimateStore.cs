@@ -208,6 +208,19 @@ public sealed class EstimateStore
         return doc;
     }
 
+    /// <summary>The estimate in a stored .lorrazo text; null when the text is not one (a file sealed to a
+    /// company has to be opened first).</summary>
+    public EstimateDocument? Load(string text)
+    {
+        try { return LorrazoFile.FromJson(text); }
+        catch (Exception e) when (e is JsonException or InvalidDataException) { return null; }
+    }
+
+    /// <summary>The text of a stored estimate: the data already at hand, else the .lorrazo file at
+    /// <paramref name="path"/> read in; null when there is neither.</summary>
+    public static string? Internalize(string? data, string path) =>
+        data ?? (File.Exists(path) ? File.ReadAllText(path, System.Text.Encoding.UTF8) : null);
+
     public EstimateRow? Row(Guid id) => db.Estimates.Find(id);
     public void Delete(Guid id)
     {
