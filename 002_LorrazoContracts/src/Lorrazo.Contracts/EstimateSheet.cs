@@ -38,4 +38,9 @@ public sealed class EstimateSheet
 
     /// <summary>Production mode formulas.</summary>
     public Dictionary<string, string>? Formulas { get; set; }
+
+    /// <summary>A number as typed into a field ("$1,250.50" reads 1250.50); null when blank or not a number.</summary>
+    public static decimal? Num(string? s) =>
+        decimal.TryParse((s ?? "").Replace("$", "").Replace(",", "").Trim(), System.Globalization.NumberStyles.Number,
+            System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : null;
 }

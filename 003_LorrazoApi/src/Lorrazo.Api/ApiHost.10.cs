@@ -18,7 +18,7 @@ public sealed partial class DemoSeed
     void SalesData()
     {
         var id = "u" + me.Id.ToString("N");
-        var stamp = At(T, 8, 0).ToString("yyyy-MM-ddTHH:mm:ss", IC);
+        stamp = At(T, 8, 0).ToString("yyyy-MM-ddTHH:mm:ss", IC);
         var qs = new System.Text.Json.Nodes.JsonObject();
         var profit = new System.Text.Json.Nodes.JsonObject();
         var cosOut = new System.Text.Json.Nodes.JsonObject();
@@ -119,8 +119,8 @@ public sealed partial class DemoSeed
         core.Settings.Set("sl.prefs", prefs.ToJsonString(), me.Id);
 
         var converts = built.Where(b => b.p.Status == "Draft").OrderBy(b => b.p.Created).Select(b => b.d).FirstOrDefault();
-        List<SalesLeads.Lead> leads = [];
-        var no = 0;
+        leads = [];
+        no = 0;
         Lead("Meeting set", "Hot", "Referral", "Owner", "Lakeview Medical Partners",
             "Renee Calloway", "Facilities Director", "(916) 555-0161",
             "Lakeview Urgent Care – flooring refresh", "Lakemont", "Sheet vinyl, Resilient base", "6,500 sf",
@@ -210,7 +210,7 @@ public sealed partial class DemoSeed
 
     // A seeded takeoff as the system has it: the file it would have come in as.
     // Null for the ones that are never supposed to be here.
-    (string name, byte[] bytes)? TakeoffFor(Proj p)
+    (string name, byte[] data)? TakeoffFor(Proj p)
     {
         var dt = Past(WorkBack(p.Created.AddDays(-1)));
         var name = TakeoffName(p);

@@ -354,9 +354,10 @@ public sealed partial class ApiHost
         return b.GetString() ?? "";
     }
 
-    string CompanyValue(string k)
+    /// <summary>One field of the company profile, "" when not set.</summary>
+    static string Dip(SettingsService s, string k)
     {
-        return core.Settings.Get("company." + k, null) ?? "";
+        return s.Get("company." + k, null) ?? "";
     }
 
     static void AddDetail(List<(string, string)> det, string label, string v)
@@ -370,14 +371,14 @@ public sealed partial class ApiHost
         return core.Estimates.Row(Guid.ParseExact(h.Key, "N"));
     }
 
-    static string MoreValue(IDictionary<string, string> more, string k)
+    static string? MoreValue(IDictionary<string, string?> more, string k)
     {
         if (!more.TryGetValue(k, out var b) || string.IsNullOrWhiteSpace(b))
             return null;
         return b;
     }
 
-    internal static string Choice(string v, string d)
+    internal static string Diu(string? v, string d)
     {
         return v is "Yes" or "No" or "Both" or "Subs" or "Furnish" or "Install" or "In-house" ? v : d;
     }
@@ -410,12 +411,13 @@ public sealed partial class ApiHost
         return "That did not work. Try again in a minute.";
     }
 
-    internal static bool CreatedIn(EstimateRow e, DateTime? from, DateTime? to)
+    /// <summary>Whether <paramref name="d"/> falls in [from, to); an open end lets everything through.</summary>
+    internal static bool InRange(DateTime d, DateTime? from, DateTime? to)
     {
-        if (from.HasValue && !(e.CreatedAt >= from.Value))
+        if (from.HasValue && !(d >= from.Value))
             return false;
         if (to.HasValue)
-            return e.CreatedAt < to.Value;
+            return d < to.Value;
         return true;
     }
 
@@ -429,7 +431,8 @@ public sealed partial class ApiHost
         return u + " (" + b.FullName + ")";
     }
 
-    internal static string CleanCell(string s)
+    /// <summary>Text for one QuickBooks IIF cell: no tabs, line breaks or double quotes.</summary>
+    internal static string IifText(string? s)
     {
         return (s ?? "").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ').Replace("\"", "'").Trim();
     }
@@ -479,7 +482,7 @@ public sealed partial class ApiHost
         return b.GetString() ?? "";
     }
 
-    internal static bool IsStaffEmail(string e)
+    internal static bool HouseEmail(string? e)
     {
         return e != null && e.Length > 0 && e.Trim().EndsWith("@vendor-staff.example", StringComparison.OrdinalIgnoreCase);
     }
@@ -498,7 +501,8 @@ public sealed partial class ApiHost
         return core.Settings.Get("jf." + k, Me.Id) != "0";
     }
 
-    internal static string Slug(string t)
+    /// <summary>A name as a key part: lower case, runs of anything else than a-z and 0-9 as one dash.</summary>
+    internal static string djy(string t)
     {
         string a = Regex.Replace(t.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
         return a.Length != 0 ? a : "x";

@@ -32,6 +32,10 @@ public static class DemoMode
     public const string Username = "demo";
     public const string Password = "demo1234";
 
+    /// <summary>What the About line adds to the version in the demo and in BidWise Sales.</summary>
+    public const string DemoMark = " · Demo";
+    public const string SalesMark = " · Sales";
+
     /// <summary>The real program's exe name.</summary>
     public const string RealExe = "LORRAZO - Advanced Estimating Worksheet.exe";
 
@@ -192,7 +196,7 @@ public sealed class DemoLicense(DemoState state, System.Net.Http.HttpClient? htt
     public Task<Lorrazo.Licensing.LicenseResult> ResumeAsync() => Task.FromResult(No("Resuming a plan"));
     public Task<Lorrazo.Licensing.LicenseResult> JoinTeamAsync(string code) => Task.FromResult(No("Joining a team"));
     public Task<Lorrazo.Licensing.LicenseResult> FinishMoveAsync() => Task.FromResult(No("Moving to another company"));
-    public Task<Lorrazo.Licensing.TeamResult> TeamAsync(string action, Dictionary<string, object?> args) =>
+    public Task<Lorrazo.Licensing.TeamResult> TeamAsync(string action, Dictionary<string, object?>? args = null) =>
         Task.FromResult(NoT(action.StartsWith("qbo/") ? "QuickBooks Online" :
             action.StartsWith("pay") ? "Online card and ACH payments" : "Team and company features"));
     public Task<Lorrazo.Licensing.TeamResult> CheckoutAsync(string planId, int seats, string email, bool selfEmployed = false) =>
@@ -205,9 +209,9 @@ public sealed class DemoLicense(DemoState state, System.Net.Http.HttpClient? htt
         Task.FromResult(new Lorrazo.Licensing.TeamResult(true, null, null, null));
     public Task<Lorrazo.Licensing.TeamResult> HubRefusedAsync(Dictionary<string, object?> args) =>
         Task.FromResult(new Lorrazo.Licensing.TeamResult(true, null, null, null));
-    public Task<Lorrazo.Licensing.TeamResult> TvAsync(string action, Dictionary<string, object?> args) =>
+    public Task<Lorrazo.Licensing.TeamResult> TvAsync(string action, Dictionary<string, object?>? args) =>
         Task.FromResult(NoT("Warehouse TV screens"));
-    public Task<Lorrazo.Licensing.TeamResult> TvTeamAsync(string action, Dictionary<string, object?> args) =>
+    public Task<Lorrazo.Licensing.TeamResult> TvTeamAsync(string action, Dictionary<string, object?>? args) =>
         Task.FromResult(NoT("Warehouse TV screens"));
     public Task<Lorrazo.Licensing.LicenseResult> RedeemSupportCodeAsync(string code) => Task.FromResult(No("Support codes"));
 

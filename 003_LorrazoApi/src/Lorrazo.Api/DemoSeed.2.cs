@@ -112,6 +112,8 @@ public sealed partial class DemoSeed
         decimal bidPrice = R2(roll.ProposalPrice);
         var accCos = p.Cos.Where(c => c.Status == "Accepted").Select(c => ($"co{slot[c.Name] + 1}", c.Name, R2(roll.ChangeOrders[slot[c.Name]]), c.Name.StartsWith("Alt") ? "alt" : "co")).ToList();
         decimal contract = bidPrice + accCos.Sum(a => a.Item3);
+        // Each change order's price and sent day go with it into the job's change-order records.
+        p.Cos = p.Cos.Select(c => c with { Amount = R2(roll.ChangeOrders[slot[c.Name]]), DateSent = DateTime.Parse(d.Get($"co[{slot[c.Name] + 1}].created")!, IC) }).ToList();
 
         var jn = new List<object>(); var jnReread = new List<object>();
         switch (p.Status)

@@ -20,14 +20,37 @@ public sealed partial class DemoSeed
 
     private sealed record Person(string id, string name, bool lead, decimal rate, decimal burden)
     {
-        public decimal prev { get; init; }
-        public string level { get; init; } = "Journeyman";
-        public int? appPct { get; init; }
+        /// <summary>An installer by name, lead flag and hourly rate: the id comes from the name, the burden is the crews' usual 34%.</summary>
+        public Person(string name, bool lead, decimal rate)
+            : this("p-" + new string(name.ToLowerInvariant().Where(char.IsLetter).ToArray()), name, lead, rate, 34m) { }
+
+        public decimal burden { get; set; } = burden;
+        public decimal prev { get; set; }
+        public string level { get; set; } = "Journeyman";
+        public int? appPct { get; set; }
     }
 
     private sealed record JfAdd(string Folder, string Name, byte[]? Data, string? Note = null, string Kind = "file", string? From = null, string? To = null, string? Sent = null, string? Subject = null);
 
-    public sealed record CoSpec(string Name, string Status, string What, (string Div, decimal Pct, string Method, string? Note, decimal Sold)[] Lines);
+    public sealed record CoSpec(string Name, string Status, string What, (string Item, decimal Qty, string Unit, string Labor, decimal Mat)[] Lines)
+    {
+        /// <summary>The change order's price, as the bid calculates it.</summary>
+        public decimal Amount { get; init; }
+        /// <summary>The day it went to the GC.</summary>
+        public DateTime DateSent { get; init; }
+        public string Reason { get; init; } = What;
+        public string RejectNote { get; init; } = "";
+        public string Worktype { get; init; } = "Lump sum";
+        public decimal? Yourmarkup { get; init; }
+        public List<CoMarkup> Markups { get; init; } = [];
+        public List<CoSub> Subs { get; init; } = [];
+    }
+
+    /// <summary>A markup line on a change order (overhead, profit, bond …).</summary>
+    public sealed record CoMarkup(string Name, string Type, decimal Value, decimal Amount);
+
+    /// <summary>A subcontractor's part of a change order.</summary>
+    public sealed record CoSub(string Name, bool Own, decimal Cost, decimal Markup, decimal Amount);
 
     public sealed class Proj
     {
@@ -70,6 +93,8 @@ public sealed partial class DemoSeed
         public string Crew = "A";
         public DateTime? Closed;
         public Func<string> InvJson;
+        /// <summary>Marks the won job a job-prep sample is made for: "sched", "contract" or "coming".</summary>
+        public string? Tag;
     }
 
     private sealed record Cell(double X, string T, float Fs = 8f, bool B = false);

@@ -6,24 +6,13 @@ namespace Lorrazo.Api;
 
 public sealed partial class DemoSeed
 {
-    // Catalog keys (terse in the data below).
-    const string CT    = "Install Carpet Tile - Square - Monolithic/QT/Ashlar";
-    const string CTP   = "Install Carpet Tile - Planks - Monolithic/Ashlar";
-    const string LVT   = "Install LVT - straight, brick/ashlar";
-    const string VCT   = "Install VCT - Standard";
-    const string SVC   = "Install Sheet Vinyl/Lino - Integral Flash Coved";
-    const string RB4   = "Install 4\" Rubber Base";
-    const string BL    = "Install Broadloom Carpet - 12' Roll - with PR";
-    const string RUB   = "Install Rubber Flooring - Sheets";
-    const string WOOD  = "Install Wood Flooring - straight install";
-
     EstimateSheet Sheet(List<LineItem> lines) => new()
     {
-        Mode = ProfitMode.PriceEndUnits,
+        Mode = ProfitMode.Margin,
         Lines = lines,
         TaxPct = 8.25m, LaborTaxPct = 2m, BondPct = 1m, ContingencyPct = 0, BurdenPct = 3.5m,
         Subs = new() { new(), new() },
-        Misc = MiscItem.Defaults(), Commission = CommissionSystem.EmployeeCommission
+        Misc = MiscItem.Defaults(), Commission = CommissionSystem.TierIncentive
     };
 
     static void Misc(EstimateSheet s, string name, decimal value, string? units, decimal amount, decimal gp)
@@ -118,7 +107,7 @@ public sealed partial class DemoSeed
         {
             Name = "Northwind Corporate Campus – Building C Lobby",
             Street = "500 Commerce Circle", Town = "Maple Grove", Gc = "Northwind Builders", Kit = "wood",
-            Sf = 6400, Detailed = true, Arch = 4, Status = "Won", Phase = "sched", Sm = "Jenna Price", Crew = "A",
+            Sf = 6400, Detailed = true, Arch = 4, Status = "Won", Phase = "sched", Sm = "Jenna Price", Crew = "A", Tag = "sched",
             Cos = { dlh("Change Order #1","Submitted","+ Add: wood at the reception desk platform", ("WD-1 Timberway white oak – reception platform",180,"sf",WOOD,6.85m)) }
         });
         A(new Proj { Name = "Riverbend Animal Hospital", Street = "77 Paw Print Ln", Town = "Riverbend", Gc = "Harborview Builders", Kit = "medical", Sf = 4100, Status = "Won", Phase = "sched", Sm = "Tony Ruiz", Crew = "B" });
@@ -129,7 +118,7 @@ public sealed partial class DemoSeed
             Name = "Stonegate Middle School – Gym & Locker Rooms",
             Street = "6402 Bulldog Way", Town = "Stonegate", Gc = "Meridian General Contractors", Kit = "school",
             Sf = 16000, Detailed = true, Arch = 0, Status = "Won", Phase = "coming", Sm = "Mark Delgado", Prevailing = true,
-            Addenda = 2, Labor = "In & Subs", SubName = "Summit Sports Surfaces", SubAmt = 148500m, Crew = "A",
+            Addenda = 2, Labor = "In & Subs", SubName = "Summit Sports Surfaces", SubAmt = 148500m, Crew = "A", Tag = "coming",
             Note = "Gym wood floor (maple) by Summit Sports Surfaces."
         });
         A(new Proj { Name = "Harbor Point Apartments – Building B (36 units)", Street = "1920 Pier View Ave", Town = "Riverbend", Gc = "Harborview Builders", Kit = "multifamily", Sf = 30000, Detailed = true, Arch = 3, Status = "Won", Phase = "coming", Sm = "Jenna Price", Crew = "B", Payer = "ACH" });
@@ -138,7 +127,7 @@ public sealed partial class DemoSeed
         A(new Proj { Name = "Maple Grove Fire Station 3", Street = "4060 Engine House Rd", Town = "Maple Grove", Gc = "Granite Peak Contractors", Kit = "fitness", Sf = 5000, Detailed = true, Arch = 4, Status = "Won", Phase = "order", Sm = "Tony Ruiz", Prevailing = true, Crew = "A" });
         A(new Proj { Name = "Silver Fern Hotel – Lobby & Ballroom", Street = "1801 Lakeshore Dr", Town = "Lakemont", Gc = "Silver Fern Construction", Kit = "church", Sf = 11000, Detailed = true, Arch = 3, Status = "Won", Phase = "subm", Sm = "Jenna Price", Addenda = 1, Crew = "B" });
         A(new Proj { Name = "Willowbrook Library – Teen Center", Street = "455 Reading Rd", Town = "Willowbrook", Gc = "Meridian General Contractors", Kit = "office", Sf = 4200, Status = "Won", Phase = "subm", Sm = "Mark Delgado", Prevailing = true, Crew = "A" });
-        A(new Proj { Name = "Stonegate Credit Union – Main Office", Street = "300 Ledger Ave", Town = "Stonegate", Gc = "Cobalt Ridge Builders", Kit = "office", Sf = 7800, Detailed = true, Arch = 2, Status = "Won", Phase = "contract", Sm = "Jenna Price", Crew = "B" });
+        A(new Proj { Name = "Stonegate Credit Union – Main Office", Street = "300 Ledger Ave", Town = "Stonegate", Gc = "Cobalt Ridge Builders", Kit = "office", Sf = 7800, Detailed = true, Arch = 2, Status = "Won", Phase = "contract", Sm = "Jenna Price", Crew = "B", Tag = "contract" });
         A(new Proj { Name = "Riverbend Yoga Studio", Street = "62 Lotus Ct", Town = "Riverbend", Gc = "Harborview Builders", Kit = "fitness", Sf = 1800, Status = "Won", Phase = "contract", Sm = "Tony Ruiz", Crew = "A" });
         A(new Proj { Name = "Pinecrest Charter School – Science Building", Street = "1200 Discovery Dr", Town = "Pinecrest", Gc = "Northwind Builders", Kit = "school", Sf = 12000, Detailed = true, Arch = 1, Status = "Won", Phase = "hold", Sm = "Mark Delgado", Crew = "A",
             Hold = "The school board paused the project until the spring budget vote." });

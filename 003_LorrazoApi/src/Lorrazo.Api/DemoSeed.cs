@@ -393,6 +393,25 @@ public sealed partial class DemoSeed
         Set("ph.cl", recs);
     }
 
+    /// <summary>One job's closeout packet as the closeout records keep it, by job id: the pieces put
+    /// together, the lien waiver's kind ("uf" = unconditional final, "" = none yet) and when it went to the GC.</summary>
+    private void CloseoutPacket((Proj, EstimateDocument) job, DateTime at, string[] pieces, string kind, DateTime? sent,
+        Dictionary<string, string> names, Dictionary<string, object> recs)
+    {
+        var (p, d) = job;
+        var g = G(p.Gc);
+        recs[d.Id.ToString()] = new
+        {
+            job = new { id = d.Id.ToString(), bidTag = "CV-" + d.Header.BidNumber, name = p.Name },
+            parts = pieces.Select(k => new { kind = k, name = names[k], done = true, at = Stamp(At(at, 10)), by = ME }).ToList(),
+            waiver = kind,
+            to = new { name = g.Contact, email = d.Header.Email, gc = p.Gc },
+            status = sent is null ? "ready" : "sent",
+            sent = sent is { } s ? Iso(s) : null,
+            at = Stamp(At(at, 10)), by = ME,
+        };
+    }
+
     // ---- state shared by the seeding steps ---------------------------------------------
 
     private readonly List<Gc> GCS = new()
@@ -441,7 +460,7 @@ public sealed partial class DemoSeed
     private readonly List<(DateTime when, Action<string> apply)> allInv = new();
     private readonly Dictionary<string, object> phSets = new();
     private readonly Dictionary<string, object> phTrack = new();
-    private readonly List<(Proj, EstimateDocument)> built = new();
+    private readonly List<(Proj p, EstimateDocument d)> built = new();
     private Dictionary<string, decimal> rates = new(StringComparer.OrdinalIgnoreCase);
 
     private const string CT  = "Install Carpet Tile - Square - Monolithic/QT/Ashlar";

@@ -16,7 +16,11 @@ namespace Lorrazo.Api;
 public sealed partial class HubSync
 {
    /// <summary>What a company copy did this round. Empty if nothing changed.</summary>
-   public sealed record TickResult(List<object> Pulled, List<object> NeedsCopy);
+   public sealed record TickResult(List<object> Pulled, List<object> NeedsCopy)
+   {
+      /// <summary>Handed-over bids still waiting for their copy.</summary>
+      public List<object> Waiting => NeedsCopy;
+   }
 
    /// <summary>One round: make sure this PC has a key, hand the company key to PCs waiting for it, check the bid locks,
    /// bring edits up and, when asked, pull the company bids down.</summary>

@@ -42,7 +42,7 @@ public sealed partial class HubSync
     }
 
     /// <summary>A shortcut per cloud drive already on this PC - one click, no hunting.</summary>
-    public static List<(string Label, string Folder)> Suggestions()
+    public static List<(string place, string path)> Suggestions()
     {
         var r = new List<(string, string)>();
         foreach (var label in new[] { "OneDrive", "Google Drive", "Dropbox", "Box" })
@@ -135,7 +135,7 @@ public sealed partial class HubSync
         core.Settings.Set("hub.key", core.Secrets.Protect(Convert.ToBase64String(k)));
     }
 
-    private void Stamp(string? error)
+    private void Stamp(string? error = null)
     {
         core.Settings.Set("hub.online", "1");
         core.Settings.Set("hub.error", error);

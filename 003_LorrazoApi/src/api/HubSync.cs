@@ -40,7 +40,8 @@ public sealed partial class HubSync
       foreach (var r in core.Db.PriceBook.Where(p => p.Kind == kind).AsEnumerable())
         if (r.Text != null && (owner == null || r.Text.Contains("\"owner\":\"" + owner + "\""))) one[kind + "|" + r.Name] = (r.Text, NameOf(r.Text));
     }
-    foreach (var s in core.Db.Settings.Where(s => s.UserId == null).Select(s => new { s.Key, s.Value }).AsEnumerable()) one["set|" + s.Key] = (s.Value, s.Key);
+    foreach (var s in core.Db.Settings.Where(s => s.UserId == null).Select(s => new { s.Key, s.Value }).AsEnumerable()
+               .Where(s => Syncable(s.Key) && AreaOfId("set|" + s.Key) == a.Id)) one["set|" + s.Key] = (s.Value, s.Key);
     return one;
   }
 

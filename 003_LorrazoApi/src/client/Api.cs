@@ -62,7 +62,7 @@ public sealed partial class ApiHost
             backupPlan = Backup.Sizes(core),
             version, build = UpdateService.CurrentSha,
             demo = (object?)null, salesDemo = (object?)null,
-            backupsAreSnapshots = core.License.ProjectLabel != "per job folder" && !AppPaths.Personal,
+            backupsAreSnapshots = core.License?.ProjectLabel != "per job folder" && !AppPaths.Personal,
         };
     }
 

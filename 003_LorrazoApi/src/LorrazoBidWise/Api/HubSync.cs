@@ -222,7 +222,7 @@ public sealed partial class HubSync
     }
 
     /// <summary>Imports the bids of a teammate's file as new bids of this user.</summary>
-    public List<(Guid, string)> ImportTeamFile(UserRow me, string path)
+    public List<(Guid id, string name)> ImportTeamFile(UserRow me, string path)
     {
         var (kind, data) = Unseal(File.ReadAllText(path, Encoding.UTF8), Path.GetFileName(path));
         if (kind != "team")
@@ -443,7 +443,7 @@ public sealed partial class HubSync
         => !CanLock ? null : (byte[] bytes) => Seal("backup", Guid.NewGuid().ToString("N"), bytes);
 
     /// <summary>Opens what <see cref="BackupLocker"/> sealed; nothing for another license.</summary>
-    public string OpenBackup(string zipPath)
+    public byte[] OpenBackup(string zipPath)
         => Backup.Unlocked(zipPath, text =>
         {
             var (kind, data) = Unseal(text, Path.GetFileName(zipPath));

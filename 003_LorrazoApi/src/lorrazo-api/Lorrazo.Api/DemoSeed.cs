@@ -117,10 +117,10 @@ public sealed partial class DemoSeed
     /// </summary>
     private void JobPrep()
     {
-        var won = built.Where(b => b.P.Status == "Won").ToList();
+        var won = built.Where(b => b.p.Status == "Won").ToList();
         (Proj P, EstimateDocument M)? Awarded(string tag)
         {
-            foreach (var b in won) if (b.P.Tag == tag) return b;
+            foreach (var b in won) if (b.p.Tag == tag) return b;
             return null;
         }
         // Material keys: the start of the id of each priced, described line.

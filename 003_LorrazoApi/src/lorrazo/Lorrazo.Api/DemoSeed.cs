@@ -444,5 +444,26 @@ public sealed partial class DemoSeed
         phTrack[jobId] = new { group = get, since = Iso(get == "hold" ? Past(T.AddDays(-6)) : got), history = hist };
         if (p.Phase == "hold")
             phSets[jobId] = new { status = "hold", group = "hold", reason = p.Hold, expected = "School board budget vote", expectedDate = Iso(Work(T.AddDays(21))), by = ME, at = Stamp(At(Past(T.AddDays(-6)), 10)) };
+
+        // A line of the job's Office Checklist (the order sheet register): its status, day and who set it.
+        void Reg(int row, string status, DateTime when)
+        {
+            d.Set($"wo.o.ck{row}.status", status);
+            d.Set($"wo.o.ck{row}.date", Mdy(Past(when)));
+            d.Set($"wo.o.ck{row}.by", Ini);
+        }
+
+        // An entry of the job diary (the field log): daily reports, photos, punch walks, job done.
+        void Diary(DateTime at, string kind, string text, string status) =>
+            fldLog.Add(new { id = Uid(), at = Stamp(at), kind, text, status, by = crewName,
+                job = new { id = jobId, bidTag, name = p.Name } });
+
+        // A cost in the job costs: what it cost us, who pays it ("our", or "bill" to the GC at the billed amount).
+        void Out(string kind, DateTime when, string what, decimal amount, string pays, string? note, string? by, decimal? bill, string? reference) =>
+            entries.Add(new { id = Uid(), kind, date = Iso(Past(when)), what, amount, ourCost = amount, pays, note,
+                billAmt = bill, @ref = reference, at = Stamp(At(Past(when), 16)), by = by ?? ME });
+
+        // The installer of that name.
+        Person PersonOf(string name) => people.First(x => x.name == name);
     }
 }

@@ -348,212 +348,201 @@ public sealed partial class ApiHost
         }
     }
 
-    private sealed class OrderBuilder
-    {
-        public EstimateHeader h = null!;
-        public EstimateDocument d = null!;
-        public decimal matAct;
-        public decimal matEst;
-        public int matDone;
-        public List<object> order = null!;
-        public bool combine;
-        public List<object> subs = null!;
-
-        internal bool IsClient(ClientCompany c)
-        {
-            return string.Equals(c.Company.Trim(), (h.Company ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
-        }
-
-        internal decimal? Parse(string key)
-        {
-            if (!decimal.TryParse((d.Get(key) ?? "").Replace("$", "").Replace(",", "").Trim(),
-                                  NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value))
-                return null;
-            return value;
-        }
-
-        internal void Add(string key, Guid? line, string part, string fieldKey, string workKey, string sheet, int co,
+    /// <summary>
+    /// One line of a job's material order: what the sheet says, with what was ordered and what it cost
+    /// (<c>{fieldKey}…</c>) and where it is in the warehouse (<c>{workKey}…</c>). An ordered line of the
+    /// estimate adds to the material actual and estimate of the job.
+    /// </summary>
+    private static void AddOrder(EstimateDocument d, List<object> order, ref decimal matAct, ref decimal matEst, ref int matDone,
+                          string key, Guid? line, string part, string fieldKey, string workKey, string sheet, int co,
                           string desc, decimal? qty, string units, decimal? cost, decimal? freight, bool sub,
                           decimal? bid, bool extra = false, object? more = null)
+    {
+        decimal? ordered = EstimateSheet.Num(d.Get(fieldKey + "ordered_qty"));
+        decimal? actual = EstimateSheet.Num(d.Get(fieldKey + "actual_cost"));
+        if (co == 0 && ordered is decimal orderedQty && actual is decimal actualCost)
         {
-            decimal? ordered = Parse(fieldKey + "ordered_qty");
-            decimal? actual = Parse(fieldKey + "actual_cost");
-            if (co == 0 && ordered is decimal orderedQty && actual is decimal actualCost)
-            {
-                matAct += Math.Round(orderedQty * (actualCost + freight.GetValueOrDefault()), 2);
-                matEst += extra ? 0m : bid ?? Math.Round(orderedQty * actualCost, 2);
-                matDone++;
-            }
-
-            string? Order(string f)
-            {
-                string? value = d.Get(fieldKey + f);
-                return string.IsNullOrEmpty(value) ? null : value;
-            }
-
-            string? Work(string f)
-            {
-                string? value = d.Get(workKey + f);
-                return string.IsNullOrEmpty(value) ? null : value;
-            }
-
-            order.Add(new
-            {
-                key,
-                line,
-                part,
-                fieldKey,
-                workKey,
-                sheet,
-                co,
-                desc,
-                qty,
-                units,
-                cost,
-                freight,
-                sub,
-                bid,
-                extra,
-                more,
-                vendor = Order("vendor"),
-                po = Order("po"),
-                dateOrdered = Order("date_ordered"),
-                expected = Order("expected"),
-                dateArrived = Order("date_arrived"),
-                orderedQty = ordered,
-                actualCost = actual,
-                bin = Work("bin"),
-                staged = Work("staged") == "1",
-                loaded = Work("loaded") == "1",
-                delivered = Work("delivered"),
-            });
+            matAct += Math.Round(orderedQty * (actualCost + freight.GetValueOrDefault()), 2);
+            matEst += extra ? 0m : bid ?? Math.Round(orderedQty * actualCost, 2);
+            matDone++;
         }
 
-        internal void AddSheet(EstimateSheet sh, SheetResult res, string title, int co, string idx)
+        string? Order(string f)
         {
-            var combined = new Dictionary<string, (string Part, string Product, string Units, decimal Qty, decimal Total, HashSet<decimal> Costs)>();
-            var keys = new List<string>();
-            for (int c = 0; c < sh.Lines.Count; c++)
+            string? value = d.Get(fieldKey + f);
+            return string.IsNullOrEmpty(value) ? null : value;
+        }
+
+        string? Work(string f)
+        {
+            string? value = d.Get(workKey + f);
+            return string.IsNullOrEmpty(value) ? null : value;
+        }
+
+        order.Add(new
+        {
+            key,
+            line,
+            part,
+            fieldKey,
+            workKey,
+            sheet,
+            co,
+            desc,
+            qty,
+            units,
+            cost,
+            freight,
+            sub,
+            bid,
+            extra,
+            more,
+            vendor = Order("vendor"),
+            po = Order("po"),
+            dateOrdered = Order("date_ordered"),
+            expected = Order("expected"),
+            dateArrived = Order("date_arrived"),
+            orderedQty = ordered,
+            actualCost = actual,
+            bin = Work("bin"),
+            staged = Work("staged") == "1",
+            loaded = Work("loaded") == "1",
+            delivered = Work("delivered"),
+        });
+    }
+
+    /// <summary>
+    /// The material order lines of one sheet (the estimate, or change order <paramref name="co"/>): each line's
+    /// main material, prep and adhesive, or, with <paramref name="combine"/>, prep and adhesive summed by product
+    /// and units, plus the rows added by hand (<c>mlx.{idx}.…</c>).
+    /// </summary>
+    private static void TakeOff(EstimateDocument d, EstimateSheet sh, SheetResult res, string title, int co, string idx, bool combine,
+                                List<object> order, ref decimal matAct, ref decimal matEst, ref int matDone)
+    {
+        var combined = new Dictionary<string, (string Part, string Product, string Units, decimal Qty, decimal Total, HashSet<decimal> Costs)>();
+        var keys = new List<string>();
+        for (int c = 0; c < sh.Lines.Count; c++)
+        {
+            var e = sh.Lines[c];
+            var f = res.Lines.ElementAtOrDefault(c);
+            if (e.IsEmpty)
+                continue;
+            foreach (string j in new[] { "", "prep_", "adh_" })
             {
-                var e = sh.Lines[c];
-                var f = res.Lines.ElementAtOrDefault(c);
-                if (e.IsEmpty)
-                    continue;
-                foreach (string j in new[] { "", "prep_", "adh_" })
+                string product, units;
+                decimal? qty, cost, freight = null;
+                if (j == "")
                 {
-                    string product, units;
-                    decimal? qty, cost, freight = null;
-                    if (j == "")
-                    {
-                        bool blank = !e.Qty.HasValue
-                                     && e.MatCost.GetValueOrDefault() == 0m
-                                     && e.LaborCost.GetValueOrDefault() == 0m
-                                     && e.Freight.GetValueOrDefault() == 0m;
-                        bool laborOnly = e.MatCost.GetValueOrDefault() == 0m
-                                         && e.LaborCost.GetValueOrDefault() > 0m
-                                         && e.Qty.GetValueOrDefault() > 0m;
-                        if ((blank || laborOnly)
-                            && string.IsNullOrEmpty(d.Get($"ml.{e.Id}.vendor"))
-                            && string.IsNullOrEmpty(d.Get($"ml.{e.Id}.po"))
-                            && string.IsNullOrEmpty(d.Get($"ml.{e.Id}.date_ordered"))
-                            && string.IsNullOrEmpty(d.Get($"ml.{e.Id}.desc")))
-                            continue;
-                        string? desc = d.Get($"ml.{e.Id}.desc");
-                        product = desc is { Length: > 0 } ? desc : (e.Description ?? "").Trim();
-                        qty = f?.MatQty ?? e.Qty;
-                        cost = e.MatCost;
-                        freight = e.Freight;
-                        units = e.Units ?? "";
-                    }
-                    else
-                    {
-                        product = (d.Get($"ml.{e.Id}.{j}product") ?? "").Trim();
-                        units = (d.Get($"ml.{e.Id}.{j}units") ?? "").Trim();
-                        qty = Parse($"ml.{e.Id}.{j}qty") ?? (j == "prep_" ? e.PrepQty : e.AdhQty);
-                        cost = Parse($"ml.{e.Id}.{j}cost") ?? (j == "prep_" ? e.PrepCost : e.AdhCost);
-                        if (combine)
-                        {
-                            if (qty is not decimal amount)
-                                continue;
-                            string sumKey = j + djy(product.Length > 0 ? product : "unnamed") + "." + djy(units.Length > 0 ? units : "u");
-                            if (!combined.TryGetValue(sumKey, out var sum))
-                            {
-                                sum = (j, product, units, 0m, 0m, new HashSet<decimal>());
-                                keys.Add(sumKey);
-                            }
-                            sum.Qty += amount;
-                            sum.Total += Math.Round(amount * cost.GetValueOrDefault(), 2);
-                            if (cost is decimal each)
-                                sum.Costs.Add(each);
-                            combined[sumKey] = sum;
-                            continue;
-                        }
-                    }
-                    if (product.Length == 0 && (!qty.HasValue || qty.GetValueOrDefault() == 0m))
+                    bool blank = !e.Qty.HasValue
+                                 && e.MatCost.GetValueOrDefault() == 0m
+                                 && e.LaborCost.GetValueOrDefault() == 0m
+                                 && e.Freight.GetValueOrDefault() == 0m;
+                    bool laborOnly = e.MatCost.GetValueOrDefault() == 0m
+                                     && e.LaborCost.GetValueOrDefault() > 0m
+                                     && e.Qty.GetValueOrDefault() > 0m;
+                    if ((blank || laborOnly)
+                        && string.IsNullOrEmpty(d.Get($"ml.{e.Id}.vendor"))
+                        && string.IsNullOrEmpty(d.Get($"ml.{e.Id}.po"))
+                        && string.IsNullOrEmpty(d.Get($"ml.{e.Id}.date_ordered"))
+                        && string.IsNullOrEmpty(d.Get($"ml.{e.Id}.desc")))
                         continue;
-                    if (j != "" && product.Length == 0)
-                        product = j == "prep_" ? "Prep product not picked yet" : "Adhesive product not picked yet";
-                    decimal? bid = qty is decimal lineQty && cost is decimal lineCost
-                        ? Math.Round(lineQty * (lineCost + freight.GetValueOrDefault()), 2)
-                        : null;
-                    Add($"{e.Id}|{j}", e.Id, j, $"ml.{e.Id}.{j}", $"wo.{e.Id}.{j}", title, co, product, qty, units,
-                        cost, freight, e.IsSubLine, bid, false, null);
+                    string? desc = d.Get($"ml.{e.Id}.desc");
+                    product = desc is { Length: > 0 } ? desc : (e.Description ?? "").Trim();
+                    qty = f?.MatQty ?? e.Qty;
+                    cost = e.MatCost;
+                    freight = e.Freight;
+                    units = e.Units ?? "";
                 }
-            }
-            if (!combine)
-                return;
-            foreach (string key in keys)
-            {
-                var sum = combined[key];
-                string name = sum.Product.Length > 0
-                    ? sum.Product
-                    : sum.Part == "prep_" ? "Prep · product not named yet" : "Adhesive · product not named yet";
-                decimal? each = sum.Costs.Count == 1
-                    ? sum.Costs.First()
-                    : sum.Qty != 0m ? Math.Round(sum.Total / sum.Qty, 4) : null;
-                Add("c|" + idx + "|" + key, null, sum.Part, $"mlc.{idx}.{key}.", $"wo.c.{idx}.{key}.", title, co, name,
-                    sum.Qty, sum.Units, each, null, false, Math.Round(sum.Total, 2), false, null);
-            }
-            foreach (string x in (d.Get("mlx." + idx + ".ids") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-            {
-                string pre = $"mlx.{idx}.{x}.";
-                string product = (d.Get(pre + "product") ?? "").Trim();
-                decimal? qty = Parse(pre + "qty");
-                decimal? cost = Parse(pre + "cost");
-                if (product.Length == 0 && !qty.HasValue)
-                    continue;
-                string part = d.Get(pre + "kind") == "Prep" ? "prep_" : "adh_";
-                Add("a|" + idx + "|" + x, null, part, $"mlc.{idx}.x{x}.", $"wo.c.{idx}.x{x}.", title, co,
-                    product.Length > 0 ? product : "Added row · product not named yet", qty,
-                    (d.Get(pre + "units") ?? "").Trim(), cost, null, false,
-                    qty.HasValue || cost.HasValue ? Math.Round(qty.GetValueOrDefault() * cost.GetValueOrDefault(), 2) : null,
-                    false, null);
-            }
-        }
-
-        internal void AddSubs(EstimateSheet sh, int co, string sheet)
-        {
-            foreach (SubQuote b in sh.Subs)
-            {
-                if (string.IsNullOrWhiteSpace(b.Name))
-                    continue;
-                if (b.Amount is decimal amount && amount != 0m)
+                else
                 {
-                    subs.Add(new
+                    product = (d.Get($"ml.{e.Id}.{j}product") ?? "").Trim();
+                    units = (d.Get($"ml.{e.Id}.{j}units") ?? "").Trim();
+                    qty = EstimateSheet.Num(d.Get($"ml.{e.Id}.{j}qty")) ?? (j == "prep_" ? e.PrepQty : e.AdhQty);
+                    cost = EstimateSheet.Num(d.Get($"ml.{e.Id}.{j}cost")) ?? (j == "prep_" ? e.PrepCost : e.AdhCost);
+                    if (combine)
                     {
-                        name = b.Name.Trim(),
-                        amount = Math.Round(amount, 2),
-                        quote = b.QuoteNumber ?? "",
-                        co,
-                        sheet,
-                    });
+                        if (qty is not decimal amount)
+                            continue;
+                        string sumKey = j + djy(product.Length > 0 ? product : "unnamed") + "." + djy(units.Length > 0 ? units : "u");
+                        if (!combined.TryGetValue(sumKey, out var sum))
+                        {
+                            sum = (j, product, units, 0m, 0m, new HashSet<decimal>());
+                            keys.Add(sumKey);
+                        }
+                        sum.Qty += amount;
+                        sum.Total += Math.Round(amount * cost.GetValueOrDefault(), 2);
+                        if (cost is decimal each)
+                            sum.Costs.Add(each);
+                        combined[sumKey] = sum;
+                        continue;
+                    }
                 }
+                if (product.Length == 0 && (!qty.HasValue || qty.GetValueOrDefault() == 0m))
+                    continue;
+                if (j != "" && product.Length == 0)
+                    product = j == "prep_" ? "Prep product not picked yet" : "Adhesive product not picked yet";
+                decimal? bid = qty is decimal lineQty && cost is decimal lineCost
+                    ? Math.Round(lineQty * (lineCost + freight.GetValueOrDefault()), 2)
+                    : null;
+                AddOrder(d, order, ref matAct, ref matEst, ref matDone, $"{e.Id}|{j}", e.Id, j, $"ml.{e.Id}.{j}", $"wo.{e.Id}.{j}", title, co, product, qty, units,
+                    cost, freight, e.IsSubLine, bid, false, null);
             }
         }
-
-        internal string CheckStatus(int i)
+        if (!combine)
+            return;
+        foreach (string key in keys)
         {
-            return d.Get($"wo.o.ck{i}.status") ?? "";
+            var sum = combined[key];
+            string name = sum.Product.Length > 0
+                ? sum.Product
+                : sum.Part == "prep_" ? "Prep · product not named yet" : "Adhesive · product not named yet";
+            decimal? each = sum.Costs.Count == 1
+                ? sum.Costs.First()
+                : sum.Qty != 0m ? Math.Round(sum.Total / sum.Qty, 4) : null;
+            AddOrder(d, order, ref matAct, ref matEst, ref matDone, "c|" + idx + "|" + key, null, sum.Part, $"mlc.{idx}.{key}.", $"wo.c.{idx}.{key}.", title, co, name,
+                sum.Qty, sum.Units, each, null, false, Math.Round(sum.Total, 2), false, null);
         }
+        foreach (string x in (d.Get("mlx." + idx + ".ids") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            string pre = $"mlx.{idx}.{x}.";
+            string product = (d.Get(pre + "product") ?? "").Trim();
+            decimal? qty = EstimateSheet.Num(d.Get(pre + "qty"));
+            decimal? cost = EstimateSheet.Num(d.Get(pre + "cost"));
+            if (product.Length == 0 && !qty.HasValue)
+                continue;
+            string part = d.Get(pre + "kind") == "Prep" ? "prep_" : "adh_";
+            AddOrder(d, order, ref matAct, ref matEst, ref matDone, "a|" + idx + "|" + x, null, part, $"mlc.{idx}.x{x}.", $"wo.c.{idx}.x{x}.", title, co,
+                product.Length > 0 ? product : "Added row · product not named yet", qty,
+                (d.Get(pre + "units") ?? "").Trim(), cost, null, false,
+                qty.HasValue || cost.HasValue ? Math.Round(qty.GetValueOrDefault() * cost.GetValueOrDefault(), 2) : null,
+                false, null);
+        }
+    }
+
+    /// <summary>The subcontractor quotes of one sheet that have an amount.</summary>
+    private static void TakeSubs(EstimateDocument d, EstimateSheet sh, int co, string sheet, List<object> subs)
+    {
+        foreach (SubQuote b in sh.Subs)
+        {
+            if (string.IsNullOrWhiteSpace(b.Name))
+                continue;
+            if (b.Amount is decimal amount && amount != 0m)
+            {
+                subs.Add(new
+                {
+                    name = b.Name.Trim(),
+                    amount = Math.Round(amount, 2),
+                    quote = b.QuoteNumber ?? "",
+                    co,
+                    sheet,
+                });
+            }
+        }
+    }
+
+    /// <summary>The status of receiving check <paramref name="i"/>.</summary>
+    private static string CheckStatus(EstimateDocument d, int i)
+    {
+        return d.Get($"wo.o.ck{i}.status") ?? "";
     }
 }

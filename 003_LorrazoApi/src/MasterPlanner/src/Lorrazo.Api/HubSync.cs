@@ -64,9 +64,9 @@ public sealed partial class HubSync
         return pulled.Count;
     }
 
-    public List<(string id, string what)> Missing()
+    public List<(string id, string label)> Missing()
     {
-        var list = new List<(string id, string what)>();
+        var list = new List<(string id, string label)>();
         if (IsTeam && CompanyFolder == null)
             list.Add(("company_folder", "Pick your company's shared folder"));
         if (!ModeChosen)
@@ -427,7 +427,7 @@ public sealed partial class HubSync
                 foreach (var p in o.ToArray())
                     if (p.Value is System.Text.Json.Nodes.JsonValue v
                         && v.TryGetValue<string>(out var s) && DataLock.IsLocked(s))
-                        o[p.Key] = DataLock.Open(coverKey, "cover", s);
+                        o[p.Key] = JsonSerializer.SerializeToNode(DataLock.Open(coverKey, "cover", s));
                     else Walk(p.Value);
             else if (n is System.Text.Json.Nodes.JsonArray a)
                 foreach (var e in a) Walk(e);

@@ -15,9 +15,6 @@ public sealed partial class HubSync
 {
     public sealed partial record LockState { }
 
-    private sealed record Locked(string Type, int V, string TeamRef, string Company,
-        string Kind, string Id, string Data, string? Edition = null);
-
     private sealed record TeamFile(string From, string At, List<string> Bids);
 
     /// <summary>
@@ -68,7 +65,7 @@ public sealed partial class HubSync
     /// is opened from the shared folder. Counts what was brought in, what the folder lacked,
     /// and how many the company copy lists.
     /// </summary>
-    public async Task<(int Brought, int Missing, int Total)> MoveCompanyBids(UserRow me)
+    public async Task<(int Brought, int Missing, int Total)> PrepareMove(UserRow me)
     {
         if (!IsTeam || !IsMaster)
             throw new UserError("Only your company's Master user can move the company's bids.");

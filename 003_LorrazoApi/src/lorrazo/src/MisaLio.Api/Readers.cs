@@ -9,6 +9,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
+using PdfDocument = UglyToad.PdfPig.PdfDocument;
 
 namespace Lorrazo.Api;
 

@@ -14,61 +14,59 @@ namespace Lorrazo.Api
 {
     public sealed partial class ApiHost
     {
-        private static decimal JsonDecimal(string n, ref uj scope)
+        /// <summary>A number in <paramref name="x"/>: a JSON number or a numeric string; 0 if absent.</summary>
+        private static decimal Num(JsonElement x, string n)
         {
             JsonElement v;
-            decimal x;
-            if (!(scope.x.TryGetProperty(n, out v) && (v.ValueKind == JsonValueKind.Number ? v.TryGetDecimal(out x) : decimal.TryParse(v.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out x))))
+            decimal d;
+            if (!(x.TryGetProperty(n, out v) && (v.ValueKind == JsonValueKind.Number ? v.TryGetDecimal(out d) : decimal.TryParse(v.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out d))))
             {
                 return decimal.Zero;
             }
-            return x;
+            return d;
         }
 
-        private static void SetAmountExtra(string key, string val, ref uk scope)
+        /// <summary>A dollar or percent figure typed for a bid, kept in its extra field: blank removes it.</summary>
+        private static void SdKeep(string key, string val, EstimateDocument d)
         {
             string s = (val ?? "").Replace("$", "").Replace(",", "").Replace("%", "").Trim();
             if (s.Length == 0)
             {
-                scope.d.Extra.Remove(key);
+                d.Extra.Remove(key);
                 return;
             }
-            decimal d;
-            if (!decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
+            decimal x;
+            if (!decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out x))
                 throw new UserError(key == SalesSubKey
                     ? "Type the Job Sub Total in dollars (before tax, bond, burden and contingency), for example 48,500."
                     : "Type the profit % as a number, for example 22.");
-            scope.d.Extra[key] = Math.Round(d, 2).ToString(CultureInfo.InvariantCulture);
+            d.Extra[key] = Math.Round(x, 2).ToString(CultureInfo.InvariantCulture);
         }
 
-        private static string JsonText(string n, ref uk scope)
+        /// <summary>A value of <paramref name="cm"/> as text: a string, or a number as written; null otherwise.</summary>
+        private static string? D(JsonElement cm, string n)
         {
             JsonElement v;
-            if (!scope.cm.TryGetProperty(n, out v)) return null;
+            if (!cm.TryGetProperty(n, out v)) return null;
             if (v.ValueKind == JsonValueKind.Number) return v.GetRawText();
             return v.ValueKind == JsonValueKind.String ? v.GetString() : null;
         }
 
-        private static void SetDecimalExtra(string key, string v, ref uk scope)
+        /// <summary>A number into the bid's extra field; anything that is not a number leaves it as it was.</summary>
+        private static void Dc(string key, string? v, EstimateDocument d)
         {
-            decimal d;
-            if (decimal.TryParse(v, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
-                scope.d.Extra[key] = d.ToString(CultureInfo.InvariantCulture);
+            decimal x;
+            if (decimal.TryParse(v, NumberStyles.Number, CultureInfo.InvariantCulture, out x))
+                d.Extra[key] = x.ToString(CultureInfo.InvariantCulture);
         }
 
         private string Company(string k) { return core.Settings.Get("company." + k) ?? ""; }
 
-        internal static DateTime ParseUtc(string s)
+        /// <summary>A stored UTC time stamp; <see cref="DateTime.MinValue"/> when it cannot be read.</summary>
+        internal static DateTime StampOf(string s)
         {
             DateTime d;
             return DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out d) ? d : DateTime.MinValue;
-        }
-
-        private static string FieldText(string k, ref vi scope)
-        {
-            JsonElement v;
-            if (scope.d.TryGetProperty(k, out v) && v.ValueKind == JsonValueKind.String) return v.GetString();
-            return (scope.d.TryGetProperty(k, out v) && v.ValueKind == JsonValueKind.Number) ? v.GetRawText() : null;
         }
 
         string TvSetting(string k) => core.Settings.Get("tv." + k);
@@ -102,7 +100,5 @@ namespace Lorrazo.Api
         private sealed partial record RateMeUsage(int SignIns, int Quotes, int Days);
 
         private sealed record XSheet(string Key, string Sheet, string Title, List<string> Head, List<string> Fmt, List<List<object>> Rows);
-
-        private sealed record ILists(string Name, string Kind, List<string> Head, List<List<string>> Rows);
     }
 }

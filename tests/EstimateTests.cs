@@ -1,0 +1,155 @@
+using System.Text.Json;
+using Lorrazo.Api;
+using Lorrazo.Contracts;
+using Lorrazo.Data;
+using Lorrazo.Stubs;
+using UglyToad.PdfPig;
+using Xunit;
+
+namespace Lorrazo.Tests;
+
+/// <summary>
+/// Estimates, their PDF quote, templates and the dashboard, each through the public entry the desktop
+/// window uses (<see cref="ApiHost.CallAsync"/>), over a new data folder with no licence gateway.
+/// </summary>
+public sealed class EstimateTests : IAsyncLifetime
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("est-").FullName;
+    private readonly TestHostUi ui = new();
+    private readonly AppCore core;
+    private readonly ApiHost host;
+
+    public EstimateTests()
+    {
+        core = new AppCore(new AppPaths(dir), new PlainSecretBox());
+        host = new ApiHost(core, ui);
+    }
+
+    /// <summary>The first user of the PC, made on the sign-in screen, is the admin and is signed in.</summary>
+    public async Task InitializeAsync() =>
+        await Call("auth.create", new { firstName = "Pat", lastName = "Lee", initials = "PL", email = "pat@example.com", username = "pat", password = "secret12" });
+
+    public Task DisposeAsync()
+    {
+        core.Db.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(dir, true);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>One request through the entry; an error reply fails the test with its message.</summary>
+    private async Task<JsonElement> Call(string method, object? args = null)
+    {
+        var reply = JsonDocument.Parse(await host.CallAsync(method, args is null ? null : JsonSerializer.Serialize(args, ApiHost.Json))).RootElement.Clone();
+        if (reply.ValueKind == JsonValueKind.Object && reply.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String)
+            Assert.Fail($"{method}: {error.GetString()}");
+        return reply;
+    }
+
+    private static EstimateDocument DocOf(JsonElement reply) => LorrazoFile.FromJson(reply.GetProperty("doc").GetRawText());
+
+    private static object Sent(EstimateDocument d) => JsonDocument.Parse(LorrazoFile.ToJson(d)).RootElement;
+
+    private static decimal Proposal(JsonElement reply) => reply.GetProperty("main").GetProperty("result").GetProperty("proposalPrice").GetDecimal();
+
+    /// <summary>
+    /// A new estimate with two lines and the percentages set by hand: carpet 100 sf at $2 material and $1 labor,
+    /// and LVT 50 sf at $4 material (20% margin) and $3 labor. Lines 300 + 400, tax 8% of $450 material = 36.
+    /// </summary>
+    private async Task<EstimateDocument> NewWithTwoLines(string project)
+    {
+        var d = DocOf(await Call("est.new"));
+        d.Header.Project = project;
+        d.Header.Company = "Harbor Builders";
+        var s = d.Main;
+        (s.TaxPct, s.BondPct, s.ContingencyPct, s.BurdenPct, s.IncludeLaborTax) = (8m, 0m, 0m, 0m, false);
+        s.Lines[0] = new LineItem { Description = "CPT-1 Carpet tile", Qty = 100, Units = "sf", MatCost = 2, LaborCost = 1 };
+        s.Lines[1] = new LineItem { Description = "LVT-1 Vinyl plank", Qty = 50, Units = "sf", MatCost = 4, MatGp = 20, LaborCost = 3 };
+        return d;
+    }
+
+    private const decimal Expected = 736.00m;
+
+    [Fact]
+    public async Task Two_line_estimate_saved_opens_with_its_total_and_its_pdf_quote_holds_it()
+    {
+        var d = await NewWithTwoLines("Maple Court Clinic");
+        var saved = await Call("est.save", new { doc = Sent(d) });
+        Assert.Equal(Expected, Proposal(saved));
+
+        var opened = await Call("est.open", new { id = d.Id });
+        var doc = DocOf(opened);
+        Assert.Equal(d.Header.BidNumber, doc.Header.BidNumber);
+        Assert.Equal(["CPT-1 Carpet tile", "LVT-1 Vinyl plank"], doc.Main.Lines.Where(l => !l.IsEmpty).Select(l => l.Description));
+        Assert.Equal(Expected, Proposal(await Call("est.calc", new { doc = Sent(doc) })));
+
+        var path = (await Call("est.pdf", new { doc = Sent(doc) })).GetString()!;
+        using var pdf = PdfDocument.Open(path);
+        var text = string.Concat(pdf.GetPages().Select(p => p.Text).SelectMany(t => t.Where(c => !char.IsWhiteSpace(c))));
+        Assert.Contains("$736.00", text);
+        Assert.Contains("MapleCourtClinic", text);
+        Assert.Contains("PL-" + doc.Header.BidNumber, text);
+    }
+
+    [Fact]
+    public async Task Save_as_makes_a_second_bid_and_the_dashboard_lists_both_and_their_status()
+    {
+        var d = await NewWithTwoLines("Harbor Office");
+        var first = DocOf(await Call("est.save", new { doc = Sent(d) }));
+        var second = DocOf(await Call("est.saveAs", new { doc = Sent(first) }));
+        Assert.NotEqual(first.Id, second.Id);
+        Assert.NotEqual(first.Header.BidNumber, second.Header.BidNumber);
+
+        var list = await Call("dash.list", new { query = new { } });
+        Assert.Equal(2, list.GetProperty("total").GetInt32());
+        var numbers = list.GetProperty("rows").EnumerateArray().Select(r => r.GetProperty("number").GetString()).ToList();
+        Assert.Contains("PL-" + first.Header.BidNumber, numbers);
+        Assert.Contains("PL-" + second.Header.BidNumber, numbers);
+        Assert.All(list.GetProperty("rows").EnumerateArray(), r => Assert.Equal(Expected, r.GetProperty("amount").GetDecimal()));
+
+        var after = await Call("dash.setStatus", new { id = second.Id, status = "Won", outcome = new Dictionary<string, string> { ["bid.award.amount"] = "700" } });
+        var row = after.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("id").GetGuid() == second.Id);
+        Assert.Equal("Won", row.GetProperty("status").GetString());
+        Assert.Equal(700m, row.GetProperty("award").GetDecimal());
+        Assert.Equal("Draft", after.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("id").GetGuid() == first.Id).GetProperty("status").GetString());
+        Assert.Equal(second.Id, after.GetProperty("outcomes").EnumerateArray().Single().GetProperty("id").GetGuid());
+    }
+
+    [Fact]
+    public async Task Template_saved_then_used_for_a_new_estimate_carries_its_lines()
+    {
+        var d = await NewWithTwoLines("Template source");
+        var id = (await Call("tpl.save", new { doc = Sent(d), name = "Two floors" })).GetProperty("id").GetString();
+
+        var fresh = DocOf(await Call("tpl.copy", new { id }));
+        Assert.NotEqual(d.Id, fresh.Id);
+        var saved = await Call("est.save", new { doc = Sent(fresh) });
+
+        var opened = DocOf(await Call("est.open", new { id = fresh.Id }));
+        Assert.Equal(["CPT-1 Carpet tile", "LVT-1 Vinyl plank"], opened.Main.Lines.Where(l => !l.IsEmpty).Select(l => l.Description));
+        Assert.Equal(Expected, Proposal(saved));
+    }
+
+    [Fact]
+    public async Task Estimate_out_to_a_lorrazo_file_and_imported_again_comes_back_the_same()
+    {
+        var d = DocOf(await Call("est.save", new { doc = Sent(await NewWithTwoLines("Round Trip Dental")) }));
+        var file = Path.Combine(dir, "round-trip.lorrazo");
+        ui.SavePaths.Enqueue(file);
+        Assert.Equal(file, (await Call("est.lorrazoOut", new { doc = Sent(d) })).GetString());
+
+        await Call("dash.delete", new { id = d.Id });
+        Assert.Equal(0, (await Call("dash.list", new { query = new { } })).GetProperty("total").GetInt32());
+
+        var back = await Call("est.importPath", new { path = file });
+        var doc = DocOf(back);
+        Assert.Equal(d.Id, doc.Id);
+        Assert.Equal(d.Header.BidNumber, doc.Header.BidNumber);
+        Assert.Equal(d.Header.Project, doc.Header.Project);
+        static List<KeyValuePair<string, string>> Lines(EstimateDocument x) =>
+            FieldMap.ToFields(x).Where(f => f.Key.StartsWith("line[")).OrderBy(f => f.Key, StringComparer.Ordinal).ToList();
+        Assert.Equal(Lines(d), Lines(doc));
+        Assert.Equal(Expected, Proposal(back));
+        Assert.Equal(1, (await Call("dash.list", new { query = new { } })).GetProperty("total").GetInt32());
+    }
+}
