@@ -49,6 +49,7 @@ public sealed class ApiEntryTests : IDisposable
     [InlineData("me.prefs", null)]
     [InlineData("me.away", null)]
     [InlineData("hub.info", null)]
+    [InlineData("rateme.state", null)]
     [InlineData("jf.list", """{"id":"6f1c2a4e-0d7b-4f4e-9a57-1b0c2f3d4e5a","bid":"100001"}""")]
     [InlineData("xin.teamGet", null)]
     [InlineData("lock.status", null)]
@@ -90,6 +91,22 @@ public sealed class ApiEntryTests : IDisposable
     }
 
     [Fact]
+    public async Task An_estimate_sent_back_as_it_came_saves_a_version_and_its_file()
+    {
+        SignIn();
+        var made = await Call("est.new");
+        Assert.Null(Error(made));
+        var doc = made.GetProperty("doc").GetRawText();
+        var saved = await Call("est.save", $$"""{"doc":{{doc}}}""");
+        Assert.Null(Error(saved));
+        var again = await Call("est.save", $$"""{"doc":{{saved.GetProperty("doc").GetRawText()}}}""");
+        Assert.Equal(2, again.GetProperty("doc").GetProperty("version").GetInt32());
+        var row = Assert.Single(core.Db.Estimates.ToList());
+        Assert.Equal(2, row.Version);
+        Assert.True(File.Exists(core.LorrazoPath(core.Estimates.Load(row.Id)!)));
+    }
+
+    [Fact]
     public async Task A_handler_that_refuses_answers_with_its_own_error()
     {
         SignIn();
@@ -97,8 +114,7 @@ public sealed class ApiEntryTests : IDisposable
         Assert.Equal("Open an estimate first.", Error(await Call("jf.list")));
         Assert.Equal("That backup file was not found. Pick it again.", Error(await Call("restore.list", """{"path":"none.zip"}""")));
         Assert.StartsWith("The license service could not start", Error(await Call("ai.state")));
-        Assert.Equal("PROBE", Error(await Call("rateme.state")));
-        Assert.Equal("PROBE", Error(await Call("pay.list", """{"id":"6f1c2a4e-0d7b-4f4e-9a57-1b0c2f3d4e5a"}""")));
+        Assert.Equal("This bid is not on this PC any more.", Error(await Call("pay.list", """{"id":"6f1c2a4e-0d7b-4f4e-9a57-1b0c2f3d4e5a"}""")));
     }
 
     [Fact]

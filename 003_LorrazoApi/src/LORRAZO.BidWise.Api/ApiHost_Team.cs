@@ -20,6 +20,16 @@ public sealed partial class ApiHost
                 await SalesHello();
                 return Lic();
 
+            // A trial for this PC, a licence key, or giving the licence up on this PC.
+            case "license.trial":
+                return await LicenseCall(l => l.StartTrialAsync(S(a, "email")));
+
+            case "license.activate":
+                return await LicenseCall(l => l.ActivateAsync(S(a, "key")));
+
+            case "license.deactivate":
+                return await LicenseCall(l => l.DeactivateAsync());
+
             // Take the seat back from another PC using the same credentials.
             case "license.take":
                 return await LicenseCall(l => l.CheckInAsync(true));

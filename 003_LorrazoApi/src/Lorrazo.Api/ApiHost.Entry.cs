@@ -27,9 +27,11 @@ public sealed partial class ApiHost
 
     private Updater? updates;
 
-    public ApiHost(AppCore core, IHostUi ui)
+    /// <summary><paramref name="updates"/> is the updater to use; by default the production one, made on first use.</summary>
+    public ApiHost(AppCore core, IHostUi ui, Updater? updates = null)
     {
         this.core = core;
+        this.updates = updates;
         this.ui = AppPaths.Demo ? new DemoUi(ui) : ui;
         if (AppPaths.Demo) core.Estimates.BeforeNew = DemoBeforeNew;
     }
@@ -54,11 +56,13 @@ public sealed partial class ApiHost
             CheckArea(method, a);
             if (AdminOnly.Contains(method) && !(method == "auth.create" && !core.Users.AnyUsers())) NeedAdmin();
 
+            // A write to the bid named by args.id that did not go through Save is passed on here.
+            var id = EstimateWrites.Contains(method) && core.User != null && Guid.TryParse(S(a, "id"), out var g) ? g : (Guid?)null;
+            var before = id is { } b && core.Estimates.Load(b) is { } old ? LorrazoFile.ToJson(old) : null;
             var saved = new StrongBox<bool>();
             savedInCall.Value = saved;
             var result = await Route(method, a);
-            if (EstimateWrites.Contains(method) && !saved.Value && Guid.TryParse(S(a, "id"), out var id)
-                && core.User != null && core.Estimates.Load(id) is { } written)
+            if (before != null && !saved.Value && core.Estimates.Load(id!.Value) is { } written && LorrazoFile.ToJson(written) != before)
                 AfterSave(written);
 
             if (core.User?.Id != signedIn)
@@ -121,27 +125,34 @@ public sealed partial class ApiHost
             case "rules": return await ImportCall(method, a);
             case "lock": return await LockCall(method, a);
             case "backup" when method == "backup.test": return await LockCall(method, a);
+            case "backup": return await BackupCall(method, a);
+            case "support": return SupportCall(method);
             case "md": return MyDayCall(method, a);
             case "papers": return PapersCall(method, a);
             case "pay": return PayCall(method, a);
             case "qbo": return await QboCall(method, a);
             case "restore": return await RestoreCall(method, a);
+            case "sl" when method == "sl.comlock": return await SlkCall(a);
             case "sl": return await SalesCall(method, a);
             case "bill": return BillCall(method, a);
             case "tpl": return TemplateCall(method, a);
             case "tv": return await TvCall(method, a);
             case "upd": return await UpdateCall(method, a);
             case "sheet": return SheetCall(method, a);
+            case "mail": return await MailCall(method, a);
+            case "job" when method == "job.net": return await JobNet(a);
             case "job":
             case "co":
             case "inv":
             case "ord": return JobCall(method, a);
             case "bb" when method is "bb.guest" or "bb.guestPull": return await GuestCall(method, a);
+            case "bb" when method == "bb.readyPack": return ReadyPack(Arg<Guid>(a, "id"));
             case "bb": return BidBoardCall(method, a);
             case "ci": return ClientInfoCall(method, a);
             case "acct": return AcctCall(method, a);
             case "ai": return await AiCall(method, a);
             case "subs": return SubsCall(method, a);
+            case "data": return DataCall(method, a);
             case "demo": return await DemoCall(method, a);
             case "auth":
             case "eula": return AuthCall(method, a);

@@ -70,11 +70,11 @@ public sealed class SalesLeads
         public List<string>? Sources { get; set; }        // the list the lead form asks its source from
         public List<string>? Kinds { get; set; }          // what the kind options offer
         public List<string>? Flooring { get; set; }       // what the flooring options offer
-        public List<string>? Required { get; set; }       // which boxes the office will not take blank: company (always), contact, phone, email, project, source, next
+        public List<string>? Required { get; set; } = []; // which boxes the office will not take blank: company (always), contact, phone, email, project, source, next
         public int FirstFollowUpDays { get; set; }        // when a lead has no next date, put one this many days out
         public bool WarnDuplicates { get; set; }          // one Smith only — "already L-0006, open that instead?"
         public bool ThankYouEmail { get; set; }
-        public string? Prefix { get; set; }               // the L in L-0007
+        public string? Prefix { get; set; } = "L";        // the L in L-0007
     }
 
     public sealed record SaveResult(Lead Lead, List<Lead> Dupes, bool Added);

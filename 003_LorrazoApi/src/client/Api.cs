@@ -220,14 +220,14 @@ public sealed partial class ApiHost
         return new { name = await new GoogleDrive(DriveClient()).FolderNameAsync(token, folderId, default) };
     }
 
-    private async Task<bool> AutoBackupAsync()
+    private async Task<bool> AutoBackupAsync(bool force = false)
     {
         if (autoBackupRunning) return false;
         autoBackupRunning = true;
         try
         {
             var who = core.User?.Username;
-            var plan = Backup.Prepare(core, false);
+            var plan = Backup.Prepare(core, force);
             Backup.Result? result = null;
             string? error = null;
             try

@@ -235,7 +235,7 @@ public sealed partial class ApiHost
         var file=pack.RootElement.GetProperty("file").GetString();
         var name=file is{Length:>0}?JobFolder.SafeName(file):"takeoff.pdf";
         //File the takeoff itself into the bid's Job Folder
-        var opts=JsonDocument.Parse(JsonSerializer.Serialize(new{bidId=id,b.No,b.Project})).RootElement;
+        var opts=JsonDocument.Parse(JsonSerializer.Serialize(new{id,bid=b.No,project=b.Project})).RootElement;
         var jf=JfOf(opts,true);
         var by="LORRAZO Estimating";
         var raw=JobFolder.SafeName(b.No+" BidWise-Ready takeoff.cfetakeoff");
@@ -253,7 +253,7 @@ public sealed partial class ApiHost
     object? ReadyPack(Guid id){
         var b=Board.One(id);if(b==null)return null;
         if(!b.More.TryGetValue("lorrazo.ready",out var payload)||payload==null)return null;
-        var opts=JsonDocument.Parse(JsonSerializer.Serialize(new{bidId=id,b.No,b.Project})).RootElement;
+        var opts=JsonDocument.Parse(JsonSerializer.Serialize(new{id,bid=b.No,project=b.Project})).RootElement;
         var jf=JfOf(opts,true);
         var f=jf.Live.Where(x=>x.Current&&x.Source=="lorrazo-ready").OrderByDescending(x=>x.Added).FirstOrDefault()
             ??throw new UserError("The LORRAZO takeoff file for "+b.No+" is not in its Job Folder on this PC yet. Open the Job Folder, or ask LORRAZO to send it again.");

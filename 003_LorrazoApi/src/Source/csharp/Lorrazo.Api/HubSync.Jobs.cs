@@ -43,7 +43,7 @@ public sealed partial class HubSync
                 foreach (var c in list.EnumerateArray())
                 {
                     var job = c.TryGetProperty("meta", out var meta) && meta.ValueKind == JsonValueKind.Object
-                        && meta.TryGetProperty("status", out var status) && status.ValueKind == JsonValueKind.String
+                        && meta.TryGetProperty("Status", out var status) && status.ValueKind == JsonValueKind.String
                         && IsJobStatus(status.GetString());
                     var to = job ? jobsTo ?? bidsTo : bidsTo ?? jobsTo;
                     if (to != null && c.GetProperty("id").GetString() is { } id)

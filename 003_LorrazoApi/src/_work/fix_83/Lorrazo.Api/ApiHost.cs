@@ -206,7 +206,7 @@ public sealed partial class ApiHost
         var file = ui.OpenFile("Import Client Info", "CSV (*.csv)|*.csv|All files|*.*", core.UserDir("Imports"));
         if (file == null) return null;
         var rows = CsvIo.Parse(File.ReadAllText(file));
-        var (added, skipped) = CiMerge(kind, rows);
-        return new { added, skipped, file = Path.GetFileName(file) };
+        var (added, updated) = CiMerge(kind, rows);
+        return new { added, updated, file = Path.GetFileName(file) };
     }
 }

@@ -98,14 +98,14 @@ public sealed partial class ApiHost
             var cos = BbCarryCos(doc, bid);
             var h = doc.Header;
             Board.Act(bid.Id, "quote", BbMe,
-                JsonDocument.Parse(JsonSerializer.Serialize(new { id = bid.Id.ToString(), no = BidBoard.CleanInitials(Me.Initials) + "-" + h.BidNumber })).RootElement);
+                JsonDocument.Parse(JsonSerializer.Serialize(new { quoteId = bid.Id.ToString(), quoteNo = BidBoard.CleanInitials(Me.Initials) + "-" + h.BidNumber })).RootElement);
             AppCore.Pad(doc);
             // How many header boxes the bid filled in, for the window's summary.
             var filled = new object[] { h.Project, h.Company, h.Contact, h.Phone, h.Email, h.Location, h.City, h.Salesman, h.Initials, h.Estimator, h.BidDueDate, h.Sections, h.Architect, h.InteriorDesigner, h.Addendums, h.JobStart, h.PlanDate, h.BidNumber }
                     .Count(v => v is string s ? s.Length > 0 : v != null)
                 + new[] { h.FobToJobsite, h.FurnishInstalled, h.PrevailingWage, h.PerformanceBond, h.TaxExempt, h.InHouseOrSubs }
                     .Count(v => v != "Select");
-            return new { doc, existing = false, filled, cos };
+            return new { doc = JsonSerializer.Deserialize<JsonElement>(LorrazoFile.ToJson(doc)), existing = false, filled, cos };
         }))(),
         "bb.rules" => ((Func<object>)(() =>
         {
@@ -152,7 +152,7 @@ public sealed partial class ApiHost
             string text;
             try
             {
-                text = JfText.Extract(upload.Item1, out _);
+                text = JfText.Extract(upload.Item1, out _, upload.Item2);
             }
             catch (Exception ex) when (ex is not UserError)
             {

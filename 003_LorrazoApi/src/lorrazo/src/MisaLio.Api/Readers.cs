@@ -23,11 +23,12 @@ public static class JfText
 {
     const int MaxChars = 4_000_000;    // some specs run long
 
-    /// <summary>The text of a file, and the page count where there are pages.</summary>
-    public static string Extract(string path, out int pages)
+    /// <summary>The text of a file, and the page count where there are pages. The reader goes by the
+    /// extension of <paramref name="name"/> when given (an upload's temp file has none), else of the path.</summary>
+    public static string Extract(string path, out int pages, string? name = null)
     {
         pages = 0;
-        var ext = Path.GetExtension(path).ToLowerInvariant();
+        var ext = Path.GetExtension(name ?? path).ToLowerInvariant();
         try
         {
             switch (ext)
