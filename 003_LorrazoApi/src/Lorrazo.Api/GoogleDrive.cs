@@ -1,11 +1,8 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Web;
 
 namespace Lorrazo.Api;
 
@@ -76,37 +73,10 @@ public sealed class GoogleDrive
     /// lasting refresh token and the account's address.</summary>
     public async Task<SignInResult> SignInAsync(Action<string> openBrowser, CancellationToken ct)
     {
-        int port;
-        using (var l = new TcpListener(IPAddress.Loopback, 0))
-        {
-            l.Start();
-            port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-        }
-        var redirect = $"http://127.0.0.1:{port}/";
-        var verifier = B64(RandomNumberGenerator.GetBytes(32));
-        var challenge = B64(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
-        var state = B64(RandomNumberGenerator.GetBytes(16));
-
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(redirect);
-        listener.Start();
-
-        openBrowser($"{Auth}?client_id={U(client.Id)}&redirect_uri={U(redirect)}&response_type=code&scope={U(Scope)}" +
-                    $"&code_challenge={challenge}&code_challenge_method=S256&state={state}&access_type=offline&prompt=consent");
-
-        var ctxTask = listener.GetContextAsync();
-        if (await Task.WhenAny(ctxTask, Task.Delay(TimeSpan.FromMinutes(5), ct)) != ctxTask)
-            throw new UserError("Google sign-in timed out. Press Sign in with Google again and finish in the browser within 5 minutes.");
-        var ctx = await ctxTask;
-        var q = HttpUtility.ParseQueryString(ctx.Request.Url?.Query ?? "");
-        var ok = q["code"] != null && q["state"] == state;
-        var page = Encoding.UTF8.GetBytes("<html><body style=\"font-family:Segoe UI,Arial;padding:40px;color:#00354C\"><h2>" +
-                    (ok ? "LORRAZO BidWise can now back up to your Google Drive folder." : "The sign-in was cancelled.") +
-                    "</h2><p>You can close this tab and go back to LORRAZO BidWise.</p></body></html>");
-        ctx.Response.ContentType = "text/html; charset=utf-8";
-        await ctx.Response.OutputStream.WriteAsync(page, ct);
-        ctx.Response.Close();
+        var (q, redirect, verifier, ok) = await MailAccount.LoopbackAsync("127.0.0.1",
+            (redirect, challenge, state) => $"{Auth}?client_id={U(client.Id)}&redirect_uri={U(redirect)}&response_type=code&scope={U(Scope)}" +
+                $"&code_challenge={challenge}&code_challenge_method=S256&state={state}&access_type=offline&prompt=consent",
+            "Google", "LORRAZO BidWise can now back up to your Google Drive folder.", openBrowser, ct);
 
         if (!ok)
         {
@@ -124,7 +94,7 @@ public sealed class GoogleDrive
         var refresh = tok.RootElement.TryGetProperty("refresh_token", out var r) ? r.GetString() : null;
         if (string.IsNullOrEmpty(refresh))
             throw new UserError("Google did not give BidWise lasting access. Try Sign in with Google again.");
-        var email = tok.RootElement.TryGetProperty("id_token", out var idt) ? EmailFromIdToken(idt.GetString()) : null;
+        var email = tok.RootElement.TryGetProperty("id_token", out var idt) ? MailAccount.EmailFromIdToken(idt.GetString()!) : null;
         return new SignInResult(refresh, email);
     }
 
@@ -241,21 +211,6 @@ public sealed class GoogleDrive
                 ? "The Drive folder was not found. Check the folder link in Settings › Backup / restore."
                 : $"Google Drive could not {what} ({(int)res.StatusCode}). Try again in a minute.");
     }
-
-    /// <summary>The account's address from the id_token's claims, or null when none is readable.</summary>
-    private static string? EmailFromIdToken(string? jwt)
-    {
-        try
-        {
-            var p = jwt!.Split('.')[1].Replace('-', '+').Replace('_', '/');
-            using var j = JsonDocument.Parse(Convert.FromBase64String(p.PadRight(p.Length + (4 - p.Length % 4) % 4, '=')));
-            if (j.RootElement.TryGetProperty("email", out var v) && v.GetString() is { } s && s.Contains('@')) return s;
-        }
-        catch (Exception e) { Serilog.Log.Debug(e, "id_token"); }
-        return null;
-    }
-
-    private static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     private static string U(string s) => Uri.EscapeDataString(s);
 }

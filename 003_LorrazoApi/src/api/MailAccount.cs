@@ -91,41 +91,12 @@ public sealed class MailAccount
     /// lasting refresh token and the account's email address.</summary>
     public async Task<SignInResult> SignInAsync(Action<string> openBrowser, CancellationToken ct = default)
     {
-        int port;
-        using (var l = new TcpListener(IPAddress.Loopback, 0))
-        {
-            l.Start();
-            port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-        }
-        var redirect = provider == Microsoft ? $"http://localhost:{port}/" : $"http://127.0.0.1:{port}/";
-        var verifier = B64(RandomNumberGenerator.GetBytes(32));
-        var challenge = B64(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
-        var state = B64(RandomNumberGenerator.GetBytes(16));
-
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(redirect);
-        listener.Start();
-
-        var url = provider == Microsoft
-            ? $"{MsAuth}?client_id={U(client.Id)}&redirect_uri={U(redirect)}&response_type=code&response_mode=query&scope={U(MsScope)}&code_challenge={challenge}&code_challenge_method=S256&state={state}&prompt=select_account"
-            : $"{GAuth}?client_id={U(client.Id)}&redirect_uri={U(redirect)}&response_type=code&scope={U(GScope)}&code_challenge={challenge}&code_challenge_method=S256&state={state}&access_type=offline&prompt=consent";
-        openBrowser(url);
-
         var who = Name(provider).Split(" / ")[1];
-        var ctxTask = listener.GetContextAsync();
-        // 5 minutes of LISTENING: Microsoft/Google sign-in + MFA routinely runs past a short fuse.
-        if (await Task.WhenAny(ctxTask, Task.Delay(TimeSpan.FromMinutes(5), ct)) != ctxTask)
-            throw new UserError($"{who} sign-in timed out. Press Sign in again and finish in the browser within 5 minutes.");
-        var ctx = await ctxTask;
-        var q = HttpUtility.ParseQueryString(ctx.Request.Url?.Query ?? "");
-        var ok = q["code"] != null && q["state"] == state;
-        var page = Encoding.UTF8.GetBytes("<html><body style=\"font-family:Segoe UI,Arial;padding:40px;color:#00354C\"><h2>" +
-                    (ok ? "LORRAZO BidWise can now send email from your account." : "The sign-in was cancelled.") +
-                    "</h2><p>You can close this tab and go back to LORRAZO BidWise.</p></body></html>");
-        ctx.Response.ContentType = "text/html; charset=utf-8";
-        await ctx.Response.OutputStream.WriteAsync(page, ct);
-        ctx.Response.Close();
+        var (q, redirect, verifier, ok) = await LoopbackAsync(provider == Microsoft ? "localhost" : "127.0.0.1",
+            (redirect, challenge, state) => provider == Microsoft
+                ? $"{MsAuth}?client_id={U(client.Id)}&redirect_uri={U(redirect)}&response_type=code&response_mode=query&scope={U(MsScope)}&code_challenge={challenge}&code_challenge_method=S256&state={state}&prompt=select_account"
+                : $"{GAuth}?client_id={U(client.Id)}&redirect_uri={U(redirect)}&response_type=code&scope={U(GScope)}&code_challenge={challenge}&code_challenge_method=S256&state={state}&access_type=offline&prompt=consent",
+            who, "LORRAZO BidWise can now send email from your account.", openBrowser, ct);
 
         if (!ok)
         {
@@ -283,6 +254,47 @@ public sealed class MailAccount
         _ => "application/octet-stream",
     };
 
+    /// <summary>
+    /// The loopback half of a sign-in: listens once on a free local port, opens the consent page that
+    /// <paramref name="authUrl"/> builds from (redirect, PKCE challenge, state), waits five minutes for the
+    /// browser to come back, and thanks the person. Ok when a code came back with the state sent.
+    /// </summary>
+    internal static async Task<(System.Collections.Specialized.NameValueCollection Query, string Redirect, string Verifier, bool Ok)> LoopbackAsync(
+        string host, Func<string, string, string, string> authUrl, string who, string okText, Action<string> openBrowser, CancellationToken ct)
+    {
+        int port;
+        using (var l = new TcpListener(IPAddress.Loopback, 0))
+        {
+            l.Start();
+            port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+        }
+        var redirect = $"http://{host}:{port}/";
+        var verifier = B64(RandomNumberGenerator.GetBytes(32));
+        var challenge = B64(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
+        var state = B64(RandomNumberGenerator.GetBytes(16));
+
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(redirect);
+        listener.Start();
+        openBrowser(authUrl(redirect, challenge, state));
+
+        var ctxTask = listener.GetContextAsync();
+        // 5 minutes of LISTENING: Microsoft/Google sign-in + MFA routinely runs past a short fuse.
+        if (await Task.WhenAny(ctxTask, Task.Delay(TimeSpan.FromMinutes(5), ct)) != ctxTask)
+            throw new UserError($"{who} sign-in timed out. Press Sign in again and finish in the browser within 5 minutes.");
+        var ctx = await ctxTask;
+        var q = HttpUtility.ParseQueryString(ctx.Request.Url?.Query ?? "");
+        var ok = q["code"] != null && q["state"] == state;
+        var page = Encoding.UTF8.GetBytes("<html><body style=\"font-family:Segoe UI,Arial;padding:40px;color:#00354C\"><h2>" +
+                    (ok ? okText : "The sign-in was cancelled.") +
+                    "</h2><p>You can close this tab and go back to LORRAZO BidWise.</p></body></html>");
+        ctx.Response.ContentType = "text/html; charset=utf-8";
+        await ctx.Response.OutputStream.WriteAsync(page, ct);
+        ctx.Response.Close();
+        return (q, redirect, verifier, ok);
+    }
+
     // ── internals ──
 
     /// <summary>Posts a form to a token endpoint and demands success with a human reason.</summary>
@@ -301,7 +313,7 @@ public sealed class MailAccount
     }
 
     /// <summary>The account's address from the id_token's claims, or null when none is readable.</summary>
-    private static string EmailFromIdToken(string jwt)
+    internal static string EmailFromIdToken(string jwt)
     {
         try
         {
@@ -314,7 +326,7 @@ public sealed class MailAccount
         return null;
     }
 
-    private static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    internal static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     private static string U(string s) => Uri.EscapeDataString(s);
 }
