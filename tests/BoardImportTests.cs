@@ -151,8 +151,14 @@ public sealed class BoardImportTests
         using var server = new RefusingLicenseServer();
         var options = new LicenseOptions { ServerUrl = server.Url, PublicKeySpki = LicenseOptions.Production().PublicKeySpki, StorePath = Path.Combine(app.Dir, "license.dat") };
         app.Core.License = new LicenseGateway(new LicenseService(options, ServerFallbackHandler.Client(TimeSpan.FromSeconds(5), options)));
-        foreach (var (m, a) in new (string, object?)[] { ("xin.teamGet", null), ("xin.teamSave", new { format = new { name = "PlanSwift" } }), ("xin.teamDelete", new { id = "f1" }), ("bb.guest", new { action = "list" }), ("bb.guestPull", null) })
-            Console.WriteLine(m + " => " + await app.Reply(m, a));
-        Console.WriteLine(string.Join(" | ", server.Requests));
+
+        var team = await app.Call("xin.teamGet");
+        Assert.False(team.GetProperty("ok").GetBoolean());
+        Assert.Contains("Your own formats still work", team.GetProperty("message").GetString());
+        Assert.Equal(RefusingLicenseServer.Message, TestApp.Error(await app.Reply("xin.teamSave", new { format = new { name = "PlanSwift" } })));
+        Assert.Equal(["POST /v1/team/formats", "POST /v1/team/formats-save"], server.Requests.ToArray());
+        // A seat with no licence key has no guest pages: they are refused before any request goes out.
+        Assert.Contains("need your LORRAZO BidWise license key", TestApp.Error(await app.Reply("bb.guestPull")));
+        Assert.Equal(2, server.Requests.Count);
     }
 }

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Lorrazo.Api;
 using Lorrazo.Data;
+using Lorrazo.Licensing;
 using Lorrazo.Stubs;
 using Xunit;
 
@@ -94,6 +95,26 @@ public sealed class EditionTests : IDisposable
     }
 
     [Fact]
+    public async Task Demo_key_and_uninstall_mark_go_to_the_licence_server_and_run_to_its_refusal()
+    {
+        using var server = new RefusingLicenseServer();
+        var app = Demo();
+        var state = ((DemoLicense)app.Core.License!).State;
+        var license = new DemoLicense(state, new HttpClient(), server.Url);
+        app.Core.License = license;
+
+        var key = await app.Reply("demo.sendKey", new { name = "Sam Ortiz", company = "Ortiz Floors", email = "sam@example.com" });
+        Assert.Equal("BidWise Demo could not reach the internet to email your key. Check the connection and try again.", TestApp.Error(key));
+        var start = await app.Reply("demo.start", new { name = "Sam Ortiz", company = "Ortiz Floors", email = "sam@example.com", code = DemoLicense.DevKey });
+        Assert.Equal(TestApp.Error(key), TestApp.Error(start));
+        Assert.False(state.Registered);
+
+        // Program's --uninstalled path: the mark goes to the same server.
+        Assert.Equal("HTTP 403", await license.UninstalledAsync(state));
+        Assert.Equal(["POST /v1/demo/code", "POST /v1/demo/confirm", "POST /v1/demo/uninstalled"], server.Requests.ToArray());
+    }
+
+    [Fact]
     public async Task Demo_runs_30_days_and_the_trackers_extra_days_then_turns_read_only()
     {
         var app = Demo();
@@ -141,6 +162,57 @@ public sealed class EditionTests : IDisposable
         Assert.Equal("Acme Dental", header.Company);
         var list = await app.Call("dash.list");
         Assert.Contains(list.GetProperty("rows").EnumerateArray(), r => r.GetProperty("id").GetGuid() == bidId);
+    }
+
+    [Fact]
+    public async Task Sales_sheet_commission_comes_from_the_figures_typed_for_the_bid_and_its_accepted_change_orders()
+    {
+        var app = await Sales();
+        var lead = (await app.Call("sl.leadSave", new { lead = new { company = "Acme Dental", project = "Acme Dental remodel" } })).GetProperty("lead");
+        var bidId = (await app.Call("sl.leadConvert", new { id = lead.GetProperty("id").GetGuid(), due = "2031-05-09" })).GetProperty("bid").GetProperty("id").GetGuid();
+
+        await app.Call("sl.bid", new
+        {
+            id = bidId, sub = "$40,000", profit = "25%", mode = "Margin",
+            cos = new object[]
+            {
+                new { kind = "CO", amount = 10000, pct = 20 },                       // a change order counts unless turned down
+                new { kind = "CO", amount = 3000, pct = 20, accepted = false },
+                new { kind = "Alt", amount = 5000, pct = 20 },                       // an alternate only once accepted
+            },
+            com = new { system = "PerOverallJobTotal", perJob = 5, perGp = "10" },
+        });
+        var commission = (await app.Call("est.open", new { id = bidId })).GetProperty("commission");
+        Assert.Equal("PerOverallJobTotal", commission.GetProperty("system").GetString());
+        var used = commission.GetProperty("used");
+        Assert.Equal(50000m, used.GetProperty("jobTotal").GetDecimal());
+        Assert.Equal(2500m, used.GetProperty("commission").GetDecimal());
+        var perGp = commission.GetProperty("columns").EnumerateArray().Single(c => c.GetProperty("system").GetString() == "PerOverallGrossProfit");
+        Assert.Equal(10m, perGp.GetProperty("salesmanPct").GetDecimal());
+
+        Assert.Equal("Type the profit % as a number, for example 22.",
+            TestApp.Error(await app.Reply("sl.bid", new { id = bidId, profit = "lots" })));
+    }
+
+    [Fact]
+    public async Task Sales_link_and_the_offices_salesmen_go_to_the_licence_server_and_show_its_refusal()
+    {
+        using var server = new RefusingLicenseServer();
+        var app = await Sales();
+        app.Core.License = new SalesLicense(app.Core, new HttpClient(), server.Url, "sales-test", "Test PC");
+        var link = await app.Reply("sl.link", new { code = "ABCD-1234", email = "sam@ortizfloors.example", disclaimer = new { accepted = true, initials = "SO", ver = "1", name = "Sam Ortiz" } });
+        Assert.Equal(RefusingLicenseServer.Message, TestApp.Error(link));
+        Assert.Equal("solo", (await app.Call("sl.linkStatus")).GetProperty("status").GetString());
+
+        // The office's side: LORRAZO BidWise invites the salesman through its licence.
+        AppPaths.Sales = false;
+        var office = await TestApp.SignedIn();
+        apps.Add(office);
+        var o = new LicenseOptions { ServerUrl = server.Url, PublicKeySpki = LicenseOptions.Production().PublicKeySpki, StorePath = Path.Combine(office.Dir, "license.dat") };
+        office.Core.License = new LicenseGateway(new LicenseService(o, ServerFallbackHandler.Client(TimeSpan.FromSeconds(5), o)));
+        var invite = await office.Reply("team.sales", new { action = "invite", name = "Sam Ortiz", email = "sam@ortizfloors.example" });
+        Assert.Equal(RefusingLicenseServer.Message, TestApp.Error(invite));
+        Assert.Equal(["POST /v1/sales/link", "POST /v1/team/sales/invite"], server.Requests.ToArray());
     }
 
     [Fact]
