@@ -1,72 +1,40 @@
 using System.Text.Json;
 using Lorrazo.Api;
 using Lorrazo.Data;
-using Lorrazo.Stubs;
 using Xunit;
 
 namespace Lorrazo.Tests;
 
 /// <summary>Signing in, the users of a PC and the Settings page (auth.*, eula.accept, settings.*)
 /// through ApiHost's public entry, as the desktop window calls it.</summary>
-public sealed class AuthSettingsTests : IDisposable
+public sealed class AuthSettingsTests
 {
-    private readonly List<string> roots = new();
-
-    public void Dispose()
+    /// <summary>The error <paramref name="method"/> answers with: it must fail.</summary>
+    private static async Task<string> Fails(TestApp app, string method, object? args = null)
     {
-        foreach (var root in roots)
-            try { Directory.Delete(root, true); } catch (IOException) { }
+        var error = TestApp.Error(await app.Reply(method, args));
+        Assert.NotNull(error);
+        return error;
     }
 
-    /// <summary>A program over a new, empty data folder, with no licence gateway (full editing).</summary>
-    private (ApiHost host, TestHostUi ui, AppCore core) NewPc()
-    {
-        var root = Directory.CreateTempSubdirectory("auth-").FullName;
-        roots.Add(root);
-        var ui = new TestHostUi();
-        var core = new AppCore(new AppPaths(root), new PlainSecretBox());
-        return (new ApiHost(core, ui), ui, core);
-    }
-
-    private static JsonElement Call(ApiHost host, string method, object? args = null)
-    {
-        var reply = host.CallAsync(method, args == null ? null : JsonSerializer.Serialize(args, ApiHost.Json)).GetAwaiter().GetResult();
-        return JsonDocument.Parse(reply).RootElement.Clone();
-    }
-
-    private static JsonElement Ok(ApiHost host, string method, object? args = null)
-    {
-        var r = Call(host, method, args);
-        Assert.False(r.ValueKind == JsonValueKind.Object && r.TryGetProperty("error", out _), method + ": " + r);
-        return r;
-    }
-
-    private static string Error(ApiHost host, string method, object? args = null)
-    {
-        var r = Call(host, method, args);
-        Assert.True(r.ValueKind == JsonValueKind.Object && r.TryGetProperty("error", out var e), method + " should fail: " + r);
-        return r.GetProperty("error").GetString()!;
-    }
-
-    private static JsonElement MakeAdmin(ApiHost host) => Ok(host, "auth.create", new
-    {
-        firstName = "Ann", lastName = "Lee", initials = "", email = "ann@floors.example",
-        username = "ann", password = "secret-123",
-    });
-
-    private static JsonElement SignIn(ApiHost host, string username, string password, bool remember = false) =>
-        Ok(host, "auth.signIn", new { username, password, remember });
+    private static Task<JsonElement> SignIn(TestApp app, string username, string password, bool remember = false) =>
+        app.Call("auth.signIn", new { username, password, remember });
 
     [Fact]
-    public void FirstUser_SignOut_SignInAgain()
+    public async Task FirstUser_SignOut_SignInAgain()
     {
-        var (host, _, core) = NewPc();
-        var state = Ok(host, "auth.state");
+        using var app = new TestApp();
+        var core = app.Core;
+        var state = await app.Call("auth.state");
         Assert.False(state.GetProperty("anyUsers").GetBoolean());
         Assert.Equal(JsonValueKind.Null, state.GetProperty("user").ValueKind);
 
         // The first user needs no admin: it is the Admin, and is signed in.
-        var made = MakeAdmin(host);
+        var made = await app.Call("auth.create", new
+        {
+            firstName = "Ann", lastName = "Lee", initials = "", email = "ann@floors.example",
+            username = "ann", password = "secret-123",
+        });
         Assert.True(made.GetProperty("ok").GetBoolean());
         Assert.True(made.GetProperty("user").GetProperty("isAdmin").GetBoolean());
         Assert.Equal("AL", made.GetProperty("user").GetProperty("initials").GetString());
@@ -75,117 +43,115 @@ public sealed class AuthSettingsTests : IDisposable
         Assert.True(made.TryGetProperty("license", out _));
         Assert.Equal("ann", core.User?.Username);
 
-        Assert.True(Ok(host, "eula.accept", new { news = true }).GetBoolean());
+        Assert.True((await app.Call("eula.accept", new { news = true })).GetBoolean());
         Assert.True(core.Users.HasAcceptedEula(core.User!.Id));
         Assert.Single(core.Db.Outbox.Where(o => o.Kind == "eula.accept").ToList());   // queued for the licence server
 
-        Assert.True(Ok(host, "auth.signOut").GetBoolean());
+        Assert.True((await app.Call("auth.signOut")).GetBoolean());
         Assert.Null(core.User);
-        Assert.Equal(JsonValueKind.Null, Ok(host, "auth.state").GetProperty("user").ValueKind);
+        Assert.Equal(JsonValueKind.Null, (await app.Call("auth.state")).GetProperty("user").ValueKind);
         // Signed out, nobody may add users.
-        Error(host, "auth.create", new { firstName = "Eve", lastName = "X", email = "", username = "eve", password = "secret-123" });
+        await Fails(app, "auth.create", new { firstName = "Eve", lastName = "X", email = "", username = "eve", password = "secret-123" });
 
-        var back = SignIn(host, "ANN", "secret-123", remember: true);
+        var back = await SignIn(app, "ANN", "secret-123", remember: true);
         Assert.True(back.GetProperty("ok").GetBoolean());
         Assert.Equal("ann", back.GetProperty("user").GetProperty("username").GetString());
         Assert.False(back.GetProperty("needsEula").GetBoolean());
         Assert.Equal("ann", core.User?.Username);
 
-        state = Ok(host, "auth.state");
+        state = await app.Call("auth.state");
         Assert.True(state.GetProperty("anyUsers").GetBoolean());
         Assert.Equal("ann", state.GetProperty("remembered").GetString());
         Assert.Equal("ann", state.GetProperty("user").GetProperty("username").GetString());
     }
 
     [Fact]
-    public void FiveWrongPasswords_LockTheAccount()
+    public async Task FiveWrongPasswords_LockTheAccount()
     {
-        var (host, _, core) = NewPc();
-        MakeAdmin(host);
-        Ok(host, "auth.signOut");
+        using var app = await TestApp.SignedIn();
+        var core = app.Core;
+        await app.Call("auth.signOut");
 
         for (var i = 1; i < UserService.MaxAttempts; i++)
         {
-            var wrong = SignIn(host, "ann", "not-it");
+            var wrong = await SignIn(app, "pat", "not-it");
             Assert.False(wrong.GetProperty("ok").GetBoolean());
             Assert.False(wrong.GetProperty("locked").GetBoolean());
             Assert.Equal(UserService.MaxAttempts - i, wrong.GetProperty("left").GetInt32());
         }
-        var fifth = SignIn(host, "ann", "not-it");
+        var fifth = await SignIn(app, "pat", "not-it");
         Assert.False(fifth.GetProperty("ok").GetBoolean());
         Assert.True(fifth.GetProperty("locked").GetBoolean());
 
         // The right password does not open it while the lock lasts.
-        var right = SignIn(host, "ann", "secret-123");
+        var right = await SignIn(app, "pat", "secret12");
         Assert.False(right.GetProperty("ok").GetBoolean());
         Assert.True(right.GetProperty("locked").GetBoolean());
         Assert.Null(core.User);
-        var until = core.Users.Find("ann")!.LockedUntil!.Value;
+        var until = core.Users.Find("pat")!.LockedUntil!.Value;
         Assert.InRange(until, DateTime.Now.AddMinutes(4), DateTime.Now.AddMinutes(5).AddSeconds(1));
 
         // Once the five minutes are over, it opens again.
-        core.Users.Find("ann")!.LockedUntil = DateTime.Now.AddSeconds(-1);
+        core.Users.Find("pat")!.LockedUntil = DateTime.Now.AddSeconds(-1);
         core.Users.Save();
-        Assert.True(SignIn(host, "ann", "secret-123").GetProperty("ok").GetBoolean());
+        Assert.True((await SignIn(app, "pat", "secret12")).GetProperty("ok").GetBoolean());
     }
 
     [Fact]
-    public void RecoveryKey_SignsIn_ToSetANewPassword()
+    public async Task RecoveryKey_SignsIn_ToSetANewPassword()
     {
-        var (host, _, core) = NewPc();
-        MakeAdmin(host);
-        var key = Ok(host, "auth.recoveryKey").GetProperty("key").GetString()!;
-        Assert.True(Ok(host, "auth.state").GetProperty("recoveryKey").GetBoolean());
-        Error(host, "auth.setPassword", new { old = "wrong", password = "new-pass-9", confirm = "new-pass-9" });
-        Ok(host, "auth.signOut");
+        using var app = await TestApp.SignedIn();
+        var key = (await app.Call("auth.recoveryKey")).GetProperty("key").GetString()!;
+        Assert.True((await app.Call("auth.state")).GetProperty("recoveryKey").GetBoolean());
+        await Fails(app, "auth.setPassword", new { old = "wrong", password = "new-pass-9", confirm = "new-pass-9" });
+        await app.Call("auth.signOut");
 
         // No email set up: a code can't be sent, so the recovery key is the way back in.
-        Assert.Contains("recovery key", Error(host, "auth.sendCode", new { username = "ann" }));
-        Error(host, "auth.recover", new { username = "ann", key = "AAAA-BBBB-CCCC" });
-        var back = Ok(host, "auth.recover", new { username = "ann", key = " " + key.ToLowerInvariant().Replace("-", " ") });
+        Assert.Contains("recovery key", await Fails(app, "auth.sendCode", new { username = "pat" }));
+        await Fails(app, "auth.recover", new { username = "pat", key = "AAAA-BBBB-CCCC" });
+        var back = await app.Call("auth.recover", new { username = "pat", key = " " + key.ToLowerInvariant().Replace("-", " ") });
         Assert.True(back.GetProperty("mustChangePassword").GetBoolean());
-        Assert.Equal("ann", core.User?.Username);
-        Ok(host, "auth.setPassword", new { password = "new-pass-9", confirm = "new-pass-9" });
+        Assert.Equal("pat", app.Core.User?.Username);
+        await app.Call("auth.setPassword", new { password = "new-pass-9", confirm = "new-pass-9" });
 
-        Ok(host, "auth.signOut");
-        Assert.False(SignIn(host, "ann", "secret-123").GetProperty("ok").GetBoolean());
-        Assert.True(SignIn(host, "ann", "new-pass-9").GetProperty("ok").GetBoolean());
+        await app.Call("auth.signOut");
+        Assert.False((await SignIn(app, "pat", "secret12")).GetProperty("ok").GetBoolean());
+        Assert.True((await SignIn(app, "pat", "new-pass-9")).GetProperty("ok").GetBoolean());
     }
 
     [Fact]
-    public void UserWhoIsNotAdmin_CannotSaveAnAdminKey()
+    public async Task UserWhoIsNotAdmin_CannotSaveAnAdminKey()
     {
-        var (host, _, core) = NewPc();
-        MakeAdmin(host);
-        Ok(host, "settings.save", new { values = new Dictionary<string, string> { ["company.name"] = "Lee Floors" }, summary = "Company name" });
+        using var app = await TestApp.SignedIn();
+        var core = app.Core;
+        await app.Call("settings.save", new { values = new Dictionary<string, string> { ["company.name"] = "Lee Floors" }, summary = "Company name" });
 
-        var bob = Ok(host, "auth.create", new
+        var bob = await app.Call("auth.create", new
         {
             firstName = "Bob", lastName = "Ray", initials = "BR", email = "bob@floors.example",
             username = "bob", password = "bob-pass-1", role = "User",
         });
         Assert.False(bob.GetProperty("user").GetProperty("isAdmin").GetBoolean());
-        Assert.Equal("ann", core.User?.Username);   // adding a user keeps the admin signed in
+        Assert.Equal("pat", core.User?.Username);   // adding a user keeps the admin signed in
 
-        Ok(host, "auth.signOut");
-        Assert.True(SignIn(host, "bob", "bob-pass-1").GetProperty("ok").GetBoolean());
+        await app.Call("auth.signOut");
+        Assert.True((await SignIn(app, "bob", "bob-pass-1")).GetProperty("ok").GetBoolean());
 
-        var why = Error(host, "settings.save", new { values = new Dictionary<string, string> { ["company.name"] = "Bob's Floors" } });
+        var why = await Fails(app, "settings.save", new { values = new Dictionary<string, string> { ["company.name"] = "Bob's Floors" } });
         Assert.Contains("admin", why, StringComparison.OrdinalIgnoreCase);
         Assert.Equal("Lee Floors", core.Settings.Get("company.name"));
-        Error(host, "auth.create", new { firstName = "Eve", lastName = "X", email = "", username = "eve", password = "secret-123" });
+        await Fails(app, "auth.create", new { firstName = "Eve", lastName = "X", email = "", username = "eve", password = "secret-123" });
 
         // Their own settings are theirs to save.
-        var saved = Ok(host, "settings.save", new { values = new Dictionary<string, string> { ["user.theme"] = "dark" } });
+        var saved = await app.Call("settings.save", new { values = new Dictionary<string, string> { ["user.theme"] = "dark" } });
         Assert.Equal("dark", saved.GetProperty("personal").GetProperty("user.theme").GetString());
         Assert.False(saved.GetProperty("isAdmin").GetBoolean());
     }
 
     [Fact]
-    public void SettingsExported_ThenImportedIntoANewDataFolder_ComeBackTheSame()
+    public async Task SettingsExported_ThenImportedIntoANewDataFolder_ComeBackTheSame()
     {
-        var (a, uiA, _) = NewPc();
-        MakeAdmin(a);
+        using var a = await TestApp.SignedIn();
         var values = new Dictionary<string, string>
         {
             ["company.name"] = "Lee Floors LLC",
@@ -197,27 +163,25 @@ public sealed class AuthSettingsTests : IDisposable
             ["names.bond"] = "Performance bond",
             ["subs.remindDays"] = "14",
         };
-        Ok(a, "settings.save", new { values, summary = "Company setup" });
-        var before = Shared(Ok(a, "settings.get"));
+        await a.Call("settings.save", new { values, summary = "Company setup" });
+        var before = Shared(await a.Call("settings.get"));
         foreach (var kv in values) Assert.Equal(kv.Value, before[kv.Key]);
 
-        var file = Path.Combine(roots[0], "out", "Lee settings.cfesettings");
+        var file = Path.Combine(a.Dir, "out", "Lee settings.cfesettings");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        uiA.SavePaths.Enqueue(file);
-        Assert.Equal(file, Ok(a, "settings.export").GetString());
+        a.Ui.SavePaths.Enqueue(file);
+        Assert.Equal(file, (await a.Call("settings.export")).GetString());
         Assert.True(File.Exists(file));
 
-        var (b, uiB, coreB) = NewPc();
-        MakeAdmin(b);
-        Assert.Null(coreB.Settings.Get("company.name"));
-        uiB.PickedFiles.Enqueue(file);
-        var read = Ok(b, "settings.import");
+        using var b = await TestApp.SignedIn();
+        Assert.Null(b.Core.Settings.Get("company.name"));
+        b.Ui.PickedFiles.Enqueue(file);
+        var read = await b.Call("settings.import");
         Assert.Equal("Lee settings.cfesettings", read.GetProperty("file").GetString());
         var imported = read.GetProperty("values").Deserialize<Dictionary<string, string>>(ApiHost.Json)!;
-        Ok(b, "settings.save", new { values = imported, summary = "Imported settings" });
+        await b.Call("settings.save", new { values = imported, summary = "Imported settings" });
 
-        var after = Shared(Ok(b, "settings.get"));
-        Assert.Equal(before, after);
+        Assert.Equal(before, Shared(await b.Call("settings.get")));
     }
 
     /// <summary>The company's settings that an export carries: the admin keys, less mail and Google.</summary>

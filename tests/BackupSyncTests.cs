@@ -11,19 +11,6 @@ namespace Lorrazo.Tests;
 /// </summary>
 public sealed class BackupSyncTests
 {
-    private static EstimateDocument DocOf(JsonElement reply) => LorrazoFile.FromJson(reply.GetProperty("doc").GetRawText());
-
-    private static object Sent(EstimateDocument d) => JsonDocument.Parse(LorrazoFile.ToJson(d)).RootElement;
-
-    /// <summary>A new estimate for <paramref name="project"/> with one carpet line, saved.</summary>
-    private static async Task<EstimateDocument> Saved(TestApp app, string project)
-    {
-        var d = DocOf(await app.Call("est.new"));
-        d.Header.Project = project;
-        d.Main.Lines[0] = new LineItem { Description = "CPT-1 Carpet tile", Qty = 100, Units = "sf", MatCost = 2, LaborCost = 1 };
-        return DocOf(await app.Call("est.save", new { doc = Sent(d) }));
-    }
-
     /// <summary>Backs up to <paramref name="folder"/> and answers the one backup file there.</summary>
     private static async Task<string> BackUp(TestApp app, string folder)
     {
@@ -36,31 +23,24 @@ public sealed class BackupSyncTests
     public async Task A_bid_changed_after_a_backup_comes_back_from_it_as_it_was()
     {
         using var app = await TestApp.SignedIn();
-        var d = await Saved(app, "Maple Court Clinic");
+        var d = await app.SavedEstimate("Maple Court Clinic");
         var zip = await BackUp(app, Path.Combine(app.Dir, "PC backups"));
+        // The daily timer backs up once a day, but a person backs up again.
+        Assert.False((await app.Call("backup.now", new { auto = true })).GetProperty("written").GetBoolean());
+        Assert.True((await app.Call("backup.now")).GetProperty("written").GetBoolean());
 
         d.Header.Project = "Changed after the backup";
         d.Main.Lines[0].Qty = 400;
-        await app.Call("est.save", new { doc = Sent(d) });
+        await app.Call("est.save", new { doc = TestApp.Sent(d) });
 
         var listed = await app.Call("restore.list", new { path = zip });
         Assert.Contains(listed.EnumerateArray(), e => e.GetProperty("id").GetGuid() == d.Id);
 
         await app.Call("restore.estimate", new { path = zip, id = d.Id });
-        var back = DocOf(await app.Call("est.open", new { id = d.Id }));
+        var back = TestApp.DocOf(await app.Call("est.open", new { id = d.Id }));
         Assert.Equal("Maple Court Clinic", back.Header.Project);
         Assert.Equal(100, back.Main.Lines[0].Qty);
         Assert.Equal(3, back.Version);
-    }
-
-    [Fact]
-    public async Task The_daily_timer_backs_up_once_a_day_but_a_person_backs_up_again()
-    {
-        using var app = await TestApp.SignedIn();
-        await BackUp(app, Path.Combine(app.Dir, "PC backups"));
-
-        Assert.False((await app.Call("backup.now", new { auto = true })).GetProperty("written").GetBoolean());
-        Assert.True((await app.Call("backup.now")).GetProperty("written").GetBoolean());
     }
 
     [Fact]
@@ -71,9 +51,9 @@ public sealed class BackupSyncTests
         EstimateDocument kept, later;
         using (var app = await TestApp.SignedIn(data))
         {
-            kept = await Saved(app, "Maple Court Clinic");
+            kept = await app.SavedEstimate("Maple Court Clinic");
             zip = await BackUp(app, Path.Combine(app.Dir, "PC backups"));
-            later = await Saved(app, "Saved after the backup");
+            later = await app.SavedEstimate("Saved after the backup");
 
             var notZip = Path.Combine(app.Dir, "notes.zip");
             File.WriteAllText(notZip, "not a backup");
@@ -85,7 +65,7 @@ public sealed class BackupSyncTests
         using (var next = new TestApp(data))
         {
             await next.Call("auth.signIn", new { username = "pat", password = "secret12" });
-            Assert.Equal("Maple Court Clinic", DocOf(await next.Call("est.open", new { id = kept.Id })).Header.Project);
+            Assert.Equal("Maple Court Clinic", TestApp.DocOf(await next.Call("est.open", new { id = kept.Id })).Header.Project);
             Assert.Equal("This bid is not on this PC any more.", TestApp.Error(await next.Reply("est.open", new { id = later.Id })));
         }
         Directory.Delete(Path.GetDirectoryName(data)!, true);
@@ -115,17 +95,17 @@ public sealed class BackupSyncTests
         await desk.Call("sync.setup", new { folder = shared });
         await laptop.Call("sync.setup", new { folder = shared });
 
-        var d = await Saved(desk, "Maple Court Clinic");
+        var d = await desk.SavedEstimate("Maple Court Clinic");
         var file = Path.Combine(shared, "LORRAZO Estimating Sync", "pat", d.Id.ToString("N") + ".lorrazo");
         Assert.Equal("Maple Court Clinic", LorrazoFile.FromJson(File.ReadAllText(file)).Header.Project);
 
         var tick = await laptop.Call("sync.tick");
         Assert.Contains(tick.GetProperty("messages").EnumerateArray(), m => m.GetProperty("id").GetGuid() == d.Id);
-        Assert.Equal("Maple Court Clinic", DocOf(await laptop.Call("est.open", new { id = d.Id })).Header.Project);
+        Assert.Equal("Maple Court Clinic", TestApp.DocOf(await laptop.Call("est.open", new { id = d.Id })).Header.Project);
 
         await desk.Call("sync.off");
         d.Header.Project = "Changed with sync off";
-        await desk.Call("est.save", new { doc = Sent(d) });
+        await desk.Call("est.save", new { doc = TestApp.Sent(d) });
         Assert.Equal("Maple Court Clinic", LorrazoFile.FromJson(File.ReadAllText(file)).Header.Project);
     }
 }

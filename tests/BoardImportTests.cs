@@ -1,7 +1,6 @@
 using System.Text.Json;
 using ClosedXML.Excel;
 using Lorrazo.Api;
-using Lorrazo.Licensing;
 using Lorrazo.Stubs;
 using QuestPDF.Fluent;
 using Xunit;
@@ -149,8 +148,7 @@ public sealed class BoardImportTests
     {
         using var app = await TestApp.SignedIn();
         using var server = new RefusingLicenseServer();
-        var options = new LicenseOptions { ServerUrl = server.Url, PublicKeySpki = LicenseOptions.Production().PublicKeySpki, StorePath = Path.Combine(app.Dir, "license.dat") };
-        app.Core.License = new LicenseGateway(new LicenseService(options, ServerFallbackHandler.Client(TimeSpan.FromSeconds(5), options)));
+        app.UseLicence(server.Url);
 
         var team = await app.Call("xin.teamGet");
         Assert.False(team.GetProperty("ok").GetBoolean());

@@ -11,31 +11,15 @@ namespace Lorrazo.Tests;
 /// Client Info and its Don't-work-with list, the Sub Library and its quotes, and My data's export and import
 /// (ci.*, subs.*, data.*), each through the public entry over a new data folder.
 /// </summary>
-public sealed class ClientDataTests : IDisposable
+public sealed class ClientDataTests
 {
-    private readonly List<TestApp> apps = new();
-    private readonly string files = Directory.CreateTempSubdirectory("cd-").FullName;
-
-    public void Dispose()
-    {
-        foreach (var app in apps) app.Dispose();
-        try { Directory.Delete(files, true); } catch (IOException) { }
-    }
-
-    private async Task<TestApp> App()
-    {
-        var app = await TestApp.SignedIn();
-        apps.Add(app);
-        return app;
-    }
-
     private static async Task<Guid> SaveGc(TestApp app, object company) =>
         (await app.Call("ci.save", new { kind = "gc", company })).GetProperty("company").GetProperty("id").GetGuid();
 
     [Fact]
     public async Task A_blocked_client_is_found_by_the_block_check_until_it_is_unblocked()
     {
-        var app = await App();
+        using var app = await TestApp.SignedIn();
         var id = await SaveGc(app, new { company = "Acme Builders", contacts = new[] { new { name = "Jo Park", email = "jo@acme.example" } } });
 
         Assert.Equal("Pick at least one reason, or type your own.",
@@ -60,15 +44,15 @@ public sealed class ClientDataTests : IDisposable
     [Fact]
     public async Task A_sub_quote_file_is_added_listed_and_opened()
     {
-        var app = await App();
+        using var app = await TestApp.SignedIn();
         var subId = (await app.Call("ci.save", new { kind = "sub", company = new { company = "Best Tile", trade = "Tile" } }))
             .GetProperty("sub").GetProperty("id").GetGuid();
-        var pdf = Path.Combine(files, "quote 17.pdf");
+        var pdf = Path.Combine(app.Dir, "quote 17.pdf");
         File.WriteAllText(pdf, "%PDF-1.4 quote 17");
 
         Assert.Equal("Type the Quote # from the sub's quote.",
             TestApp.Error(await app.Reply("subs.addQuote", new { subId, quoteNumber = " ", path = pdf })));
-        var doc = Path.Combine(files, "quote.docx");
+        var doc = Path.Combine(app.Dir, "quote.docx");
         File.WriteAllText(doc, "not a pdf");
         Assert.Equal("Only the sub's quote PDF is kept here (a .pdf file).",
             TestApp.Error(await app.Reply("subs.addQuote", new { subId, quoteNumber = "Q-17", path = doc })));
@@ -88,22 +72,22 @@ public sealed class ClientDataTests : IDisposable
     [Fact]
     public async Task Data_exported_as_a_zip_and_imported_into_a_new_data_folder_brings_the_clients_back()
     {
-        var app = await App();
+        using var app = await TestApp.SignedIn();
         await SaveGc(app, new
         {
             company = "Acme Builders", city = "Austin, TX 78701", notes = new[] { "Pays on the 10th" },
             contacts = new[] { new { name = "Jo Park", email = "jo@acme.example", main = true }, new { name = "Sam Ray", email = "sam@acme.example", main = false } },
         });
         await SaveGc(app, new { company = "Birch, \"North\" GC", phone = "555-0100" });
-        var zip = Path.Combine(files, "my data.zip");
+        var zip = Path.Combine(app.Dir, "my data.zip");
         app.Ui.SavePaths.Enqueue(zip);
         Assert.Equal(3, (await app.Call("data.export", new { format = "csv" })).GetProperty("rows").GetInt32());
 
-        var csv = Path.Combine(files, "General Contractors.csv");
+        var csv = Path.Combine(app.Dir, "General Contractors.csv");
         using (var z = ZipFile.OpenRead(zip))
             z.Entries.Single(e => e.Name.EndsWith("General Contractors.csv")).ExtractToFile(csv);
 
-        var other = await App();
+        using var other = await TestApp.SignedIn();
         var read = await other.Call("data.importRead", new { path = csv });
         var list = Assert.Single(read.GetProperty("lists").EnumerateArray());
         Assert.Equal("gc", list.GetProperty("kind").GetString());
@@ -127,9 +111,9 @@ public sealed class ClientDataTests : IDisposable
     [Fact]
     public async Task The_iif_export_holds_the_client_names_cleaned_of_tabs_and_quotes()
     {
-        var app = await App();
+        using var app = await TestApp.SignedIn();
         await SaveGc(app, new { company = "Acme\t\"Best\" Builders", contacts = new[] { new { name = "Jo \"JJ\"\r\nPark", email = "jo@acme.example" } } });
-        var iif = Path.Combine(files, "my data.iif");
+        var iif = Path.Combine(app.Dir, "my data.iif");
         app.Ui.SavePaths.Enqueue(iif);
         await app.Call("data.export", new { format = "iif" });
 
@@ -140,23 +124,18 @@ public sealed class ClientDataTests : IDisposable
     [Fact]
     public async Task The_period_limits_the_exported_estimates()
     {
-        var app = await App();
+        using var app = await TestApp.SignedIn();
         foreach (var (project, due) in new[] { ("This month job", DateTime.Today), ("Old job", DateTime.Today.AddYears(-2)) })
-        {
-            var d = LorrazoFile.FromJson((await app.Call("est.new")).GetProperty("doc").GetRawText());
-            d.Header.Project = project;
-            d.Header.BidDueDate = due;
-            await app.Call("est.save", new { doc = JsonDocument.Parse(LorrazoFile.ToJson(d)).RootElement });
-        }
+            await app.SavedEstimate(project, d => d.Header.BidDueDate = due);
         string[] Projects(string path) => JsonDocument.Parse(File.ReadAllText(path)).RootElement.GetProperty("lists").GetProperty("estimates")
             .EnumerateArray().Select(e => e.GetProperty("Project").GetString()!).ToArray();
 
-        var month = Path.Combine(files, "month.json");
+        var month = Path.Combine(app.Dir, "month.json");
         app.Ui.SavePaths.Enqueue(month);
         await app.Call("data.export", new { format = "json", period = "This month" });
         Assert.Equal(["This month job"], Projects(month));
 
-        var all = Path.Combine(files, "all.json");
+        var all = Path.Combine(app.Dir, "all.json");
         app.Ui.SavePaths.Enqueue(all);
         await app.Call("data.export", new { format = "json", period = "All dates" });
         Assert.Equal(["Old job", "This month job"], Projects(all));

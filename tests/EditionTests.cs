@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Lorrazo.Api;
 using Lorrazo.Data;
-using Lorrazo.Licensing;
 using Lorrazo.Stubs;
 using Xunit;
 
@@ -157,7 +156,7 @@ public sealed class EditionTests : IDisposable
         var priced = await app.Call("sl.bid", new { id = bidId, amount = "52,900" });
         Assert.Equal(52900m, priced.GetProperty("total").GetDecimal());
         var opened = await app.Call("est.open", new { id = bidId });
-        var header = LorrazoFile.FromJson(opened.GetProperty("doc").GetRawText()).Header;
+        var header = TestApp.DocOf(opened).Header;
         Assert.Equal("Acme Dental remodel", header.Project);
         Assert.Equal("Acme Dental", header.Company);
         var list = await app.Call("dash.list");
@@ -208,8 +207,7 @@ public sealed class EditionTests : IDisposable
         AppPaths.Sales = false;
         var office = await TestApp.SignedIn();
         apps.Add(office);
-        var o = new LicenseOptions { ServerUrl = server.Url, PublicKeySpki = LicenseOptions.Production().PublicKeySpki, StorePath = Path.Combine(office.Dir, "license.dat") };
-        office.Core.License = new LicenseGateway(new LicenseService(o, ServerFallbackHandler.Client(TimeSpan.FromSeconds(5), o)));
+        office.UseLicence(server.Url);
         var invite = await office.Reply("team.sales", new { action = "invite", name = "Sam Ortiz", email = "sam@ortizfloors.example" });
         Assert.Equal(RefusingLicenseServer.Message, TestApp.Error(invite));
         Assert.Equal(["POST /v1/sales/link", "POST /v1/team/sales/invite"], server.Requests.ToArray());

@@ -2,53 +2,26 @@ using System.Text.Json;
 using Lorrazo.Api;
 using Lorrazo.Contracts;
 using Lorrazo.Data;
-using Lorrazo.Stubs;
 using UglyToad.PdfPig;
 using Xunit;
+using static Lorrazo.Tests.TestApp;
 
 namespace Lorrazo.Tests;
 
-/// <summary>
-/// Estimates, their PDF quote, templates and the dashboard, each through the public entry the desktop
-/// window uses (<see cref="ApiHost.CallAsync"/>), over a new data folder with no licence gateway.
-/// </summary>
+/// <summary>Estimates, their PDF quote, templates and the dashboard, each through the public entry.</summary>
 public sealed class EstimateTests : IAsyncLifetime
 {
-    private readonly string dir = Directory.CreateTempSubdirectory("est-").FullName;
-    private readonly TestHostUi ui = new();
-    private readonly AppCore core;
-    private readonly ApiHost host;
+    private TestApp app = null!;
 
-    public EstimateTests()
-    {
-        core = new AppCore(new AppPaths(dir), new PlainSecretBox());
-        host = new ApiHost(core, ui);
-    }
-
-    /// <summary>The first user of the PC, made on the sign-in screen, is the admin and is signed in.</summary>
-    public async Task InitializeAsync() =>
-        await Call("auth.create", new { firstName = "Pat", lastName = "Lee", initials = "PL", email = "pat@example.com", username = "pat", password = "secret12" });
+    public async Task InitializeAsync() => app = await TestApp.SignedIn();
 
     public Task DisposeAsync()
     {
-        core.Db.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, true);
+        app.Dispose();
         return Task.CompletedTask;
     }
 
-    /// <summary>One request through the entry; an error reply fails the test with its message.</summary>
-    private async Task<JsonElement> Call(string method, object? args = null)
-    {
-        var reply = JsonDocument.Parse(await host.CallAsync(method, args is null ? null : JsonSerializer.Serialize(args, ApiHost.Json))).RootElement.Clone();
-        if (reply.ValueKind == JsonValueKind.Object && reply.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String)
-            Assert.Fail($"{method}: {error.GetString()}");
-        return reply;
-    }
-
-    private static EstimateDocument DocOf(JsonElement reply) => LorrazoFile.FromJson(reply.GetProperty("doc").GetRawText());
-
-    private static object Sent(EstimateDocument d) => JsonDocument.Parse(LorrazoFile.ToJson(d)).RootElement;
+    private Task<JsonElement> Call(string method, object? args = null) => app.Call(method, args);
 
     private static decimal Proposal(JsonElement reply) => reply.GetProperty("main").GetProperty("result").GetProperty("proposalPrice").GetDecimal();
 
@@ -76,6 +49,11 @@ public sealed class EstimateTests : IAsyncLifetime
         var d = await NewWithTwoLines("Maple Court Clinic");
         var saved = await Call("est.save", new { doc = Sent(d) });
         Assert.Equal(Expected, Proposal(saved));
+        // The page sends the estimate back as it came: that is version 2, kept in its .lorrazo file.
+        var again = await Call("est.save", new { doc = saved.GetProperty("doc") });
+        Assert.Equal(2, again.GetProperty("doc").GetProperty("version").GetInt32());
+        Assert.Equal(2, Assert.Single(app.Core.Db.Estimates.ToList()).Version);
+        Assert.True(File.Exists(app.Core.LorrazoPath(app.Core.Estimates.Load(d.Id)!)));
 
         var opened = await Call("est.open", new { id = d.Id });
         var doc = DocOf(opened);
@@ -116,8 +94,14 @@ public sealed class EstimateTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Template_saved_then_used_for_a_new_estimate_carries_its_lines()
+    public async Task Templates_built_in_open_with_their_results_and_one_saved_then_used_carries_its_lines()
     {
+        var standard = await Call("tpl.get", new { id = "standard" });
+        Assert.True(standard.GetProperty("doc").TryGetProperty("fields", out _));
+        Assert.Equal(JsonValueKind.Object, standard.GetProperty("main").GetProperty("result").ValueKind);
+        Assert.Equal(4, standard.GetProperty("cos").GetArrayLength());
+        Assert.Equal(4, standard.GetProperty("accepted").GetArrayLength());
+
         var d = await NewWithTwoLines("Template source");
         var id = (await Call("tpl.save", new { doc = Sent(d), name = "Two floors" })).GetProperty("id").GetString();
 
@@ -134,8 +118,8 @@ public sealed class EstimateTests : IAsyncLifetime
     public async Task Estimate_out_to_a_lorrazo_file_and_imported_again_comes_back_the_same()
     {
         var d = DocOf(await Call("est.save", new { doc = Sent(await NewWithTwoLines("Round Trip Dental")) }));
-        var file = Path.Combine(dir, "round-trip.lorrazo");
-        ui.SavePaths.Enqueue(file);
+        var file = Path.Combine(app.Dir, "round-trip.lorrazo");
+        app.Ui.SavePaths.Enqueue(file);
         Assert.Equal(file, (await Call("est.lorrazoOut", new { doc = Sent(d) })).GetString());
 
         await Call("dash.delete", new { id = d.Id });

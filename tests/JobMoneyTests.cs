@@ -5,7 +5,6 @@ using ClosedXML.Excel;
 using Lorrazo.Api;
 using Lorrazo.Contracts;
 using Lorrazo.Data;
-using Lorrazo.Licensing;
 using Lorrazo.Stubs;
 using Xunit;
 
@@ -35,31 +34,17 @@ public sealed class JobMoneyTests : IAsyncLifetime
     /// <summary>A saved estimate for <paramref name="project"/>, its status set to Won with the award amount.</summary>
     private async Task<EstimateDocument> WonJob(string project, string award)
     {
-        var d = await Saved(project);
+        var d = await app.SavedEstimate(project);
         await Call("dash.setStatus", new { id = d.Id, status = "Won", outcome = new Dictionary<string, string> { ["bid.award.amount"] = award } });
         return d;
     }
-
-    /// <summary>A new estimate for <paramref name="project"/> saved once, as the page has it after saving.</summary>
-    private async Task<EstimateDocument> Saved(string project)
-    {
-        var d = DocOf(await Call("est.new"));
-        d.Header.Project = project;
-        d.Header.Company = "Harbor Builders";
-        d.Main.Lines[0] = new LineItem { Description = "CPT-1 Carpet tile", Qty = 100, Units = "sf", MatCost = 2, LaborCost = 1 };
-        return DocOf(await Call("est.save", new { doc = Sent(d) }));
-    }
-
-    private static EstimateDocument DocOf(JsonElement reply) => LorrazoFile.FromJson(reply.GetProperty("doc").GetRawText());
-
-    private static object Sent(EstimateDocument d) => JsonDocument.Parse(LorrazoFile.ToJson(d)).RootElement;
 
     // ---------------------------------------------------------------- won jobs
 
     [Fact]
     public async Task A_won_estimates_job_record_is_set_and_read_back()
     {
-        var d = await Saved("Maple Court Clinic");
+        var d = await app.SavedEstimate("Maple Court Clinic");
         const string invoices = """[{"no":"INV-1001","amount":2500}]""";
 
         // Job records are kept on Won bids only.
@@ -82,12 +67,12 @@ public sealed class JobMoneyTests : IAsyncLifetime
     public async Task Saving_the_estimate_from_an_older_copy_keeps_the_newer_job_record()
     {
         var d = await WonJob("Harbor Lofts", "8000");
-        var opened = DocOf(await Call("est.open", new { id = d.Id }));
+        var opened = TestApp.DocOf(await Call("est.open", new { id = d.Id }));
         await Call("job.set", new { id = d.Id, key = "jn.list", value = """[{"note":"Site walk done"}]""" });
 
         // The estimate tab still holds the copy it opened before the note was written.
         opened.Header.Project = "Harbor Lofts, phase 2";
-        await Call("est.save", new { doc = Sent(opened) });
+        await Call("est.save", new { doc = TestApp.Sent(opened) });
 
         var job = await Call("job.one", new { id = d.Id, keys = new[] { "jn.list" } });
         Assert.Equal("Harbor Lofts, phase 2", job.GetProperty("project").GetString());
@@ -95,10 +80,15 @@ public sealed class JobMoneyTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Two_payments_make_the_jobs_balance()
+    public async Task Two_payments_make_the_jobs_balance_and_one_of_nothing_or_in_the_future_is_refused()
     {
         var d = await WonJob("Cedar Point School", "10,000");
         var today = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        Assert.Equal("Please enter the amount received (more than $0.00).",
+            await Error("pay.add", new { id = d.Id, date = today, amount = "0" }));
+        Assert.Equal("The date received can't be in the future.",
+            await Error("pay.add", new { id = d.Id, date = DateTime.Today.AddDays(5).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), amount = "10" }));
+
         await Call("pay.add", new { id = d.Id, date = today, amount = "$2,500.00", method = "Check", @ref = "1041" });
         var after = await Call("pay.add", new { id = d.Id, date = today, amount = "1500", method = "ach / bank transfer" });
 
@@ -115,17 +105,6 @@ public sealed class JobMoneyTests : IAsyncLifetime
         var pid = after.GetProperty("payments")[0].GetProperty("id").GetString();
         var deleted = await Call("pay.delete", new { id = d.Id, pid });
         Assert.Equal(8500m, deleted.GetProperty("outstanding").GetDecimal());
-    }
-
-    [Fact]
-    public async Task A_payment_needs_an_amount_and_a_date_not_in_the_future()
-    {
-        var d = await WonJob("Elm Street Offices", "900");
-        Assert.Equal("Please enter the amount received (more than $0.00).",
-            await Error("pay.add", new { id = d.Id, date = DateTime.Today.ToString("yyyy-MM-dd"), amount = "0" }));
-        Assert.Equal("The date received can't be in the future.",
-            await Error("pay.add", new { id = d.Id, date = DateTime.Today.AddDays(5).ToString("yyyy-MM-dd"), amount = "10" }));
-        Assert.Equal(0m, (await Call("pay.list", new { id = d.Id })).GetProperty("paid").GetDecimal());
     }
 
     [Fact]
@@ -154,13 +133,7 @@ public sealed class JobMoneyTests : IAsyncLifetime
     public async Task The_online_services_passthrough_goes_to_the_licence_server_and_shows_its_refusal()
     {
         using var server = new RefusingLicenseServer();
-        var options = new LicenseOptions
-        {
-            ServerUrl = server.Url,
-            PublicKeySpki = LicenseOptions.Production().PublicKeySpki,
-            StorePath = Path.Combine(app.Dir, "license.dat"),
-        };
-        app.Core.License = new LicenseGateway(new LicenseService(options, ServerFallbackHandler.Client(TimeSpan.FromSeconds(5), options)));
+        app.UseLicence(server.Url);
 
         Assert.Equal(RefusingLicenseServer.Message, await Error("job.net", new { route = "pay/status", args = new { job = "PL-100001" } }));
         Assert.Contains("POST /v1/team/pay/status", server.Requests);
@@ -178,7 +151,7 @@ public sealed class JobMoneyTests : IAsyncLifetime
     {
         await Call("settings.save", new { values = new Dictionary<string, string> { ["company.name"] = "Lee Flooring Co" } });
         await WonJob("Maple Court Clinic", "12500");
-        await Saved("Harbor Lofts");
+        await app.SavedEstimate("Harbor Lofts");
 
         var bids = (await Call("acct.bids")).EnumerateArray().ToList();
         Assert.Equal(2, bids.Count);

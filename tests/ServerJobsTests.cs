@@ -17,39 +17,19 @@ namespace Lorrazo.Tests;
 public sealed class ServerJobsTests : IDisposable
 {
     private readonly RefusingLicenseServer server = new();
-    private readonly ECDsa testKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
-    public void Dispose()
-    {
-        server.Dispose();
-        testKey.Dispose();
-    }
+    public void Dispose() => server.Dispose();
 
-    private static string Store(TestApp app) => Path.Combine(app.Dir, "license.dat");
-
-    private LicenseGateway Gateway(TestApp app, string spki) =>
-        Gateway(new LicenseOptions { ServerUrl = server.Url, PublicKeySpki = spki, StorePath = Store(app) });
-
-    private static LicenseGateway Gateway(LicenseOptions o) => new(new LicenseService(o, ServerFallbackHandler.Client(TimeSpan.FromSeconds(5), o)));
-
-    /// <summary>The program's own licence over the stand-in: nothing stored, so not registered.</summary>
-    private LicenseGateway Unregistered(TestApp app) => Gateway(app, LicenseOptions.Production().PublicKeySpki);
-
-    /// <summary>A Business team licence for this PC, signed with the test key and checked against it, the
-    /// way the server's signed status is; its requests still go to the stand-in.</summary>
-    private LicenseGateway TeamLicence(TestApp app)
+    /// <summary>A Business team licence for this PC, as the server signs it; its requests still go to the stand-in.</summary>
+    private void TeamLicence(TestApp app)
     {
         var now = DateTimeOffset.UtcNow;
-        var status = new LicenseStatus
+        app.UseLicence(server.Url, new LicenseStatus
         {
             V = 1, MachineId = MachineIdentity.GetMachineId(), IssuedAt = now, State = LicenseState.Active,
             Plan = "annual", PlanLabel = "Annual", PeriodEnd = now.AddDays(30), InstanceId = "i-1", IsTeam = true,
             Team = new TeamInfo { Company = "Harbor Tile", Seats = 3, Used = 2, Role = "master", IsMaster = true, MemberId = "m-1", Access = new TeamAccess() },
-        };
-        var json = JsonSerializer.SerializeToUtf8Bytes(status, LicenseVerifier.Json);
-        File.WriteAllText(Store(app), JsonSerializer.Serialize(new
-            { payload = Convert.ToBase64String(json), sig = Convert.ToBase64String(testKey.SignData(json, HashAlgorithmName.SHA256)) }));
-        return Gateway(app, Convert.ToBase64String(testKey.ExportSubjectPublicKeyInfo()));
+        });
     }
 
     /// <summary>What the team hub hands each team PC once it answers: the company key, the team and its name.</summary>
@@ -62,27 +42,13 @@ public sealed class ServerJobsTests : IDisposable
 
     private static void Refused(JsonElement reply) => Assert.Equal(RefusingLicenseServer.Message, TestApp.Error(reply));
 
-    private static object Sent(EstimateDocument d) => JsonDocument.Parse(LorrazoFile.ToJson(d)).RootElement;
-
-    /// <summary>A saved estimate: carpet 100 sf at $2 material and $1 labour, with nothing added on top.</summary>
-    private static async Task<EstimateDocument> Saved(TestApp app, string project, Action<EstimateDocument>? more = null)
-    {
-        var d = LorrazoFile.FromJson((await app.Call("est.new")).GetProperty("doc").GetRawText());
-        d.Header.Project = project;
-        foreach (var s in new[] { d.Main }.Concat(d.ChangeOrders))
-            (s.TaxPct, s.BondPct, s.ContingencyPct, s.BurdenPct, s.IncludeLaborTax) = (0m, 0m, 0m, 0m, false);
-        d.Main.Lines[0] = new LineItem { Description = "CPT-1 Carpet tile", Qty = 100, Units = "sf", MatCost = 2, LaborCost = 1 };
-        more?.Invoke(d);
-        return LorrazoFile.FromJson((await app.Call("est.save", new { doc = Sent(d) })).GetProperty("doc").GetRawText());
-    }
-
     // ---------------------------------------------------------- licence and team (job 18)
 
     [Fact]
     public async Task Trial_key_and_team_requests_are_refused_and_the_licence_stays_not_registered()
     {
         using var app = await TestApp.SignedIn();
-        app.Core.License = Unregistered(app);
+        app.UseLicence(server.Url);
 
         Refused(await app.Reply("license.trial", new { email = "pat@example.com" }));
         Refused(await app.Reply("license.activate", new { key = "ABCD-EFGH-IJKL-MNOP" }));
@@ -94,7 +60,7 @@ public sealed class ServerJobsTests : IDisposable
         Assert.Equal("Not registered", lic.GetProperty("headline").GetString());
         Assert.False(lic.GetProperty("canEdit").GetBoolean());
         Assert.True(lic.GetProperty("showRegisterScreen").GetBoolean());
-        Assert.False(File.Exists(Store(app)));
+        Assert.False(File.Exists(Path.Combine(app.Dir, "license.dat")));
         foreach (var route in new[] { "trial", "activate", "deactivate", "team/get", "team/invite", "checkin" })
             Assert.Contains("POST /v1/" + route, server.Requests);
     }
@@ -121,8 +87,8 @@ public sealed class ServerJobsTests : IDisposable
     public async Task Company_copy_sync_runs_to_the_hubs_refusal_and_shows_it()
     {
         using var app = await TestApp.SignedIn();
-        await Saved(app, "Maple Court Clinic");
-        app.Core.License = TeamLicence(app);
+        await app.SavedEstimate("Maple Court Clinic");
+        TeamLicence(app);
         await app.Call("hub.folder", new { folder = Directory.CreateDirectory(Path.Combine(app.Dir, "Company Copy")).FullName });
 
         var hub = (await app.Call("hub.syncNow")).GetProperty("hub");
@@ -141,8 +107,8 @@ public sealed class ServerJobsTests : IDisposable
     {
         var companyKey = RandomNumberGenerator.GetBytes(32);
         using var mine = await TestApp.SignedIn();
-        var d = await Saved(mine, "Maple Court Clinic");
-        mine.Core.License = TeamLicence(mine);
+        var d = await mine.SavedEstimate("Maple Court Clinic");
+        TeamLicence(mine);
         HubHanded(mine, companyKey, "team-1");
         var file = Path.Combine(mine.Dir, "for Sam.cfeteam");
         mine.Ui.SavePaths.Enqueue(file);
@@ -150,16 +116,16 @@ public sealed class ServerJobsTests : IDisposable
         Assert.DoesNotContain("Maple Court Clinic", File.ReadAllText(file));
 
         using var teammate = await TestApp.SignedIn();
-        teammate.Core.License = TeamLicence(teammate);
+        TeamLicence(teammate);
         HubHanded(teammate, companyKey, "team-1");
         var copy = (await teammate.Call("hub.importTeamFile", new { path = file })).GetProperty("copies").EnumerateArray().Single();
         Assert.NotEqual(d.Id, copy.GetProperty("id").GetGuid());
-        var opened = LorrazoFile.FromJson((await teammate.Call("est.open", new { id = copy.GetProperty("id").GetGuid() })).GetProperty("doc").GetRawText());
+        var opened = TestApp.DocOf(await teammate.Call("est.open", new { id = copy.GetProperty("id").GetGuid() }));
         Assert.Equal("Maple Court Clinic", opened.Header.Project);
         Assert.Equal("CPT-1 Carpet tile", opened.Main.Lines[0].Description);
 
         using var other = await TestApp.SignedIn();
-        other.Core.License = TeamLicence(other);
+        TeamLicence(other);
         HubHanded(other, RandomNumberGenerator.GetBytes(32), "team-2");
         Assert.Equal("This file is locked to Harbor Tile. It opens only on Harbor Tile's own team computers.",
             TestApp.Error(await other.Reply("hub.importTeamFile", new { path = file })));
@@ -186,12 +152,12 @@ public sealed class ServerJobsTests : IDisposable
     public async Task QuickBooks_lines_of_a_won_estimate_and_its_preview_refused_by_the_server()
     {
         using var app = await TestApp.SignedIn();
-        var won = await Saved(app, "Maple Court Clinic", d =>
+        var won = await app.SavedEstimate("Maple Court Clinic", d =>
             d.ChangeOrders[0].Lines[0] = new LineItem { Description = "Extra carpet", Qty = 10, Units = "sf", MatCost = 2, LaborCost = 1 });
-        var draft = await Saved(app, "Harbor Office");
+        var draft = await app.SavedEstimate("Harbor Office");
         await app.Call("dash.setStatus", new { id = won.Id, status = "Won" });
         await app.Call("dash.setCoStatus", new { id = won.Id, n = 1, status = "Accepted" });
-        app.Core.License = Unregistered(app);
+        app.UseLicence(server.Url);
 
         var job = (await app.Call("qbo.jobs")).GetProperty("jobs").EnumerateArray().Single();
         Assert.Equal(won.Id, job.GetProperty("id").GetGuid());
@@ -215,7 +181,7 @@ public sealed class ServerJobsTests : IDisposable
     public async Task Ask_BidWise_AI_shows_the_servers_refusal_not_offline()
     {
         using var app = await TestApp.SignedIn();
-        app.Core.License = Unregistered(app);
+        app.UseLicence(server.Url);
 
         var state = await app.Reply("ai.state");
         Assert.False(state.GetProperty("ok").GetBoolean());
@@ -252,19 +218,7 @@ public sealed class ServerJobsTests : IDisposable
     // ---------------------------------------------------------- TV screens (job 22)
 
     [Fact]
-    public async Task TV_code_is_refused_and_the_PC_stays_an_office_PC()
-    {
-        using var app = await TestApp.SignedIn();
-        app.Core.License = Unregistered(app);
-
-        Refused(await app.Reply("tv.activate", new { code = "482913" }));
-        Assert.False((await app.Call("tv.state")).GetProperty("on").GetBoolean());
-        Assert.Equal("This PC is not a TV screen.", TestApp.Error(await app.Reply("tv.board")));
-        Assert.Contains("POST /v1/tv/activate", server.Requests);
-    }
-
-    [Fact]
-    public async Task Board_published_by_an_office_PC_shows_on_the_TV_without_its_prices()
+    public async Task Board_published_by_an_office_PC_shows_on_the_TV_without_its_prices_and_a_TV_code_is_refused()
     {
         var tvKey = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
         using var office = await TestApp.SignedIn();
@@ -294,6 +248,13 @@ public sealed class ServerJobsTests : IDisposable
         var wrongKey = await tv.Call("tv.board");
         Assert.Empty(wrongKey.GetProperty("jobs").EnumerateArray());
         Assert.Equal(1, wrongKey.GetProperty("bad").GetInt32());
+
+        // A TV code goes to the licence server: refused, and the office PC stays an office PC.
+        office.UseLicence(server.Url);
+        Refused(await office.Reply("tv.activate", new { code = "482913" }));
+        Assert.False((await office.Call("tv.state")).GetProperty("on").GetBoolean());
+        Assert.Equal("This PC is not a TV screen.", TestApp.Error(await office.Reply("tv.board")));
+        Assert.Contains("POST /v1/tv/activate", server.Requests);
     }
 
     // ---------------------------------------------------------- Rate Me and Recommend Us (job 26)
@@ -302,7 +263,7 @@ public sealed class ServerJobsTests : IDisposable
     public async Task Rating_and_a_friends_invite_are_refused_by_the_server_and_a_bad_rating_never_leaves()
     {
         using var app = await TestApp.SignedIn();
-        app.Core.License = Unregistered(app);
+        app.UseLicence(server.Url);
 
         Refused(await app.Reply("rateme.rate", new { stars = 5, comment = "Saves me hours." }));
         Refused(await app.Reply("refer.send", new { friendName = "Jo", friendEmail = "jo@example.com", subject = "Try BidWise", body = "Hi" }));

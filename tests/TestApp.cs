@@ -1,6 +1,9 @@
+using System.Security.Cryptography;
 using System.Text.Json;
 using Lorrazo.Api;
+using Lorrazo.Contracts;
 using Lorrazo.Data;
+using Lorrazo.Licensing;
 using Lorrazo.Stubs;
 using Xunit;
 
@@ -46,6 +49,47 @@ public sealed class TestApp : IDisposable
     /// <summary>The error an error reply carries, else null.</summary>
     public static string? Error(JsonElement reply) =>
         reply.ValueKind == JsonValueKind.Object && reply.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
+
+    /// <summary>The estimate a reply carries (its doc), in the .lorrazo form.</summary>
+    public static EstimateDocument DocOf(JsonElement reply) => LorrazoFile.FromJson(reply.GetProperty("doc").GetRawText());
+
+    /// <summary>An estimate as the page sends it (args.doc).</summary>
+    public static object Sent(EstimateDocument d) => JsonDocument.Parse(LorrazoFile.ToJson(d)).RootElement;
+
+    /// <summary>A new estimate for <paramref name="project"/> with one line, carpet 100 sf at $2 material and $1 labor,
+    /// nothing added on top, changed further by <paramref name="more"/>, saved: as the page has it after saving.</summary>
+    public async Task<EstimateDocument> SavedEstimate(string project, Action<EstimateDocument>? more = null)
+    {
+        var d = DocOf(await Call("est.new"));
+        d.Header.Project = project;
+        foreach (var s in new[] { d.Main }.Concat(d.ChangeOrders))
+            (s.TaxPct, s.BondPct, s.ContingencyPct, s.BurdenPct, s.IncludeLaborTax) = (0m, 0m, 0m, 0m, false);
+        d.Main.Lines[0] = new LineItem { Description = "CPT-1 Carpet tile", Qty = 100, Units = "sf", MatCost = 2, LaborCost = 1 };
+        more?.Invoke(d);
+        return DocOf(await Call("est.save", new { doc = Sent(d) }));
+    }
+
+    /// <summary>
+    /// Puts the program's licence over the licence server at <paramref name="server"/> (the refusing stand-in),
+    /// kept in this app's folder. With <paramref name="status"/>, that status is stored signed the way the
+    /// server signs it, with a key of the test's own that the licence is checked against; without, nothing
+    /// is stored and it is checked against the production key.
+    /// </summary>
+    public void UseLicence(Uri server, LicenseStatus? status = null)
+    {
+        var store = Path.Combine(Dir, "license.dat");
+        var spki = LicenseOptions.Production().PublicKeySpki;
+        if (status is not null)
+        {
+            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            var json = JsonSerializer.SerializeToUtf8Bytes(status, LicenseVerifier.Json);
+            File.WriteAllText(store, JsonSerializer.Serialize(new
+                { payload = Convert.ToBase64String(json), sig = Convert.ToBase64String(key.SignData(json, HashAlgorithmName.SHA256)) }));
+            spki = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
+        }
+        var o = new LicenseOptions { ServerUrl = server, PublicKeySpki = spki, StorePath = store };
+        Core.License = new LicenseGateway(new LicenseService(o, ServerFallbackHandler.Client(TimeSpan.FromSeconds(5), o)));
+    }
 
     public void Dispose()
     {

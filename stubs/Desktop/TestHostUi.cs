@@ -1,15 +1,16 @@
 // STAND-IN for the Windows desktop around the program (WinHostUi in 007: the system's file and folder
 // dialogs, opening a file or link with the shell, an Outlook drop, WinVerifyTrust's signer of a file,
-// msiexec for an update), which does not exist off Windows. Nobody is there to pick: what "the person
-// picks" is set beforehand by the caller, and everything the program asks the desktop to open or
-// install is recorded instead of done.
+// msiexec for an update), which does not exist off Windows. Nobody is there to pick: the files "the
+// person picks" are set beforehand by the caller, a folder dialog is cancelled, there is no Outlook
+// drop and no good signature, and everything the program asks the desktop to open or install is
+// recorded instead of done.
 using System.Collections.Concurrent;
 using Lorrazo.Api;
 
 namespace Lorrazo.Stubs;
 
 /// <summary>
-/// An <see cref="IHostUi"/> whose answers are set by the caller. Each dialog takes the next answer
+/// An <see cref="IHostUi"/> whose answers are set by the caller. Each file dialog takes the next answer
 /// queued for it; with none queued it answers null, as a cancelled dialog does.
 /// </summary>
 public sealed class TestHostUi : IHostUi
@@ -23,20 +24,8 @@ public sealed class TestHostUi : IHostUi
     /// <summary>Where the next Save dialogs save to (null = cancelled).</summary>
     public ConcurrentQueue<string?> SavePaths { get; } = new();
 
-    /// <summary>The folders picked in the next folder dialogs (null = cancelled).</summary>
-    public ConcurrentQueue<string?> PickedFolders { get; } = new();
-
-    /// <summary>What an Outlook drop hands over: the .msg files it saved (null = nothing selected in Outlook).</summary>
-    public List<string>? Dragged { get; set; }
-
-    /// <summary>Who signed any file asked about (null = no good signature).</summary>
-    public string? Signer { get; set; }
-
-    /// <summary>Every file, folder or address the program asked to open, in order.</summary>
+    /// <summary>Every file, folder, address or installer the program asked to open or run, in order.</summary>
     public ConcurrentQueue<string> Opened { get; } = new();
-
-    /// <summary>Every installer the program asked to run, in order.</summary>
-    public ConcurrentQueue<string> Installed { get; } = new();
 
     public string? OpenFile(string title, string filter, string? initialDir) => Next(PickedFiles);
 
@@ -44,15 +33,18 @@ public sealed class TestHostUi : IHostUi
 
     public string? SaveFile(string title, string filter, string? fileName, string? initialDir) => Next(SavePaths);
 
-    public string? PickFolder(string title, string? initialDir) => Next(PickedFolders);
+    /// <summary>No folder dialog is answered here: cancelled.</summary>
+    public string? PickFolder(string title, string? initialDir) => null;
 
     public void Open(string pathOrUrl) => Opened.Enqueue(pathOrUrl);
 
-    public List<string>? OutlookDragged(string? droppedName, string saveDir) => Dragged;
+    /// <summary>There is no Outlook here: nothing was dropped.</summary>
+    public List<string>? OutlookDragged(string? droppedName, string saveDir) => null;
 
-    public string? SignerOf(string path) => Signer;
+    /// <summary>No signature is checked here (no WinVerifyTrust): no file counts as well signed.</summary>
+    public string? SignerOf(string path) => null;
 
-    public void RunInstaller(string path) => Installed.Enqueue(path);
+    public void RunInstaller(string path) => Opened.Enqueue(path);
 
     private static T? Next<T>(ConcurrentQueue<T?> answers) where T : class =>
         answers.TryDequeue(out var answer) ? answer : null;

@@ -59,14 +59,14 @@ namespace QuestPDF.Infrastructure
 
         IContainer Padding(float value, Unit unit = Unit.Point) => Slot.Put(this, new Pad(value, value, value, value));
         IContainer PaddingTop(float value, Unit unit = Unit.Point) => Slot.Put(this, new Pad(0, value, 0, 0));
-        IContainer PaddingRight(float value, Unit unit = Unit.Point) => Slot.Put(this, new Pad(0, 0, value, 0));
+        IContainer PaddingRight(float value) => Slot.Put(this, new Pad(0, 0, value, 0));
         IContainer PaddingBottom(float value, Unit unit = Unit.Point) => Slot.Put(this, new Pad(0, 0, 0, value));
-        IContainer PaddingVertical(float value, Unit unit = Unit.Point) => Slot.Put(this, new Pad(0, value, 0, value));
-        IContainer PaddingHorizontal(float value, Unit unit = Unit.Point) => Slot.Put(this, new Pad(value, 0, value, 0));
+        IContainer PaddingVertical(float value) => Slot.Put(this, new Pad(0, value, 0, value));
+        IContainer PaddingHorizontal(float value) => Slot.Put(this, new Pad(value, 0, value, 0));
 
         IContainer Background(string color) => Slot.Put(this, new Background(color));
-        IContainer Border(float value, Unit unit = Unit.Point) => Slot.Put(this, new Border(value, value, value, value));
-        IContainer BorderTop(float value, Unit unit = Unit.Point) => Slot.Put(this, new Border(0, value, 0, 0));
+        IContainer Border(float value) => Slot.Put(this, new Border(value, value, value, value));
+        IContainer BorderTop(float value) => Slot.Put(this, new Border(0, value, 0, 0));
         IContainer BorderBottom(float value, Unit unit = Unit.Point) => Slot.Put(this, new Border(0, 0, 0, value));
         /// <summary>Colours the border just made; elsewhere it changes nothing.</summary>
         IContainer BorderColor(string color)
@@ -76,9 +76,9 @@ namespace QuestPDF.Infrastructure
         }
 
         IContainer Height(float value, Unit unit = Unit.Point) => Slot.Put(this, new Fixed(null, value));
-        IContainer Width(float value, Unit unit = Unit.Point) => Slot.Put(this, new Fixed(value, null));
-        IContainer TranslateX(float value, Unit unit = Unit.Point) => Slot.Put(this, new Translate(value, 0));
-        IContainer TranslateY(float value, Unit unit = Unit.Point) => Slot.Put(this, new Translate(0, value));
+        IContainer Width(float value) => Slot.Put(this, new Fixed(value, null));
+        IContainer TranslateX(float value) => Slot.Put(this, new Translate(value, 0));
+        IContainer TranslateY(float value) => Slot.Put(this, new Translate(0, value));
         IContainer Unconstrained() => Slot.Put(this, new Unconstrained());
 
         void Svg(string svg) => Slot.Put(this, new SvgImage(svg));
@@ -156,29 +156,12 @@ namespace QuestPDF.Fluent
             var pdf = new PdfDocument();
             if (meta.Title is { } title) pdf.Info.Title = title;
             if (meta.Creator is { } creator) pdf.Info.Creator = creator;
+            // PDFsharp saves a Producer X as "PDFsharp 6.2.4 (Original: X)"
             if (!string.IsNullOrEmpty(meta.Producer)) pdf.Info.Elements.SetString("/Producer", meta.Producer);
             foreach (var p in Pages) p.Render(c, pdf);
-            if (pdf.PageCount == 0) pdf.AddPage();
             using var ms = new MemoryStream();
             pdf.Save(ms);
-            return Producer(ms.ToArray(), meta.Producer);
-        }
-
-        /// <summary>PDFsharp writes its own name as Producer ("PDFsharp 6.2.4 (Original: X)"): put X back alone,
-        /// padded with spaces to the same length so no offset moves. Plain ASCII producers only.</summary>
-        static byte[] Producer(byte[] pdf, string? producer)
-        {
-            if (string.IsNullOrEmpty(producer) || producer.Any(ch => ch < ' ' || ch > '~')) return pdf;
-            var key = "/Producer("u8.ToArray();
-            int start = pdf.AsSpan().LastIndexOf(key);
-            if (start < 0) return pdf;
-            int end = start + key.Length;
-            while (end < pdf.Length && (pdf[end] != ')' || pdf[end - 1] == '\\')) end++;
-            var value = "/Producer(" + producer.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)") + ")";
-            if (end >= pdf.Length || value.Length > end + 1 - start) return pdf;
-            var bytes = System.Text.Encoding.ASCII.GetBytes(value.PadRight(end + 1 - start));
-            bytes.CopyTo(pdf, start);
-            return pdf;
+            return ms.ToArray();
         }
 
         sealed class Container(Document d) : IDocumentContainer
@@ -280,7 +263,7 @@ namespace QuestPDF.Fluent
     {
         readonly Table t;
         internal TableColumnsDefinitionDescriptor(Table table) => t = table;
-        public void ConstantColumn(float width, Unit unit = Unit.Point) => t.Columns.Add((width, 0));
+        public void ConstantColumn(float width) => t.Columns.Add((width, 0));
         public void RelativeColumn(float size = 1) => t.Columns.Add((0, size));
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for QuestPDF (not served by NuGet here), drawn with PDFsharp 6.2.4; written from Lorrazo's callers.
-// The SVG subset the demo plans use: <svg viewBox>, <rect x y width height>, <g> and <path d> with
-// M L H V A Z (absolute and relative); fill, stroke and stroke-width, inherited from <g>.
+// The SVG subset the demo plan (DemoSeed.PlanSvg) uses: <svg viewBox>, <rect x y width height>, <g> and
+// <path d> with M H V A (absolute and relative); fill, stroke and stroke-width, inherited from <g>.
 // The drawing keeps its proportions and is fitted into the space given.
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -19,8 +19,6 @@ internal sealed class SvgImage : El
         var root = XElement.Parse(svg);
         var box = Numbers((string?)root.Attribute("viewBox") ?? "");
         if (box.Count == 4 && box[2] > 0 && box[3] > 0) (vx, vy, vw, vh) = (box[0], box[1], box[2], box[3]);
-        else if (Num((string?)root.Attribute("width")) is > 0 and var w && Num((string?)root.Attribute("height")) is > 0 and var h)
-            (vw, vh) = (w, h);
         Walk(root, "#000000", "none", 1);
     }
 
@@ -46,7 +44,7 @@ internal sealed class SvgImage : El
     }
 
     static double? Num(string? s)
-        => double.TryParse(s?.Trim().Replace("px", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;
+        => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;
 
     static List<double> Numbers(string s) => Regex.Matches(s, @"[-+]?(?:\d+\.?\d*|\.\d+)(?:[eE][-+]?\d+)?")
         .Select(m => double.Parse(m.Value, CultureInfo.InvariantCulture)).ToList();
@@ -56,8 +54,8 @@ internal sealed class SvgImage : El
     {
         var paths = new List<XGraphicsPath>();
         var path = new XGraphicsPath();
-        var tokens = Regex.Matches(d, @"[MmLlHhVvAaZz]|[-+]?(?:\d+\.?\d*|\.\d+)(?:[eE][-+]?\d+)?").Select(m => m.Value).ToList();
-        XPoint p = new(0, 0), start = p;
+        var tokens = Regex.Matches(d, @"[MmHhVvAa]|[-+]?(?:\d+\.?\d*|\.\d+)(?:[eE][-+]?\d+)?").Select(m => m.Value).ToList();
+        XPoint p = new(0, 0);
         char cmd = 'M';
         int i = 0;
         double Next() => i < tokens.Count && !char.IsLetter(tokens[i][0]) ? double.Parse(tokens[i++], CultureInfo.InvariantCulture) : 0;
@@ -71,10 +69,8 @@ internal sealed class SvgImage : El
             {
                 case 'M':
                     paths.Add(path = new XGraphicsPath());
-                    p = start = new XPoint(ox + Next(), oy + Next());
-                    cmd = rel ? 'l' : 'L'; // further pairs after a move are lines
+                    p = new XPoint(ox + Next(), oy + Next());
                     break;
-                case 'L': { var q = new XPoint(ox + Next(), oy + Next()); path.AddLine(p, q); p = q; break; }
                 case 'H': { var q = new XPoint(ox + Next(), p.Y); path.AddLine(p, q); p = q; break; }
                 case 'V': { var q = new XPoint(p.X, oy + Next()); path.AddLine(p, q); p = q; break; }
                 case 'A':
@@ -86,12 +82,8 @@ internal sealed class SvgImage : El
                     p = q;
                     break;
                 }
-                case 'Z':
-                    path.CloseFigure();
-                    p = start;
-                    break;
             }
-            if (i == before) i++; // a number no command takes, or a command outside the subset: skip it
+            if (i == before) i++; // never stuck on a token
         }
         return paths;
     }

@@ -34,14 +34,11 @@ public sealed partial class ApiHost
             case "auth.create":
             {
                 var first = !core.Users.AnyUsers();
-                var password = S(a, "password");
-                if (a.TryGetProperty("confirm", out _) && password != S(a, "confirm"))
-                    throw new UserError("The two passwords are not the same.");
                 UserRow user;
                 try
                 {
                     user = core.Users.Create(S(a, "firstName"), S(a, "lastName"), S(a, "initials"), S(a, "email"),
-                        S(a, "username"), password,
+                        S(a, "username"), S(a, "password"),
                         first || S(a, "role") == nameof(Role.Admin) ? Role.Admin : Role.User,
                         first || (Arg<bool?>(a, "active") ?? true));
                 }
@@ -154,10 +151,12 @@ public sealed partial class ApiHost
         }
     }
 
-    /// <summary>Signs the user in on this PC and answers as the sign-in screen expects.</summary>
+    /// <summary>Signs the user in on this PC and answers as the sign-in screen expects, with the
+    /// backup reminder; the sign-in counts for Rate Me.</summary>
     private object SignedIn(UserRow user, bool remember, bool mustChangePassword)
     {
         core.User = user;
+        CountSignIn(user);
         core.Paths.UserDir(user.Username);
         core.RememberedUser = remember ? user.Username : null;
         core.License?.NoteUser(user.Username);
@@ -175,6 +174,7 @@ public sealed partial class ApiHost
             notice = core.Limited ? LimitedMessage : null,
             demo = IsDemo ? DemoInfo() : null,
             renewed = false,
+            backupNag = BackupNag(),
         };
     }
 

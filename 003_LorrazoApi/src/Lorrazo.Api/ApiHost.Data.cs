@@ -39,18 +39,14 @@ public sealed partial class ApiHost
         if (path == null) return null;
 
         var sheets = format == "iif" ? new List<XSheet>() : ExportSheets(from, to);
-        int rows;
-        try
+        var rows = 0;
+        WriteOut(path, () => rows = format switch
         {
-            rows = format switch
-            {
-                "xlsx" => WriteExportXlsx(path, sheets, company),
-                "csv" => WriteExportZip(path, sheets, company),
-                "iif" => WriteIif(path, a),
-                _ => WriteExportJson(path, sheets, company, from, to?.AddDays(-1)),
-            };
-        }
-        catch (IOException) { throw new UserError(Path.GetFileName(path) + " is open in another program (Excel?). Close it and export again."); }
+            "xlsx" => WriteExportXlsx(path, sheets),
+            "csv" => WriteExportZip(path, sheets, company),
+            "iif" => WriteIif(path, a),
+            _ => WriteExportJson(path, sheets, company, from, to?.AddDays(-1)),
+        });
         ExportLog(format, format == "iif" ? "QuickBooks customers and vendors" : string.Join(", ", sheets.Select(s => s.Sheet)),
             Path.GetFileName(path), rows);
         return new { path, file = Path.GetFileName(path), format, rows };
@@ -95,7 +91,6 @@ public sealed partial class ApiHost
 
         var window = new DateWindow { from = from, to = to };
         var bids = core.Estimates.AllFor(Me.Id).Where(window.Contains).OrderBy(e => e.BidDueDate ?? e.CreatedAt).ToList();
-        var cells = new ExportRows { owner = this, awards = core.Estimates.Fields(bids.Select(e => e.Id), "bid.award.amount") };
         var period = from == null ? "all dates" : $"{D(from)} to {D(to?.AddDays(-1))}";
 
         return new List<XSheet>
@@ -103,47 +98,43 @@ public sealed partial class ApiHost
             new("gcs", "General Contractors", "General Contractors (Client Info)", head, text, Companies("gc")),
             new("subs", "Sub-contractors", "Sub-contractors (Sub Library)", head, text, subs),
             new("others", "Other companies", "Other companies (Client Info)", head, text, Companies("other")),
-            new("estimates", "Estimates", "My estimates, " + period,
-                new List<string> { "Bid #", "Project #", "Project", "GC", "GC contact", "Salesman", "Created", "Bid due", "Amount", "Status", "Award amount" },
-                new List<string> { "text", "text", "text", "text", "text", "text", "date", "date", "money", "text", "money" },
-                bids.Select(e => cells.Cells(e).Cast<object>().ToList()).ToList()),
+            EstimatesSheet(bids, "My estimates, " + period),
         };
     }
 
-    /// <summary>One tab per list, the headings in the first row (so the workbook imports back), numbers and dates
-    /// as Excel's own. Returns the rows written.</summary>
-    private int WriteExportXlsx(string path, List<XSheet> sheets, string company)
+    /// <summary>Bids as the Estimates list: one row each (<see cref="ExportRows"/>).</summary>
+    private XSheet EstimatesSheet(List<EstimateRow> bids, string title)
+    {
+        var cells = new ExportRows { owner = this, awards = core.Estimates.Fields(bids.Select(e => e.Id), "bid.award.amount") };
+        return new("estimates", "Estimates", title,
+            new List<string> { "Bid #", "Project #", "Project", "GC", "GC contact", "Salesman", "Created", "Bid due", "Amount", "Status", "Award amount" },
+            new List<string> { "text", "text", "text", "text", "text", "text", "date", "date", "money", "text", "money" },
+            bids.Select(e => cells.Cells(e).Cast<object>().ToList()).ToList());
+    }
+
+    /// <summary>One tab per list, the headings in the first row (so the workbook imports back), dates and
+    /// money as Excel's own. Returns the rows written.</summary>
+    private int WriteExportXlsx(string path, List<XSheet> sheets)
     {
         using var wb = new XLWorkbook();
         foreach (var s in sheets)
         {
-            var tab = new string(s.Sheet.Where(c => c is not ('[' or ']' or ':' or '*' or '?' or '/' or '\\')).ToArray());
-            var ws = wb.Worksheets.Add(tab.Length > 31 ? tab[..31] : tab);
+            var ws = wb.Worksheets.Add(s.Sheet);
             for (int c = 0; c < s.Head.Count; c++) ws.Cell(1, c + 1).Value = s.Head[c];
-            ws.Range(1, 1, 1, s.Head.Count).Style.Font.SetBold().Font.SetFontColor(XLColor.White)
-                .Fill.SetBackgroundColor(XLColor.FromHtml("#194F63"));
             for (int r = 0; r < s.Rows.Count; r++)
                 for (int c = 0; c < s.Head.Count && c < s.Rows[r].Count; c++)
                 {
                     var cell = ws.Cell(r + 2, c + 1);
                     var v = s.Rows[r][c];
-                    var f = c < s.Fmt.Count ? s.Fmt[c] : "text";
-                    if (f == "date" && v is string t && DateTime.TryParseExact(t, "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day))
+                    if (s.Fmt[c] == "date" && v is string t && DateTime.TryParseExact(t, "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day))
                     {
                         cell.Value = day;
                         cell.Style.NumberFormat.Format = "MM/dd/yyyy";
                     }
-                    else cell.Value = XLCellValue.FromObject(v is string or decimal or int or double or null ? v : v.ToString(), CultureInfo.InvariantCulture);
-                    if (f == "money") cell.Style.NumberFormat.Format = "$#,##0.00;[Red]-$#,##0.00";
+                    else cell.Value = XLCellValue.FromObject(v, CultureInfo.InvariantCulture);
+                    if (s.Fmt[c] == "money") cell.Style.NumberFormat.Format = "$#,##0.00;[Red]-$#,##0.00";
                 }
-            if (s.Rows.Count > 0) ws.Range(1, 1, s.Rows.Count + 1, s.Head.Count).SetAutoFilter();
-            ws.SheetView.FreezeRows(1);
-            ws.Columns(1, s.Head.Count).AdjustToContents();
-            foreach (var col in ws.Columns(1, s.Head.Count)) if (col.Width > 60) col.Width = 60;
         }
-        wb.Properties.Title = "My data";
-        wb.Properties.Company = company;
-        wb.Properties.Author = Me.FullName;
         DemoMark(wb);
         wb.SaveAs(path);
         return sheets.Sum(s => s.Rows.Count);

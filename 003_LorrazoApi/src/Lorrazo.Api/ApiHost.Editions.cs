@@ -30,7 +30,6 @@ public sealed partial class ApiHost
                 if (st.Hash.Length > 0 && !Passwords.Verify(S(a, "old"), st.Hash))
                     throw new UserError("The current commission password is not right.");
                 var pw = S(a, "password");
-                if (pw.Length < 4) throw new UserError("Use at least 4 characters for the commission password.");
                 if (pw != S(a, "confirm")) throw new UserError("The two passwords are not the same.");
                 var minutes = Arg<int>(a, "minutes");
                 st.On = true;

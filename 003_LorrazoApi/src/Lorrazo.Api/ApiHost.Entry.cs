@@ -1,6 +1,4 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using Lorrazo.Calc;
 using Lorrazo.Contracts;
 using Lorrazo.Data;
@@ -18,13 +16,6 @@ public sealed partial class ApiHost
     /// <summary>Methods only an admin may run (the rest check inside their handlers).</summary>
     static readonly HashSet<string> AdminOnly = new(StringComparer.Ordinal) { "auth.create", "backup.restoreAll", "rates.import" };
 
-    /// <summary>Set by <see cref="Save(EstimateDocument, string)"/> for the call it runs in, so
-    /// the entry knows the estimate write was already passed on.</summary>
-    private readonly AsyncLocal<StrongBox<bool>?> savedInCall = new();
-
-    /// <summary>The user the last call ran for; a change means someone signed in or out.</summary>
-    private Guid? signedIn;
-
     private Updater? updates;
 
     /// <summary><paramref name="updates"/> is the updater to use; by default the production one, made on first use.</summary>
@@ -35,10 +26,6 @@ public sealed partial class ApiHost
         this.ui = AppPaths.Demo ? new DemoUi(ui) : ui;
         if (AppPaths.Demo) core.Estimates.BeforeNew = DemoBeforeNew;
     }
-
-    /// <summary>True when <paramref name="method"/> may change an estimate: the desktop shell
-    /// passes the new sheet to the other tabs before it answers.</summary>
-    public static bool WritesEstimate(string method) => EstimateWrites.Contains(method);
 
     /// <summary>
     /// Runs one request from the page. <paramref name="argsJson"/> is the args object (null or
@@ -55,31 +42,7 @@ public sealed partial class ApiHost
             if (core.Limited && LockedInLimitedMode.Contains(method)) throw new UserError(LimitedMessage);
             CheckArea(method, a);
             if (AdminOnly.Contains(method) && !(method == "auth.create" && !core.Users.AnyUsers())) NeedAdmin();
-
-            // A write to the bid named by args.id that did not go through Save is passed on here.
-            var id = EstimateWrites.Contains(method) && core.User != null && Guid.TryParse(S(a, "id"), out var g) ? g : (Guid?)null;
-            var before = id is { } b && core.Estimates.Load(b) is { } old ? LorrazoFile.ToJson(old) : null;
-            var saved = new StrongBox<bool>();
-            savedInCall.Value = saved;
-            var result = await Route(method, a);
-            if (before != null && !saved.Value && core.Estimates.Load(id!.Value) is { } written && LorrazoFile.ToJson(written) != before)
-                AfterSave(written);
-
-            if (core.User?.Id != signedIn)
-            {
-                signedIn = core.User?.Id;
-                if (core.User is { } u)
-                {
-                    // Once per sign-in: the Rate Me count, the dashboard's status check again, and
-                    // the backup reminder on the reply that signed them in.
-                    CountSignIn(u);
-                    statusesChecked = false;
-                    var node = JsonSerializer.SerializeToNode(result, Json);
-                    if (node is JsonObject o) o["backupNag"] = JsonSerializer.SerializeToNode(BackupNag(), Json);
-                    return node?.ToJsonString(Json) ?? "null";
-                }
-            }
-            return JsonSerializer.Serialize(result, Json);
+            return JsonSerializer.Serialize(await Route(method, a), Json);
         }
         catch (UserError e)
         {
@@ -170,8 +133,7 @@ public sealed partial class ApiHost
 
     /// <summary>The argument <paramref name="name"/> read as <typeparamref name="T"/>; default when it is missing.</summary>
     private static T Arg<T>(JsonElement a, string name) =>
-        a.ValueKind == JsonValueKind.Object && a.TryGetProperty(name, out var v) && v.ValueKind != JsonValueKind.Undefined
-            ? v.Deserialize<T>(Json)! : default!;
+        a.ValueKind == JsonValueKind.Object && a.TryGetProperty(name, out var v) ? v.Deserialize<T>(Json)! : default!;
 
     /// <summary>The signed-in user.</summary>
     private UserRow Me => core.User ?? throw new UserError("Sign in first.");
@@ -259,7 +221,6 @@ public sealed partial class ApiHost
         core.Estimates.Save(doc, Me.Id, Me.Username, name, summary);
         core.SaveLorrazo(doc, core.LorrazoPath(doc));
         AfterSave(doc);
-        if (savedInCall.Value is { } saved) saved.Value = true;
     }
 
     // ---------------------------------------------------------- licence

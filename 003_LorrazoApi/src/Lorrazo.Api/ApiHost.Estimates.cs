@@ -16,9 +16,6 @@ namespace Lorrazo.Api;
 /// </summary>
 public sealed partial class ApiHost
 {
-    /// <summary>The statuses a change order can have; Draft is the default.</summary>
-    static readonly string[] CoStatuses = ["Draft", "Submitted", "Accepted", "Denied"];
-
     private object? EstimateCall(string method, JsonElement a)
     {
         switch (method)
@@ -149,9 +146,9 @@ public sealed partial class ApiHost
             {
                 NeedEstimateEdit();
                 var status = S(a, "status");
-                if (!EstimateStore.Statuses.Contains(status)) throw new UserError("Pick one of the statuses in the list.");
                 var r = DashBid(Arg<Guid>(a, "id"));
                 core.Estimates.SetStatus(r.Id, status, Arg<Dictionary<string, string>>(a, "outcome"));
+                AfterSave(core.Estimates.Load(r.Id)!);
                 Log.Information("Estimate {Bid} status {Status}", r.BidNumber, status);
                 return DashList(a);
             }
@@ -159,13 +156,9 @@ public sealed partial class ApiHost
             case "dash.setCoStatus":
             {
                 NeedEstimateEdit();
-                var status = S(a, "status");
-                if (!CoStatuses.Contains(status)) throw new UserError("Pick one of the statuses in the list.");
                 var r = DashBid(Arg<Guid>(a, "id"));
-                var n = Arg<int>(a, "n");
-                var doc = core.Estimates.Load(r.Id)!;
-                if (n < 1 || n > doc.ChangeOrders.Count) throw new UserError("That change order is not on this bid.");
-                core.Estimates.SetCoStatus(r.Id, n, status);
+                core.Estimates.SetCoStatus(r.Id, Arg<int>(a, "n"), S(a, "status"));
+                AfterSave(core.Estimates.Load(r.Id)!);
                 return DashList(a);
             }
 
@@ -275,7 +268,6 @@ public sealed partial class ApiHost
         var copy = core.Estimates.Duplicate(id, Me.Id, Me.Username);
         core.SaveLorrazo(copy, core.LorrazoPath(copy));
         AfterSave(copy);
-        if (savedInCall.Value is { } saved) saved.Value = true;
         AppCore.Pad(copy);
         return copy;
     }
@@ -318,7 +310,6 @@ public sealed partial class ApiHost
     /// </summary>
     private string QuotePdf(EstimateDocument d, int co)
     {
-        if (co < 0 || co > d.ChangeOrders.Count) throw new UserError("That change order is not on this bid.");
         var sheet = co == 0 ? d.Main : d.ChangeOrders[co - 1];
         var title = co == 0 ? "Estimate Quote" : d.ChangeOrderNames.ElementAtOrDefault(co - 1) ?? $"Change Order #{co}";
         var name = $"{core.Initials}-{d.Header.BidNumber}{(co == 0 ? "" : EstimateStore.CoSuffix(d, co))}.pdf";
@@ -384,7 +375,6 @@ public sealed partial class ApiHost
             outcomes = all.Where(e => e.Status is "Won" or "Lost").Select(outcomes.Row).ToList(),
             awards = all.Where(e => e.Status == "Won").Select(awards.Row).ToList(),
             statuses = EstimateStore.Statuses,
-            coStatuses = CoStatuses,
             salesmen = core.Estimates.Salesmen(me.Id),
         };
     }
@@ -410,24 +400,12 @@ public sealed partial class ApiHost
     /// <summary>The dashboard's bids (the whole list the query finds, not one page) as a CSV the person saves.</summary>
     private object? DashCsv(BidQuery q)
     {
-        var me = Me;
         q.Page = 1;
         q.PageSize = int.MaxValue;
-        var list = core.Estimates.Query(me.Id, q).Rows;
-        if (list.Count == 0) throw new UserError("There is nothing to export.");
+        var list = core.Estimates.Query(Me.Id, q).Rows;
         var path = ui.SaveFile("Export Excel / CSV", "CSV for Excel (*.csv)|*.csv", $"Estimates {DateTime.Today:yyyy-MM-dd}.csv", core.UserDir("Exports"));
         if (path is null) return null;
-        var award = core.Estimates.Fields(list.Select(e => e.Id), "bid.award.amount");
-        var sb = new StringBuilder();
-        CsvLine(sb, ["Bid #", "Project #", "Project", "GC", "Contact", "Salesman", "Created", "Bid Due", "Amount", "Status", "Award", "Version"]);
-        foreach (var e in list)
-            CsvLine(sb, [
-                me.Initials + "-" + e.BidNumber, e.ProjectNumber ?? "", e.ProjectName ?? "", e.GcName ?? "", e.GcContact ?? "",
-                e.Salesman ?? "", D(e.CreatedAt), D(e.BidDueDate), e.Amount.ToString("0.00", CultureInfo.InvariantCulture), e.Status,
-                e.Status == "Won" ? AwardOf(e, award).ToString("0.00", CultureInfo.InvariantCulture) : "",
-                e.Version.ToString(CultureInfo.InvariantCulture),
-            ]);
-        WriteOut(path, () => File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true)));
+        WriteOut(path, () => File.WriteAllText(path, CsvText(EstimatesSheet(list, "Estimates")), new UTF8Encoding(true)));
         return path;
     }
 }

@@ -43,17 +43,17 @@ public sealed partial class ApiHost
         /// <summary>The last step taken on a bid: the newest of its notes.</summary>
         internal string? eqt(Guid id)
             => JobNotes(id, "notes", "list")
-                .OrderByDescending(n => Text(n, "at"), StringComparer.Ordinal)
-                .Select(n => Text(n, "text"))
+                .OrderByDescending(n => UserText(n, "at"), StringComparer.Ordinal)
+                .Select(n => UserText(n, "text"))
                 .FirstOrDefault(t => t.Length > 0);
 
         /// <summary>The next step: the open to-do due first, with its date.</summary>
         internal string? eqv(Guid id)
             => JobNotes(id, "todos")
-                .Where(t => Text(t, "text").Length > 0 && !(t.TryGetProperty("done", out var d)
+                .Where(t => UserText(t, "text").Length > 0 && !(t.TryGetProperty("done", out var d)
                     && (d.ValueKind == JsonValueKind.True || d.ValueKind == JsonValueKind.String && d.GetString() is { Length: > 0 })))
-                .OrderBy(t => Text(t, "due") is { Length: > 0 } due ? due : "9999", StringComparer.Ordinal)
-                .Select(t => Text(t, "due") is { Length: > 0 } due ? $"{Text(t, "text")} (due {Mdy(due)})" : Text(t, "text"))
+                .OrderBy(t => UserText(t, "due") is { Length: > 0 } due ? due : "9999", StringComparer.Ordinal)
+                .Select(t => UserText(t, "due") is { Length: > 0 } due ? $"{UserText(t, "text")} (due {Mdy(due)})" : UserText(t, "text"))
                 .FirstOrDefault();
 
         /// <summary>The entries of the named lists in the bid's notes (<c>jn.list</c>).</summary>
@@ -74,9 +74,6 @@ public sealed partial class ApiHost
             }
             catch (JsonException) { return new List<JsonElement>(); }
         }
-
-        static string Text(JsonElement x, string k)
-            => x.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? (v.GetString() ?? "").Trim() : "";
     }
 
     /// <summary>The settings of this data folder.</summary>
@@ -229,27 +226,23 @@ public sealed partial class ApiHost
         var f = core.Estimates.Fields(est.Select(e => e.Id), "gc.phone", "gc.email");
         var known = core.Companies.All("gc").Select(c => c.Company.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
         int added = 0, skipped = 0;
-        try
+        foreach (var g in est.GroupBy(e => e.GcName!.Trim(), StringComparer.OrdinalIgnoreCase))
         {
-            foreach (var g in est.GroupBy(e => e.GcName!.Trim(), StringComparer.OrdinalIgnoreCase))
+            if (known.Contains(g.Key)) { skipped++; continue; }
+            var c = new ClientCompany { Kind = "gc", Company = g.First().GcName!.Trim() };
+            foreach (var e in g.OrderByDescending(e => e.UpdatedAt))
             {
-                if (known.Contains(g.Key)) { skipped++; continue; }
-                var c = new ClientCompany { Kind = "gc", Company = g.First().GcName!.Trim() };
-                foreach (var e in g.OrderByDescending(e => e.UpdatedAt))
-                {
-                    var name = e.GcContact?.Trim() is { Length: > 0 } n ? n : null;
-                    var email = FieldOf(f, e.Id, "gc.email");
-                    var phone = FieldOf(f, e.Id, "gc.phone");
-                    c.Phone ??= phone;
-                    if (name == null && email == null) continue;
-                    if (c.Contacts.Any(x => Same(x.Email ?? "", email ?? "") || Same(x.Name ?? "", name ?? ""))) continue;
-                    c.Contacts.Add(new CompanyContact { Name = name, Email = email, Office = phone });
-                }
-                core.Companies.Save(c, Me.FullName);
-                added++;
+                var name = e.GcContact?.Trim() is { Length: > 0 } n ? n : null;
+                var email = FieldOf(f, e.Id, "gc.email");
+                var phone = FieldOf(f, e.Id, "gc.phone");
+                c.Phone ??= phone;
+                if (name == null && email == null) continue;
+                if (c.Contacts.Any(x => Same(x.Email ?? "", email ?? "") || Same(x.Name ?? "", name ?? ""))) continue;
+                c.Contacts.Add(new CompanyContact { Name = name, Email = email, Office = phone });
             }
+            core.Companies.Save(c, Me.FullName);
+            added++;
         }
-        catch (ArgumentException ex) { throw new UserError(ex.Message); }
         return new { added, skipped };
     }
 
@@ -268,16 +261,12 @@ public sealed partial class ApiHost
             .ToList();
         var known = core.Subs.All().Select(s => s.Company.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
         int added = 0, skipped = 0;
-        try
+        foreach (var n in names)
         {
-            foreach (var n in names)
-            {
-                if (known.Contains(n)) { skipped++; continue; }
-                core.Subs.Save(new SubProfile { Company = n });
-                added++;
-            }
+            if (known.Contains(n)) { skipped++; continue; }
+            core.Subs.Save(new SubProfile { Company = n });
+            added++;
         }
-        catch (ArgumentException ex) { throw new UserError(ex.Message); }
         return new { added, skipped };
     }
 }

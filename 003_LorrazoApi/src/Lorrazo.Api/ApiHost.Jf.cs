@@ -35,45 +35,28 @@ public sealed partial class ApiHost
         if (Sent("limitMb"))
         {
             var mb = Arg<int>(a, "limitMb");
-            if (!JfLimits.Contains(mb)) throw new UserError("Pick one of the sizes offered.");
             if (JfNotMaster) throw new UserError("On LORRAZO BidWise Business the Master user sets the size limit for the team.");
             if (Hub.IsTeam) Hub.JfSetTeamLimit(mb);
             else core.Settings.Set("jf.limitMb", mb.ToString(ic), Me.Id);
         }
         if (Sent("warnMb"))
-        {
-            var mb = Arg<int>(a, "warnMb");
-            if (mb < 0) throw new UserError("Type the size to warn at in MB (0 = never warn).");
-            core.Settings.Set("jf.warnMb", mb.ToString(ic), Me.Id);
-        }
-        if (Sent("binDays"))
-        {
-            if (JfBusiness)
-                throw new UserError($"On LORRAZO BidWise Business the Recycle bin is emptied after {JfRecycleDays} days for everyone.");
-            var days = Arg<int>(a, "binDays");
-            if (!JfBinDays.Contains(days)) throw new UserError("Pick one of the periods offered.");
-            core.Settings.Set("jf.binDays", days.ToString(ic), Me.Id);
-        }
+            core.Settings.Set("jf.warnMb", Arg<int>(a, "warnMb").ToString(ic), Me.Id);
+        if (Sent("binDays"))    // Business goes by the company's days (JfList)
+            core.Settings.Set("jf.binDays", Arg<int>(a, "binDays").ToString(ic), Me.Id);
         if (Sent("bigPdfs"))
             core.Settings.Set("jf.bigPdfs", Arg<bool>(a, "bigPdfs") ? "1" : "0", Me.Id);
         if (Sent("folders"))
         {
             var list = (Arg<List<string>>(a, "folders") ?? new())
-                .Select(x => Regex.Replace(x ?? "", @"\s+", " ").Trim())
-                .Where(x => x.Length > 0)
-                .Distinct(StringComparer.OrdinalIgnoreCase)
-                .ToList();
-            if (list.Any(x => x.Length > 60)) throw new UserError("Folder names can be 60 characters at most.");
+                .Select(x => x.Trim()).Where(x => x.Length > 0)
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             // none: back to the standard folders
             core.Settings.Set("jf.folders", list.Count == 0 ? "" : JsonSerializer.Serialize(list), Me.Id);
         }
         if (a.Has("pickRoot"))
         {
             if (ui.PickFolder("Where to keep the Job Folders", JfRoot()) is { Length: > 0 } root)
-            {
-                Directory.CreateDirectory(root);
                 core.Settings.Set("jf.root", root, Me.Id);
-            }
         }
         else if (a.Has("resetRoot"))
             core.Settings.Set("jf.root", "", Me.Id);
@@ -112,7 +95,7 @@ public sealed partial class ApiHost
             name,
             folder = JobFolder.GuessFolder(name),
             from = mail.From, to = mail.To, sent = mail.Sent, subject = mail.Subject,
-            body = mail.Body.Length > 20000 ? mail.Body[..20000] + "\n…" : mail.Body,
+            body = mail.Body,
             attachments = mail.Attachments.Select(rows.Row).ToList(),
         };
     }
@@ -144,8 +127,6 @@ public sealed partial class ApiHost
         var skipped = new List<string>();
         foreach (var pick in Arg<List<JfPick>>(a, "attachments") ?? new())
         {
-            if (pick.Index < 0 || pick.Index >= mail.Attachments.Count)
-                throw new UserError("The email's attachments are not the ones listed. Read the email again.");
             var at = mail.Attachments[pick.Index];
             if (JobFolder.Blocked.Contains(Path.GetExtension(at.Name)))
             {
@@ -181,10 +162,7 @@ public sealed partial class ApiHost
         {
             jf ??= JfOf(a, false);
             var f = jf.Get(fid);
-            var path = jf.PathOf(f);
-            if (!File.Exists(path))
-                throw new UserError(f.Name + " is not in the job's folder any more (it was moved or deleted in File Explorer).");
-            return (path, f.Name, f);
+            return (jf.PathOf(f), f.Name, f);
         }
         var (src, name) = JfSource(a, true);
         return (src, name, null);
@@ -220,31 +198,20 @@ public sealed partial class ApiHost
         bool Sent(string k) => a.ValueKind == JsonValueKind.Object && a.TryGetProperty(k, out _);
         var many = Sent("fids");
         var fids = many ? Arg<List<string>>(a, "fids") ?? new() : new List<string> { S(a, "fid") };
-        if (fids.Count == 0 || fids.Any(x => x.Length == 0)) throw new UserError("Pick a file first.");
         var files = fids.Select(jf.Get).ToList();
-        if (Sent("name") && files.Count > 1) throw new UserError("Rename one file at a time.");
 
         string? folder = null;
         if (Sent("folder"))
             folder = jf.Index.Folders.FirstOrDefault(x => x.Equals(S(a, "folder").Trim(), StringComparison.OrdinalIgnoreCase))
                 ?? throw new UserError($"There is no folder named {S(a, "folder")}.");
-        string? ackDate = null;
-        if (S(a, "ackDate") is { Length: > 0 } ad)
-        {
-            if (!DateTime.TryParseExact(ad, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
-                throw new UserError("Pick the date the addendum was acknowledged.");
-            ackDate = ad;
-        }
+        var ackDate = S(a, "ackDate") is { Length: > 0 } ad ? ad : null;
 
         foreach (var f in files)
         {
             if (Sent("name") || folder is not null)
                 JfMove(jf, f, folder ?? f.Folder, Sent("name") ? S(a, "name") : f.Name);
             if (Sent("note")) f.Note = Clean(S(a, "note"), 2000);
-            if (Sent("tags"))
-                f.Tags = (Arg<List<string>>(a, "tags") ?? new())
-                    .Select(t => (t ?? "").Trim()).Where(t => t.Length > 0)
-                    .Distinct(StringComparer.OrdinalIgnoreCase).Take(20).ToList();
+            if (Sent("tags")) f.Tags = Arg<List<string>>(a, "tags") ?? new();
             if (Sent("workOrder")) f.WorkOrder = Arg<bool>(a, "workOrder");
             if (Sent("attach")) f.Attach = Arg<bool>(a, "attach");
             if (Sent("ack"))
@@ -264,52 +231,22 @@ public sealed partial class ApiHost
     /// its older revisions go with it to the new folder.</summary>
     private static void JfMove(JobFolder jf, JfFile f, string folder, string name)
     {
-        if (f.Deleted is not null) throw new UserError(f.Name + " is in the Recycle bin. Restore it first.");
-        name = name.Trim();
-        if (name.Length == 0) throw new UserError("Type a name for the file.");
         var was = f.Folder;
+        f.Folder = folder;
         if (f.Kind == "link")
         {
-            f.Name = name.Length > 200 ? name[..200] : name;
-            f.Folder = folder;
+            f.Name = name.Trim();
             return;
         }
+        var ext = f.Ext;
         name = JobFolder.SafeName(name);
-        if (!name.EndsWith(f.Ext, StringComparison.OrdinalIgnoreCase)) name += f.Ext;
-        if (f.Current)
-        {
-            var from = jf.PathOf(f);
-            var dir = Path.Combine(jf.Dir, JobFolder.DiskName(folder));
-            var stem = Path.GetFileNameWithoutExtension(name);
-            var ext = Path.GetExtension(name);
-            var to = Path.Combine(dir, name);
-            for (int i = 2; !to.Equals(from, StringComparison.OrdinalIgnoreCase)
-                 && (File.Exists(to) || jf.Index.Files.Any(x => x != f && x.Kind != "link"
-                     && jf.PathOf(x).Equals(to, StringComparison.OrdinalIgnoreCase))); i++)
-                to = Path.Combine(dir, $"{stem} ({i}){ext}");
-            if (File.Exists(from) && to != from)
-            {
-                try
-                {
-                    Directory.CreateDirectory(dir);
-                    File.Move(from, to);
-                    f.Mtime = File.GetLastWriteTimeUtc(to).Ticks;
-                }
-                catch (IOException ex)
-                {
-                    Serilog.Log.Warning(ex, "Job Folder: moving {Name}", f.Name);
-                    throw new UserError(f.Name + " is open in another program. Close it and try again.");
-                }
-            }
-            f.Rel = Path.GetRelativePath(jf.Dir, to);
-            f.Name = Path.GetFileName(to);
-            if (folder != was)
-                foreach (var x in jf.Live.Where(x => !x.Current && x.Folder == was && x.Kind != "link"
-                             && JobFolder.SameSheet(x.Name, f.Name)))
-                    x.Folder = folder;
-        }
-        else f.Name = name;   // an older revision stays where older revisions are kept
-        f.Folder = folder;
+        f.Name = name.EndsWith(ext, StringComparison.OrdinalIgnoreCase) ? name : name + ext;
+        if (!f.Current) return;   // an older revision stays where older revisions are kept
+        jf.Place(f);
+        if (folder != was)
+            foreach (var x in jf.Live.Where(x => !x.Current && x.Folder == was && x.Kind != "link"
+                         && JobFolder.SameSheet(x.Name, f.Name)))
+                x.Folder = folder;
     }
 
     // ---------------------------------------------------------------
@@ -351,7 +288,6 @@ public sealed partial class ApiHost
                 if (text.Contains('\f')) page = text.AsSpan(0, i).Count('\f') + 1;
             }
             hits.Add(new { file = JfDto(f, jf), snippet, page });
-            if (hits.Count >= 200) break;
         }
         if (pagesRead) jf.Save();
         return hits;
@@ -368,10 +304,8 @@ public sealed partial class ApiHost
     private object JfJoin(JsonElement a)
     {
         var jf = JfOf(a, false);
-        var fids = Arg<List<string>>(a, "fids") ?? new();
-        if (fids.Count == 0) throw new UserError("Tick the files to put into one PDF.");
         var stored = new StoredFiles { jf = jf };
-        var files = fids.Select(jf.Get).ToList();
+        var files = (Arg<List<string>>(a, "fids") ?? new()).Select(jf.Get).ToList();
         var usable = files.Where(stored.IsStored).Where(f => JfPdf.CanJoin(jf.PathOf(f))).ToList();
         var skipped = files.Except(usable).Select(f => f.Name).ToList();
         if (usable.Count == 0)
@@ -393,7 +327,6 @@ public sealed partial class ApiHost
     /// <summary>The PDF jf.keepPdf files: one BidWise made (a joined PDF, an export) or one picked.</summary>
     private string JfMadePdf(string path)
     {
-        if (string.IsNullOrWhiteSpace(path)) throw new UserError("Make the PDF first.");
         var full = Path.GetFullPath(path);
         bool Under(string dir) => full.StartsWith(
             Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
@@ -401,7 +334,6 @@ public sealed partial class ApiHost
         if (!full.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)
             || !(Under(JfUploadDir) || Under(core.UserDir("Exports")) || jfPicked.Contains(path)))
             throw new UserError("Only a PDF that BidWise made can be kept in the Job Folder this way. Use Add files for others.");
-        if (!File.Exists(full)) throw new UserError(Path.GetFileName(full) + " is not there any more. Make the PDF again.");
         return full;
     }
 

@@ -98,9 +98,6 @@ public static class Backup
                 r.Add(Path.Combine(home, "My Drive"));
                 r.Add(Path.Combine(home, "Google Drive", "My Drive"));
                 r.Add(Path.Combine(home, "Google Drive"));
-                var cs = Path.Combine(home, "Library", "CloudStorage");
-                if (Directory.Exists(cs))
-                    r.AddRange(Directory.GetDirectories(cs, "GoogleDrive-*").Select(x => Path.Combine(x, "My Drive")));
                 break;
             case "dropbox":
                 // Dropbox says where its folder is in info.json.
@@ -123,10 +120,6 @@ public static class Backup
             case "box":
                 r.Add(Path.Combine(home, "Box"));
                 r.Add(Path.Combine(home, "Box Sync"));
-                break;
-            case "icloud drive":
-                r.Add(Path.Combine(home, "iCloudDrive"));
-                r.Add(Path.Combine(home, "Library", "Mobile Documents", "com~apple~CloudDocs"));
                 break;
         }
         return r;
@@ -364,7 +357,7 @@ public static class Backup
     /// in the temporary folder.</summary>
     public static async Task<string> OpenForRestoreAsync(AppCore core, string path)
     {
-        if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) throw new UserError("That backup file was not found. Pick it again.");
+        if (!File.Exists(path)) throw new UserError("That backup file was not found. Pick it again.");
         bool locked;
         try
         {
@@ -393,70 +386,41 @@ public static class Backup
             if (z.GetEntry(DbEntry) == null) throw new UserError("That file is not a BidWise backup.");
         var dir = Path.Combine(core.Paths.Root, RestoreDir);
         Directory.CreateDirectory(dir);
-        var staged = Path.Combine(dir, StagedFile);
-        await using (var from = File.OpenRead(zip))
-        await using (var to = File.Create(staged + ".tmp"))
-            await from.CopyToAsync(to);
-        File.Move(staged + ".tmp", staged, true);
+        File.Copy(zip, Path.Combine(dir, StagedFile), true);
         Log.Information("Backup {File} staged; it replaces this PC's data at the next start", Path.GetFileName(path));
     }
 
     /// <summary>At start, before the database opens: puts a staged backup in place of the data it holds. What was
-    /// there is kept in Restore\Before restore …; when the backup can't be put in place, it is put back.</summary>
+    /// there is kept in Restore\Before restore …; a backup that can't be unpacked leaves the data as it was.</summary>
     public static void FinishRestore(AppPaths paths)
     {
         var dir = Path.Combine(paths.Root, RestoreDir);
         var staged = Path.Combine(dir, StagedFile);
         if (!File.Exists(staged)) return;
         var now = DateTime.Now.ToString("yyyy-MM-dd HHmmss", CultureInfo.InvariantCulture);
-        var before = Path.Combine(dir, "Before restore " + now);
-        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(paths.Root));
-        var cmp = OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
-        var moved = new List<(string From, string To)>();
-        var made = new List<string>();
+        var incoming = Path.Combine(dir, "Incoming " + now);
         try
         {
-            using var zip = ZipFile.OpenRead(staged);
-            if (zip.GetEntry(DbEntry) == null) throw new InvalidDataException("The staged restore holds no database.");
-            var entries = zip.Entries.Where(e => e.FullName != Manifest).ToList();
-            Directory.CreateDirectory(before);
-            foreach (var top in entries.Select(e => e.FullName.Replace('\\', '/').Split('/')[0]).Where(t => t.Length > 0)
-                         .Distinct(OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal))
-            {
-                var cur = Path.Combine(root, top);
-                var aside = Path.Combine(before, top);
-                if (Directory.Exists(cur)) { Directory.Move(cur, aside); moved.Add((cur, aside)); }
-                else if (File.Exists(cur)) { File.Move(cur, aside); moved.Add((cur, aside)); }
-                else made.Add(cur);
-            }
-            foreach (var e in entries)
-            {
-                var dest = Path.GetFullPath(Path.Combine(root, e.FullName));
-                if (!dest.StartsWith(root + Path.DirectorySeparatorChar, cmp))
-                    throw new InvalidDataException("The backup names a file outside the data folder: " + e.FullName);
-                if (e.FullName.EndsWith('/')) { Directory.CreateDirectory(dest); continue; }
-                Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                e.ExtractToFile(dest, true);
-            }
+            ZipFile.ExtractToDirectory(staged, incoming);
+            File.Delete(Path.Combine(incoming, Manifest));
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
         {
-            Log.Error(ex, "The staged backup could not be put in place; the data from before it is put back");
-            foreach (var gone in made)
-                try { if (Directory.Exists(gone)) Directory.Delete(gone, true); else if (File.Exists(gone)) File.Delete(gone); }
-                catch (Exception dex) when (dex is IOException or UnauthorizedAccessException) { Log.Error(dex, "{Path} could not be removed", gone); }
-            foreach (var (from, to) in Enumerable.Reverse(moved))
-                try
-                {
-                    if (Directory.Exists(from)) Directory.Delete(from, true);
-                    else if (File.Exists(from)) File.Delete(from);
-                    if (Directory.Exists(to)) Directory.Move(to, from); else File.Move(to, from);
-                }
-                catch (Exception rex) when (rex is IOException or UnauthorizedAccessException) { Log.Error(rex, "{Path} could not be put back; it is in {Aside}", from, to); }
-            try { File.Move(staged, Path.Combine(dir, "Restore failed " + now + ".zip"), true); }
-            catch (IOException mex) { Log.Error(mex, "The staged backup could not be set aside"); }
+            Log.Error(ex, "The staged backup could not be unpacked; this PC's data stays as it was");
+            File.Move(staged, Path.Combine(dir, "Restore failed " + now + ".zip"), true);
             return;
         }
+        var before = Directory.CreateDirectory(Path.Combine(dir, "Before restore " + now)).FullName;
+        foreach (var from in Directory.GetFileSystemEntries(incoming))
+        {
+            var top = Path.Combine(paths.Root, Path.GetFileName(from));
+            var aside = Path.Combine(before, Path.GetFileName(from));
+            if (Directory.Exists(top)) Directory.Move(top, aside);
+            else if (File.Exists(top)) File.Move(top, aside);
+            if (Directory.Exists(from)) Directory.Move(from, top);
+            else File.Move(from, top);
+        }
+        Directory.Delete(incoming);
         File.Delete(staged);
         Log.Information("Backup restored; the data from before it is kept in {Before}", before);
     }
@@ -464,19 +428,9 @@ public static class Backup
     /// <summary>Opens a backup locked by <see cref="HubSync.BackupLocker"/>: hands the sealed text to <paramref name="open"/>.</summary>
     public static T Unlocked<T>(string zip, Func<string, T> open)
     {
-        string text;
-        try
-        {
-            using var z = ZipFile.OpenRead(zip);
-            var e = z.GetEntry(SealedEntry) ?? throw new UserError("That backup is not locked to a company.");
-            using var r = new StreamReader(e.Open(), Encoding.UTF8);
-            text = r.ReadToEnd();
-        }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
-        {
-            throw new UserError("That file is not a BidWise backup, or it can't be read: " + ex.Message);
-        }
-        return open(text);
+        using var z = ZipFile.OpenRead(zip);
+        using var r = new StreamReader(z.GetEntry(SealedEntry)!.Open(), Encoding.UTF8);
+        return open(r.ReadToEnd());
     }
 
     // --- helpers --------------------------------------------------------------------
@@ -494,24 +448,9 @@ public static class Backup
     /// <summary>Every file under the root but those in skipped folders and half-written .tmp files.</summary>
     private static IEnumerable<string> FilesOf(string root, List<string> skip)
     {
-        var cmp = OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
-        var left = new HashSet<string>(cmp);
-        foreach (var s in skip)
-            try { left.Add(Path.TrimEndingDirectorySeparator(Path.GetFullPath(s))); }
-            catch (Exception e) when (e is ArgumentException or NotSupportedException) { Log.Debug(e, "Backup skip {Path}", s); }
-        var dirs = new Stack<string>();
-        dirs.Push(Path.GetFullPath(root));
-        while (dirs.Count > 0)
-        {
-            var d = dirs.Pop();
-            string[] files, subs;
-            try { files = Directory.GetFiles(d); subs = Directory.GetDirectories(d); }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log.Warning("Backup: {Dir} could not be read: {Why}", d, e.Message); continue; }
-            foreach (var f in files)
-                if (!f.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) yield return f;
-            foreach (var s in subs)
-                if (!left.Contains(s)) dirs.Push(s);
-        }
+        var left = skip.Select(s => Path.TrimEndingDirectorySeparator(Path.GetFullPath(s)) + Path.DirectorySeparatorChar).ToList();
+        return Directory.EnumerateFiles(Path.GetFullPath(root), "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true })
+            .Where(f => !f.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase) && !left.Any(d => f.StartsWith(d, StringComparison.OrdinalIgnoreCase)));
     }
 
     /// <summary>Keeps the newest <see cref="Keep"/> backups in a folder.</summary>
@@ -525,15 +464,8 @@ public static class Backup
     private static bool DoneToday(string? last)
         => DateTime.TryParseExact(last, Stamp, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) && t.Date == DateTime.Today;
 
-    private static bool Same(string a, string b)
-    {
-        try
-        {
-            return string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)), Path.TrimEndingDirectorySeparator(Path.GetFullPath(b)),
-                OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
-        }
-        catch (Exception e) when (e is ArgumentException or NotSupportedException) { return false; }
-    }
+    private static bool Same(string a, string b) =>
+        Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)).Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(b)), StringComparison.OrdinalIgnoreCase);
 
     private static bool Within(string path, string folder)
     {

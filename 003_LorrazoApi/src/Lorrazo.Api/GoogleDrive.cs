@@ -19,8 +19,7 @@ public sealed class GoogleDrive
     /// <summary>What a sign-in gives: the lasting refresh token and the account's address, when Google tells it.</summary>
     public sealed record SignInResult(string RefreshToken, string? Email);
 
-    public const string ClientFile = "google-client.json";
-
+    private const string ClientFile = "google-client.json";
     private const string Auth = "https://accounts.google.com/o/oauth2/v2/auth";
     private const string Token = "https://oauth2.googleapis.com/token";
     private const string Revoke = "https://oauth2.googleapis.com/revoke";

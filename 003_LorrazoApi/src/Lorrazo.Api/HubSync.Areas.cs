@@ -40,7 +40,7 @@ public sealed partial class HubSync
     /// <summary>Bids that came from this PC's own Personal license before it joined a team.</summary>
     private HashSet<string> PersonalIds
     {
-        get { try { return JsonSerializer.Deserialize<HashSet<string>>(core.Settings.Get("ws.personal") ?? "[]") ?? new(); } catch { return new(); } }
+        get => JsonSerializer.Deserialize<HashSet<string>>(core.Settings.Get("ws.personal") ?? "[]") ?? new();
         set => core.Settings.Set("ws.personal", value.Count == 0 ? null! : JsonSerializer.Serialize(value));
     }
 

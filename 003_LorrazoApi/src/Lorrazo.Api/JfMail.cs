@@ -16,38 +16,17 @@ public static class JfMail
     /// <summary>One attached file.</summary>
     public sealed record Attachment(string Name, byte[] Data);
 
-    /// <summary>An email as read from its file.</summary>
-    public sealed class Mail
-    {
-        public string From { get; init; } = "";
-        public string To { get; init; } = "";
-        /// <summary>When it was sent (UTC, ISO), or null when the file does not say.</summary>
-        public string? Sent { get; init; }
-        public string Subject { get; init; } = "";
-        public string Body { get; init; } = "";
-        public List<Attachment> Attachments { get; init; } = new();
-    }
+    /// <summary>An email as read from its file; Sent is UTC ISO, or null when the file does not say.</summary>
+    public sealed record Mail(string From, string To, string? Sent, string Subject, string Body, List<Attachment> Attachments);
 
-    static int ready;
-
-    /// <summary>Once per program: emails written in older code pages (Windows-1252, ISO-2022 …)
-    /// can only be read with the code-page encodings registered.</summary>
-    public static void Init()
-    {
-        if (Interlocked.Exchange(ref ready, 1) == 0)
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-    }
+    /// <summary>Emails written in older code pages (Windows-1252, ISO-2022 …) can only be read with
+    /// the code-page encodings registered.</summary>
+    public static void Init() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
     /// <summary>Reads a .msg or .eml file. A file kept without its name (an upload) is told
     /// by what it holds: Outlook's .msg is a compound file, anything else is read as MIME.</summary>
-    public static Mail Read(string path)
-    {
-        Init();
-        var ext = Path.GetExtension(path).ToLowerInvariant();
-        if (ext == ".msg" || Compound(path)) return ReadMsg(path);
-        if (ext is ".eml" or "") return ReadEml(path);
-        throw new UserError(Path.GetFileName(path) + " is not an email file (.msg or .eml).");
-    }
+    public static Mail Read(string path) =>
+        Path.GetExtension(path).Equals(".msg", StringComparison.OrdinalIgnoreCase) || Compound(path) ? ReadMsg(path) : ReadEml(path);
 
     static readonly byte[] CompoundMark = { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 };
 
@@ -86,15 +65,7 @@ public static class JfMail
                     }
             }
         }
-        return new Mail
-        {
-            From = from,
-            To = to,
-            Sent = m.SentOn is { } on ? Iso(on) : null,
-            Subject = m.Subject ?? "",
-            Body = body.Trim(),
-            Attachments = files,
-        };
+        return new Mail(from, to, m.SentOn is { } on ? Iso(on) : null, m.Subject ?? "", body.Trim(), files);
     }
 
     static Mail ReadEml(string path)
@@ -114,18 +85,7 @@ public static class JfMail
                 : part.ContentType?.MediaType == "message/rfc822" ? "email.eml" : "attachment";
             files.Add(new Attachment(name, part.Body ?? Array.Empty<byte>()));
         }
-        DateTimeOffset? sent = h is null ? null
-            : h.DateSent != default ? h.DateSent
-            : DateTimeOffset.TryParse(h.Date, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var d) ? d : null;
-        return new Mail
-        {
-            From = from,
-            To = to,
-            Sent = sent is { } at ? Iso(at) : null,
-            Subject = h?.Subject ?? "",
-            Body = body.Trim(),
-            Attachments = files,
-        };
+        return new Mail(from, to, h is { } hd && hd.DateSent != default ? Iso(hd.DateSent) : null, h?.Subject ?? "", body.Trim(), files);
     }
 
     static string Who(string? name, string? email)

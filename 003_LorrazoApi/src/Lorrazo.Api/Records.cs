@@ -82,14 +82,8 @@ public static class UpdateService
     public static string InstalledVersion() => AppCore.Version;
 
     /// <summary>The source revision the build was made from (after the '+' of the informational version); empty when none was stamped.</summary>
-    public static string CurrentSha { get; } = Sha(
-        typeof(UpdateService).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion);
-
-    private static string Sha(string? informational)
-    {
-        var plus = informational?.IndexOf('+') ?? -1;
-        return plus < 0 ? "" : informational![(plus + 1)..];
-    }
+    public static string CurrentSha { get; } =
+        typeof(UpdateService).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+').ElementAtOrDefault(1) ?? "";
 }
 
 /// <summary>What a stored estimate's text says of itself; a text sealed to a company says nothing until opened.</summary>

@@ -20,18 +20,19 @@ public sealed class LicenseGateway(LicenseService service) : ILicenseGateway
     public void NoteUser(string? username) => user = username;
     public void NoteSave(LastSave save) => lastSave = save;
 
-    /// <summary>Reads the stored license and, when there is one, confirms it with the server.</summary>
+    /// <summary>When a license is stored, confirms it with the server.</summary>
     public async Task InitializeAsync()
     {
-        service.Reload();
         if (service.Status is not null) await CheckInAsync();
     }
 
-    public Task<LicenseResult> StartTrialAsync(string email) => service.StartTrialAsync(email);
-    public Task<LicenseResult> ActivateAsync(string key) => service.ActivateAsync(key);
+    public Task<LicenseResult> StartTrialAsync(string email) => service.SignedAsync("v1/trial", new() { ["email"] = email.Trim() });
+    public Task<LicenseResult> ActivateAsync(string key) => service.SignedAsync("v1/activate", new() { ["licenseKey"] = key.Trim() });
     public Task<LicenseResult> RefreshAsync() => CheckInAsync();
     public Task<LicenseResult> DeactivateAsync() => service.DeactivateAsync();
-    public Task<LicenseResult> CheckInAsync(bool take = false) => service.CheckInAsync(take, user, lastSave);
+    /// <summary>Confirms the license (or takes the seat back, <paramref name="take"/>), with who is signed in and the last save.</summary>
+    public Task<LicenseResult> CheckInAsync(bool take = false) =>
+        service.SignedAsync("v1/checkin", new() { ["take"] = take, ["user"] = user, ["lastSave"] = lastSave });
     public Task<LicenseResult> CancelAsync(string reason) => service.SignedAsync("v1/cancel", new() { ["reason"] = reason });
     public Task<LicenseResult> ResumeAsync() => service.SignedAsync("v1/resume", null);
     public Task<LicenseResult> JoinTeamAsync(string code) => service.SignedAsync("v1/team/join", new() { ["code"] = code.Trim() });

@@ -16,38 +16,24 @@ public sealed class LicenseService
 {
     private const string OfflineText = "Can't reach the LORRAZO license server right now. Check the internet connection and try again.";
 
+    private readonly LicenseOptions options;
     private readonly HttpClient http;
     private readonly LicenseVerifier verifier;
     private readonly object gate = new();
 
     public LicenseService(LicenseOptions options, HttpClient http)
     {
-        Options = options;
+        this.options = options;
         this.http = http;
         verifier = new LicenseVerifier(options.PublicKeySpki);
         Status = Load();
     }
 
-    public LicenseOptions Options { get; }
-
     /// <summary>The verified status this computer holds, or null (not registered).</summary>
     public LicenseStatus? Status { get; private set; }
 
     /// <summary>What the status means now (<see cref="LicensePolicy.Evaluate"/>).</summary>
-    public LicenseView Current => LicensePolicy.Evaluate(Status, DateTimeOffset.UtcNow, Options);
-
-    /// <summary>Reads the stored status again from disk.</summary>
-    public void Reload() => Status = Load();
-
-    public Task<LicenseResult> StartTrialAsync(string email) =>
-        SignedAsync("v1/trial", new() { ["email"] = email.Trim() });
-
-    public Task<LicenseResult> ActivateAsync(string key) =>
-        SignedAsync("v1/activate", new() { ["licenseKey"] = key.Trim() });
-
-    /// <summary>Confirms the license (or takes the seat back, <paramref name="take"/>), with who is signed in and the last save.</summary>
-    public Task<LicenseResult> CheckInAsync(bool take, string? user, LastSave? lastSave) =>
-        SignedAsync("v1/checkin", new() { ["take"] = take, ["user"] = user, ["lastSave"] = lastSave });
+    public LicenseView Current => LicensePolicy.Evaluate(Status, DateTimeOffset.UtcNow, options);
 
     /// <summary>Frees this computer's activation; the stored status goes with it.</summary>
     public async Task<LicenseResult> DeactivateAsync()
@@ -57,7 +43,7 @@ public sealed class LicenseService
         lock (gate)
         {
             Status = null;
-            try { File.Delete(Options.StorePath); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+            try { File.Delete(options.StorePath); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
         return LicenseResult.Success;
     }
@@ -75,8 +61,8 @@ public sealed class LicenseService
     {
         var r = await PostAsync(route, body);
         if (!r.Ok) return new LicenseResult(false, r.ErrorCode, r.Message);
-        var env = r.Data is { ValueKind: JsonValueKind.Object } d && d.TryGetProperty("license", out var l) ? l : r.Data;
-        if (env is not { ValueKind: JsonValueKind.Object } e || Verified(Str(e, "payload"), Str(e, "sig")) is not { } s)
+        var e = r.Data ?? default;
+        if (Verified(Str(e, "payload"), Str(e, "sig")) is not { } s)
         {
             return new LicenseResult(false, "bad_signature", "The license server's answer could not be verified, so it was not used.");
         }
@@ -95,7 +81,7 @@ public sealed class LicenseService
         };
         try
         {
-            using var resp = await http.PostAsJsonAsync(new Uri(Options.ServerUrl, route), full);
+            using var resp = await http.PostAsJsonAsync(new Uri(options.ServerUrl, route), full);
             JsonElement j;
             try { j = await resp.Content.ReadFromJsonAsync<JsonElement>(); }
             catch (JsonException) { j = default; }
@@ -118,8 +104,8 @@ public sealed class LicenseService
     {
         try
         {
-            if (!File.Exists(Options.StorePath)) return null;
-            using var doc = JsonDocument.Parse(File.ReadAllText(Options.StorePath));
+            if (!File.Exists(options.StorePath)) return null;
+            using var doc = JsonDocument.Parse(File.ReadAllText(options.StorePath));
             return Verified(Str(doc.RootElement, "payload"), Str(doc.RootElement, "sig"));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return null; }
@@ -132,10 +118,10 @@ public sealed class LicenseService
             Status = s;
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(Options.StorePath))!);
-                var tmp = Options.StorePath + ".tmp";
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(options.StorePath))!);
+                var tmp = options.StorePath + ".tmp";
                 File.WriteAllText(tmp, signed);
-                File.Move(tmp, Options.StorePath, overwrite: true);
+                File.Move(tmp, options.StorePath, overwrite: true);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { } // kept for this run
         }

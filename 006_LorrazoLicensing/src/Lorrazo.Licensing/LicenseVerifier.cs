@@ -19,7 +19,7 @@ public sealed class LicenseVerifier
     };
 
     /// <summary>A signed update list older than this is refused (a replayed old list can't hold updates back).</summary>
-    public static readonly TimeSpan UpdateMaxAge = TimeSpan.FromDays(30);
+    private static readonly TimeSpan UpdateMaxAge = TimeSpan.FromDays(30);
 
     private readonly byte[] spki;
 
@@ -31,7 +31,7 @@ public sealed class LicenseVerifier
     }
 
     /// <summary>The signed JSON bytes, or null when the payload or signature is missing, malformed or wrong.</summary>
-    public byte[]? Verify(string? payload, string? sig)
+    private byte[]? Verify(string? payload, string? sig)
     {
         if (string.IsNullOrEmpty(payload) || string.IsNullOrEmpty(sig)) return null;
         try

@@ -3,33 +3,31 @@ namespace Lorrazo.Licensing;
 /// <summary>
 /// Sends a request for the license server to <see cref="LicenseOptions.FallbackUrl"/>, same path,
 /// when <see cref="LicenseOptions.ServerUrl"/> can't be reached (no connection, or no answer within
-/// <see cref="AttemptTimeout"/>). An answer from the main server, even an error, is final; requests
-/// for any other host pass straight through.
+/// the attempt timeout). An answer from the main server, even an error, is final; requests for any
+/// other host pass straight through.
 /// </summary>
 public sealed class ServerFallbackHandler : DelegatingHandler
 {
     private readonly string main;
     private readonly Uri? fallback;
+    private readonly TimeSpan attemptTimeout;
 
-    /// <summary>How long the main server gets before the fallback is asked.</summary>
-    public TimeSpan AttemptTimeout { get; init; } = TimeSpan.FromSeconds(8);
+    /// <summary>Falls back between the production addresses; the main server gets 8 seconds.</summary>
+    public ServerFallbackHandler(HttpMessageHandler inner) : this(inner, LicenseOptions.Production(), TimeSpan.FromSeconds(8)) { }
 
-    /// <summary>Falls back between the production addresses.</summary>
-    public ServerFallbackHandler(HttpMessageHandler inner) : this(inner, LicenseOptions.Production()) { }
-
-    /// <summary>Falls back between <paramref name="options"/>' addresses.</summary>
-    public ServerFallbackHandler(HttpMessageHandler inner, LicenseOptions options) : base(inner)
+    private ServerFallbackHandler(HttpMessageHandler inner, LicenseOptions options, TimeSpan attemptTimeout) : base(inner)
     {
-        main = Slash(options.ServerUrl).AbsoluteUri;
-        fallback = options.FallbackUrl is { } f ? Slash(f) : null;
+        main = options.ServerUrl.AbsoluteUri;
+        fallback = options.FallbackUrl;
+        this.attemptTimeout = attemptTimeout;
     }
 
     /// <summary>A client for the production license server; each address gets <paramref name="timeout"/>.</summary>
     public static HttpClient Client(TimeSpan timeout) => Client(timeout, LicenseOptions.Production());
 
-    /// <summary>A client for <paramref name="options"/>' server; each address gets <paramref name="timeout"/>.</summary>
+    /// <summary>A client for <paramref name="options"/>' server (tests point it at a loopback stand-in).</summary>
     public static HttpClient Client(TimeSpan timeout, LicenseOptions options) =>
-        new(new ServerFallbackHandler(new HttpClientHandler(), options) { AttemptTimeout = timeout })
+        new(new ServerFallbackHandler(new HttpClientHandler(), options, timeout))
         {
             Timeout = timeout * 2 + TimeSpan.FromSeconds(1),
         };
@@ -45,7 +43,7 @@ public sealed class ServerFallbackHandler : DelegatingHandler
 
         using (var attempt = CancellationTokenSource.CreateLinkedTokenSource(ct))
         {
-            attempt.CancelAfter(AttemptTimeout);
+            attempt.CancelAfter(attemptTimeout);
             try { return await base.SendAsync(request, attempt.Token); }
             catch (HttpRequestException) when (!ct.IsCancellationRequested) { }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
@@ -53,6 +51,4 @@ public sealed class ServerFallbackHandler : DelegatingHandler
         request.RequestUri = new Uri(fallback, uri[main.Length..]);
         return await base.SendAsync(request, ct);
     }
-
-    private static Uri Slash(Uri u) => u.AbsoluteUri.EndsWith('/') ? u : new Uri(u.AbsoluteUri + "/");
 }
