@@ -42,6 +42,21 @@ public sealed class ServerJobsTests : IDisposable
 
     private static void Refused(JsonElement reply) => Assert.Equal(RefusingLicenseServer.Message, TestApp.Error(reply));
 
+    // ---------------------------------------------------------- data lock and support (job 17)
+
+    [Fact]
+    public async Task Support_reports_and_a_message_to_LORRAZO_are_refused_and_Quick_Assist_opens()
+    {
+        using var app = await TestApp.SignedIn();
+        app.UseLicence(server.Url);
+
+        Assert.Contains("QuickBooks sync log", TestApp.Error(await app.Reply("lock.supportSend", new { kind = "qbo", log = true })));
+        Assert.Equal("Pick what to send.", TestApp.Error(await app.Reply("lock.supportSend", new { kind = "other" })));
+        Refused(await app.Reply("contact.send", new { message = "Please call me", phone = "555-0100" }));
+        await app.Call("support.quickAssist");
+        Assert.Contains("ms-quick-assist:", app.Ui.Opened);
+    }
+
     // ---------------------------------------------------------- licence and team (job 18)
 
     [Fact]

@@ -77,6 +77,7 @@ public sealed partial class ApiHost
                 return await HubCall(method, a);
             case "rateme":
             case "refer":
+            case "contact":
                 return await FeedbackCall(method, a);
 
             // Handlers that refuse a method they don't know.

@@ -23,6 +23,10 @@ public sealed partial class ApiHost
                 var r=await Gateway.FeedbackAsync("contact",new(){["username"]=Me.Username,["phone"]=S(a,"phone")});
                 return Reply(r,false);
             }
+            case "contact.send":{
+                var r=await Gateway.FeedbackAsync("contact",new(){["username"]=Me.Username,["phone"]=S(a,"phone"),["message"]=S(a,"message")});
+                return Reply(r,false);
+            }
             case "rateme.click":
                 if(core.License!=null)try{await core.License.FeedbackAsync("click",new(){["site"]=S(a,"site")}).WaitAsync(TimeSpan.FromSeconds(5));}catch(Exception ex){Log.Debug(ex,"Review click");}
                 return true;
