@@ -74,30 +74,16 @@ public sealed partial class ApiHost
     /// exports and imports, then the signed-in user's estimates in the period.</summary>
     private List<XSheet> ExportSheets(DateTime? from, DateTime? to)
     {
-        var head = new List<string> { "Company", "Type / Trade", "Address", "City / State / Zip", "Phone", "Website",
-            "Contact", "Title", "Office", "Mobile", "Email", "Main contact", "Notes" };
-        var text = head.Select(_ => "text").ToList();
-        static List<object> Row(params object?[] c) => c.Cast<object>().ToList();
-        List<List<object>> Companies(string kind) => core.Companies.All(kind)
-            .SelectMany(c => (c.Contacts.Count > 0 ? c.Contacts : [new CompanyContact()]).Select(ct => Row(
-                c.Company, c.Type, c.Address, c.City, c.Phone, c.Website,
-                ct.Name, ct.Title, ct.Office, ct.Mobile, ct.Email, ct.Main ? "Yes" : "", string.Join(" | ", c.Notes))))
-            .ToList();
-        var subs = core.Subs.All()
-            .SelectMany(s => (s.Contacts.Count > 0 ? s.Contacts : [new CompanyContact { Name = s.Contact, Email = s.Email, Main = true }])
-                .Select(c => Row(s.Company, s.Trade, s.Address, s.City, s.Phone, s.Website,
-                    c.Name, c.Title, c.Office, c.Mobile, c.Email, c.Main ? "Yes" : "", string.Join(" | ", s.Notes))))
-            .ToList();
-
+        var text = CiHead.Select(_ => "text").ToList();
         var window = new DateWindow { from = from, to = to };
         var bids = core.Estimates.AllFor(Me.Id).Where(window.Contains).OrderBy(e => e.BidDueDate ?? e.CreatedAt).ToList();
         var period = from == null ? "all dates" : $"{D(from)} to {D(to?.AddDays(-1))}";
 
         return new List<XSheet>
         {
-            new("gcs", "General Contractors", "General Contractors (Client Info)", head, text, Companies("gc")),
-            new("subs", "Sub-contractors", "Sub-contractors (Sub Library)", head, text, subs),
-            new("others", "Other companies", "Other companies (Client Info)", head, text, Companies("other")),
+            new("gcs", "General Contractors", "General Contractors (Client Info)", CiHead, text, CiRows("gc")),
+            new("subs", "Sub-contractors", "Sub-contractors (Sub Library)", CiHead, text, CiRows("sub")),
+            new("others", "Other companies", "Other companies (Client Info)", CiHead, text, CiRows("other")),
             EstimatesSheet(bids, "My estimates, " + period),
         };
     }

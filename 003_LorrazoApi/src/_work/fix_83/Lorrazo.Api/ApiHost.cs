@@ -185,8 +185,20 @@ public sealed partial class ApiHost
         void row(params object?[] c) => sb.AppendLine(
             string.Join(',', c.Select(v => CsvIo.Q(v?.ToString() ?? "").Replace("\n", " ").Replace("\r", "")))
             .Replace("\r\n", "\n").Replace("\n", "\r\n"));
-        row("Company", "Type / Trade", "Address", "City / State / Zip", "Phone", "Website",
-            "Contact", "Title", "Office", "Mobile", "Email", "Main contact", "Notes");
+        row(CiHead.ToArray());
+        foreach (var r in CiRows(kind)) row(r.ToArray());
+        File.WriteAllText(file, sb.ToString(), new UTF8Encoding(true));
+        return file;
+    }
+
+    private static readonly List<string> CiHead = ["Company", "Type / Trade", "Address", "City / State / Zip", "Phone", "Website",
+            "Contact", "Title", "Office", "Mobile", "Email", "Main contact", "Notes"];
+
+    /// <summary>A Client Info list (gc, sub, other) as rows under <see cref="CiHead"/>: one row per contact.</summary>
+    private List<List<object>> CiRows(string kind)
+    {
+        var rows = new List<List<object>>();
+        void row(params object?[] c) => rows.Add(c.Select(v => v ?? "").ToList());
         if (kind == "sub")
             foreach (var s in core.Subs.All())
                 foreach (var c in s.Contacts.Count > 0 ? s.Contacts : [new CompanyContact { Name = s.Contact, Email = s.Email, Main = true }])
@@ -197,8 +209,7 @@ public sealed partial class ApiHost
                 foreach (var ct in c.Contacts.Count > 0 ? c.Contacts : [new CompanyContact()])
                     row(c.Company, c.Type, c.Address, c.City, c.Phone, c.Website,
                         ct.Name, ct.Title, ct.Office, ct.Mobile, ct.Email, ct.Main ? "Yes" : "", string.Join(" | ", c.Notes));
-        File.WriteAllText(file, sb.ToString(), new UTF8Encoding(true));
-        return file;
+        return rows;
     }
 
     private object? CiImport(string kind)
