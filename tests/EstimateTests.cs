@@ -91,6 +91,10 @@ public sealed class EstimateTests : IAsyncLifetime
         Assert.Equal(700m, row.GetProperty("award").GetDecimal());
         Assert.Equal("Draft", after.GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("id").GetGuid() == first.Id).GetProperty("status").GetString());
         Assert.Equal(second.Id, after.GetProperty("outcomes").EnumerateArray().Single().GetProperty("id").GetGuid());
+
+        // The open bid, not the won one, stays on the bid calendar and the follow-up list.
+        Assert.Equal(first.Id, (await Call("job.calBids")).EnumerateArray().Single().GetProperty("id").GetGuid());
+        Assert.Equal(first.Id, (await Call("bb.followUps")).GetProperty("bids").EnumerateArray().Single().GetProperty("id").GetGuid());
     }
 
     [Fact]

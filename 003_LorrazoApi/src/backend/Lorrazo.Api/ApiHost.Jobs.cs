@@ -78,6 +78,7 @@ public sealed partial class ApiHost
         }))(),
         "job.mailReady" => core.MailConfigured,
         "job.walks" => JobWalks(S(a, "from"), S(a, "to")),
+        "job.calBids" => CalBids(),
         _ => throw new UserError("Unknown action: " + method),
     };
 

@@ -15,6 +15,7 @@ public sealed partial class ApiHost
     #region Sales flow — pull the board, keep GCs, push a bid out to estimating
     private object BidBoardCall(string method, JsonElement a) => method switch
     {
+        "bb.followUps" => BidFuMine(),
         "bb.list" => ((Func<object>)(() =>
         {
             var me = BbMe;
