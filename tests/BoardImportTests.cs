@@ -106,7 +106,7 @@ public sealed class BoardImportTests
             col.Item().Text("INVITATION TO BID");
             col.Item().Text("Project Name: Maple Court Clinic");
             col.Item().Text("General Contractor: Hollis Construction");
-            col.Item().Text("Bids Due: June 8, 2030 at 2:00 PM");
+            col.Item().Text("Bids Due: September 17, 2030 at 2:00 PM");
             col.Item().Text("Section 09 65 13 Resilient base");
         }))).GeneratePdf();
         var token = await Drop(app, "Invitation to Bid.pdf", pdf);
@@ -114,7 +114,7 @@ public sealed class BoardImportTests
         var fields = (await app.Call("bb.readPdf", new { token })).GetProperty("fields");
 
         Assert.Equal("Maple Court Clinic", fields.GetProperty("project").GetString());
-        Assert.Equal("2030-06-08", fields.GetProperty("bidDue").GetString());
+        Assert.Equal("2030-09-17", fields.GetProperty("bidDue").GetString());
         Assert.Equal("2:00 PM", fields.GetProperty("bidDueTime").GetString());
         Assert.Equal("Hollis Construction", fields.GetProperty("company").GetString());
     }

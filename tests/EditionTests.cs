@@ -189,6 +189,20 @@ public sealed class EditionTests : IDisposable
         var perGp = commission.GetProperty("columns").EnumerateArray().Single(c => c.GetProperty("system").GetString() == "PerOverallGrossProfit");
         Assert.Equal(10m, perGp.GetProperty("salesmanPct").GetDecimal());
 
+        // Gross profit is the legs' own profit (48,500 at 22%, 6,200 at 18%, 9,000 at 25%, 1,800 at 22% margin),
+        // and the Shop Cut nets it less the shop's 10% of the whole job; one sheet at 25% markup on 11,000 makes 2,750.
+        await app.Call("sl.bid", new
+        {
+            id = bidId, sub = "$48,500", profit = "22%", mode = "Margin", com = new { shopCut = 10 },
+            cos = new[] { new { kind = "CO", amount = 6200, pct = 18 }, new { kind = "CO", amount = 9000, pct = 25 }, new { kind = "CO", amount = 1800, pct = 22 } },
+        });
+        var shop = (await app.Call("est.open", new { id = bidId })).GetProperty("commission").GetProperty("columns")
+            .EnumerateArray().Single(c => c.GetProperty("system").GetString() == "ShopCut");
+        Assert.Equal(14432m, shop.GetProperty("grossProfit").GetDecimal());
+        Assert.Equal(14432m - 6550m, shop.GetProperty("netProfit").GetDecimal());
+        await app.Call("sl.bid", new { id = bidId, sub = "$13,750", profit = "25%", mode = "Markup", cos = Array.Empty<object>() });
+        Assert.Equal(2750m, (await app.Call("est.open", new { id = bidId })).GetProperty("commission").GetProperty("used").GetProperty("grossProfit").GetDecimal());
+
         Assert.Equal("Type the profit % as a number, for example 22.",
             TestApp.Error(await app.Reply("sl.bid", new { id = bidId, profit = "lots" })));
     }

@@ -108,6 +108,12 @@ public sealed class EstimateTests : IAsyncLifetime
 
         var d = await NewWithTwoLines("Template source");
         var id = (await Call("tpl.save", new { doc = Sent(d), name = "Two floors" })).GetProperty("id").GetString();
+        // Its exported file imports again, beside it under a new name.
+        var file = Path.Combine(app.Dir, "Two floors.cfetemplate");
+        app.Ui.SavePaths.Enqueue(file);
+        await Call("tpl.export", new { id });
+        app.Ui.PickedFiles.Enqueue(file);
+        Assert.Equal("Two floors (2)", (await Call("tpl.import")).GetProperty("name").GetString());
 
         var fresh = DocOf(await Call("tpl.copy", new { id }));
         Assert.NotEqual(d.Id, fresh.Id);
@@ -139,5 +145,12 @@ public sealed class EstimateTests : IAsyncLifetime
         Assert.Equal(Lines(d), Lines(doc));
         Assert.Equal(Expected, Proposal(back));
         Assert.Equal(1, (await Call("dash.list", new { query = new { } })).GetProperty("total").GetInt32());
+
+        // Its CSV brought in again is a new bid: the first keeps its number and its saved file.
+        var csv = Path.Combine(app.Dir, "round-trip.csv");
+        app.Ui.SavePaths.Enqueue(csv);
+        await Call("est.exportCsv", new { doc = Sent(doc) });
+        Assert.NotEqual(d.Header.BidNumber, DocOf(await Call("est.importPath", new { path = csv })).Header.BidNumber);
+        Assert.Equal(d.Id, app.Core.LoadLorrazo(app.Core.LorrazoPath(app.Core.Estimates.Load(d.Id)!)).Id);
     }
 }

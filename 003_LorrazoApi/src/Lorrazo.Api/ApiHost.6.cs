@@ -174,7 +174,7 @@ public sealed partial class ApiHost
                     prefs = AppPaths.SalesDemo
                         ? SdPrefs(core.Settings.Get(SlKey, Me.Id))
                         : core.Settings.Get(SlKey, Me.Id),
-                    demo = AppPaths.Sales,
+                    demo = AppPaths.SalesDemo,
                     machine = Environment.MachineName,
                     link = SlLink(),
                 };

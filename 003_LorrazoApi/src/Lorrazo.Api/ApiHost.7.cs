@@ -19,7 +19,7 @@ public sealed partial class ApiHost
         if (rec is null) return;
         if (rec.InvAt is not null && Later(rec.InvAt, invAt) > 0)
         {
-            var data = job["data"] as JsonObject ?? (JsonObject)(job["data"] = new JsonObject());
+            var data = job["values"] as JsonObject ?? (JsonObject)(job["values"] = new JsonObject());
             data["inv.list"] = rec.Inv;
         }
         if (rec.PayAt is not null && Later(rec.PayAt, payAt) > 0)
@@ -130,7 +130,7 @@ public sealed partial class ApiHost
             cur = TeamJob(id, snap);      // re-read so the echo is the whole, merged book
             list = JsonSerializer.Deserialize<List<Payment>>(cur["payments"]?.ToJsonString() ?? "[]", Json) ?? [];
         }
-        var award = (decimal?)cur["award"] ?? 0m;
+        var award = (decimal?)cur["amount"] ?? 0m;
         var paid  = list.Sum(p => p.Amount);
         return new { id, bid = (string?)cur["bid"], project = (string?)cur["project"], gc = (string?)cur["gc"],
                      salesman = (string?)cur["salesman"], status = "Won",

@@ -70,7 +70,7 @@ public sealed partial class ApiHost
         var file = ui.SaveFile("Export Sample Template", "BidWise sample template (*.cfetemplate)|*.cfetemplate",
             (baseName.Length > 0 ? baseName : "Template") + ".cfetemplate", core.UserDir("Exports"));
         if (file is null) return null;
-        File.WriteAllText(file, JsonSerializer.Serialize(new { v = 1, name = info.Name, fields = Lorrazo.Contracts.FieldMap.ToFields(TemplateDoc(id)) }, Json));
+        File.WriteAllText(file, JsonSerializer.Serialize(new { lorrazoTemplate = 1, name = info.Name, fields = Lorrazo.Contracts.FieldMap.ToFields(TemplateDoc(id)) }, Json));
         return file;
     }
 

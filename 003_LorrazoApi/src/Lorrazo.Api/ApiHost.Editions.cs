@@ -27,8 +27,7 @@ public sealed partial class ApiHost
             case "set":
             {
                 NeedBoardEdit();
-                if (st.Hash.Length > 0 && !Passwords.Verify(S(a, "old"), st.Hash))
-                    throw new UserError("The current commission password is not right.");
+                if (st.Hash.Length > 0) SlkCheck(st, S(a, "old"), now);
                 var pw = S(a, "password");
                 if (pw != S(a, "confirm")) throw new UserError("The two passwords are not the same.");
                 var minutes = Arg<int>(a, "minutes");
@@ -48,32 +47,15 @@ public sealed partial class ApiHost
             case "open":
             {
                 if (!st.On) return SlkView(st);
-                if (SlkWaiting(st, now) is { } until)
-                    throw new UserError($"Too many wrong passwords. Try again after {until:h:mm tt}.");
-                if (Passwords.Verify(S(a, "password"), st.Hash))
-                {
-                    st.Tries = 0;
-                    SlkOpenUntil[me.Id] = now.AddMinutes(st.Minutes);
-                    // He remembered it: a reset he asked for is dropped.
-                    if (SlkReset.TryGetValue(me.Id, out var asked) && !asked.Abandoned)
-                        SlkReset[me.Id] = asked with { Abandoned = true };
-                    SlkNote(st, "Opened the commission");
-                    SlkSave(st);
-                    return SlkView(st);
-                }
-                st.Tries++;
-                var waits = st.Tries >= SlkTries;
-                var left = SlkTries - st.Tries;
-                if (waits)
-                {
-                    st.Tries = 0;
-                    st.WaitUntil = now.Add(SlkWait).ToString("s", CultureInfo.InvariantCulture);
-                }
-                SlkNote(st, waits ? $"{SlkTries} wrong passwords: the commission waits {SlkWait.TotalMinutes:0} minutes" : "Wrong commission password");
+                SlkCheck(st, S(a, "password"), now);
+                st.Tries = 0;
+                SlkOpenUntil[me.Id] = now.AddMinutes(st.Minutes);
+                // He remembered it: a reset he asked for is dropped.
+                if (SlkReset.TryGetValue(me.Id, out var asked) && !asked.Abandoned)
+                    SlkReset[me.Id] = asked with { Abandoned = true };
+                SlkNote(st, "Opened the commission");
                 SlkSave(st);
-                throw new UserError(waits
-                    ? $"{SlkTries} wrong passwords. The commission stays locked until {now.Add(SlkWait):h:mm tt}."
-                    : $"The commission password is not right. {left} {(left == 1 ? "try" : "tries")} left.");
+                return SlkView(st);
             }
 
             case "close":
@@ -83,8 +65,7 @@ public sealed partial class ApiHost
             case "off":
             {
                 NeedBoardEdit();
-                if (st.On && !SlkIsOpen(me.Id, now) && !Passwords.Verify(S(a, "password"), st.Hash))
-                    throw new UserError("The commission password is not right.");
+                if (st.On && !SlkIsOpen(me.Id, now)) SlkCheck(st, S(a, "password"), now);
                 st.On = false;
                 st.Hash = "";
                 st.Tries = 0;
@@ -155,6 +136,28 @@ public sealed partial class ApiHost
             SlkNote(st, SdLockedQuote + ": commission locked with the demo password");
         }
         return st;
+    }
+
+    /// <summary>The wait, then the password: a wrong one counts toward <see cref="SlkTries"/>, is noted, and is
+    /// the person's error.</summary>
+    private void SlkCheck(SlkState st, string password, DateTime now)
+    {
+        if (SlkWaiting(st, now) is { } until)
+            throw new UserError($"Too many wrong passwords. Try again after {until:h:mm tt}.");
+        if (Passwords.Verify(password, st.Hash)) return;
+        st.Tries++;
+        var waits = st.Tries >= SlkTries;
+        var left = SlkTries - st.Tries;
+        if (waits)
+        {
+            st.Tries = 0;
+            st.WaitUntil = now.Add(SlkWait).ToString("s", CultureInfo.InvariantCulture);
+        }
+        SlkNote(st, waits ? $"{SlkTries} wrong passwords: the commission waits {SlkWait.TotalMinutes:0} minutes" : "Wrong commission password");
+        SlkSave(st);
+        throw new UserError(waits
+            ? $"{SlkTries} wrong passwords. The commission stays locked until {now.Add(SlkWait):h:mm tt}."
+            : $"The commission password is not right. {left} {(left == 1 ? "try" : "tries")} left.");
     }
 
     private void SlkSave(SlkState st) => core.Settings.Set(SlkKey, JsonSerializer.Serialize(st), Me.Id);

@@ -298,7 +298,8 @@ public sealed partial class ApiHost
             throw new UserError(file + " could not be read: " + e.Message);
         }
         doc.IsSample = false;
-        if (core.Estimates.Row(doc.Id) is not null || string.IsNullOrWhiteSpace(doc.Header.BidNumber)) CopyAsNew(doc);
+        if (core.Estimates.Row(doc.Id) is not null || string.IsNullOrWhiteSpace(doc.Header.BidNumber)
+            || core.Db.Estimates.Any(e => e.OwnerId == Me.Id && e.BidNumber == doc.Header.BidNumber)) CopyAsNew(doc);
         AppCore.Pad(doc);
         Save(doc, "Imported from " + file);
         return Out(doc);

@@ -156,6 +156,7 @@ public sealed partial class ApiHost
             foreach (var c in add)
                 if (!have.Any(h => Same(h.Email ?? "", c.Email ?? "") || Same(h.Name ?? "", c.Name ?? "")))
                 {
+                    c.Main &= !have.Any(h => h.Main);
                     have.Add(c);
                     any = true;
                 }
@@ -223,7 +224,7 @@ public sealed partial class ApiHost
     object CiFromEstimates()
     {
         var est = LiveEstimates().Where(e => !string.IsNullOrWhiteSpace(e.GcName)).ToList();
-        var f = core.Estimates.Fields(est.Select(e => e.Id), "gc.phone", "gc.email");
+        var f = core.Estimates.Fields(est.Select(e => e.Id), "gc.contact", "gc.phone", "gc.email");
         var known = core.Companies.All("gc").Select(c => c.Company.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
         int added = 0, skipped = 0;
         foreach (var g in est.GroupBy(e => e.GcName!.Trim(), StringComparer.OrdinalIgnoreCase))
@@ -232,7 +233,7 @@ public sealed partial class ApiHost
             var c = new ClientCompany { Kind = "gc", Company = g.First().GcName!.Trim() };
             foreach (var e in g.OrderByDescending(e => e.UpdatedAt))
             {
-                var name = e.GcContact?.Trim() is { Length: > 0 } n ? n : null;
+                var name = FieldOf(f, e.Id, "gc.contact");
                 var email = FieldOf(f, e.Id, "gc.email");
                 var phone = FieldOf(f, e.Id, "gc.phone");
                 c.Phone ??= phone;

@@ -227,10 +227,10 @@ public static class BidInvite {
         var inv = CultureInfo.InvariantCulture;
         string[] full = { "MMMM d yyyy", "MMM d yyyy", "MMMM dd yyyy", "MMM dd yyyy", "M/d/yyyy", "M/d/yy",
                           "MM/dd/yyyy", "yyyy-MM-dd", "Sept d yyyy" };
-        if (DateTime.TryParseExact(c.Replace("Sept", "Sep"), full, inv, DateTimeStyles.AllowWhiteSpaces, out var d))
+        if (DateTime.TryParseExact(Regex.Replace(c, @"\bSept\b", "Sep"), full, inv, DateTimeStyles.AllowWhiteSpaces, out var d))
             return d;
         string[] norm = { "MMMM d", "MMM d", "M/d" };
-        if (DateTime.TryParseExact(c.Replace("Sept", "Sep"), norm, inv, DateTimeStyles.AllowWhiteSpaces, out var e))
+        if (DateTime.TryParseExact(Regex.Replace(c, @"\bSept\b", "Sep"), norm, inv, DateTimeStyles.AllowWhiteSpaces, out var e))
         {
             var withYear = new DateTime(now.Year, e.Month, e.Day);
             // A month and day more than two months past means next year.

@@ -14,9 +14,8 @@ public static class SalesCommission
             var den = legs.Sum(x => x.A);
             return den == 0 ? null : legs.Sum(x => x.A * x.P) / den;
         }
-        var low = legs.Where(x => x.P < 1m).ToList();
-        var baseSum = low.Sum(x => x.A / (1m - x.P));
-        return baseSum == 0 ? null : low.Sum(x => x.A * x.P / (1m - x.P)) / baseSum;
+        var baseSum = legs.Sum(x => x.A / (1m + x.P));
+        return baseSum == 0 ? null : legs.Sum(x => x.A * x.P / (1m + x.P)) / baseSum;
     }
 
     public static decimal TierPoints(decimal profitPct, CommissionSettings s)
@@ -35,7 +34,7 @@ public static class SalesCommission
         decimal? pct = ProfitAtClose(jobCost, jobProfitPct, cos, s.ProfitType);
         decimal? gross = pct == null
             ? null
-            : Math.Round(s.ProfitType == ProfitMode.Markup
+            : Math.Round(s.ProfitType == ProfitMode.Margin
                 ? jobTotal * pct.Value
                 : jobTotal * pct.Value / (1m + pct.Value), 0, MidpointRounding.AwayFromZero);
         decimal jobPct = (jobProfitPct ?? 0m) * 100m;
@@ -48,7 +47,7 @@ public static class SalesCommission
         decimal? pog   = gross == null ? null : gross * s.PerGrossProfitPct / 100m;
 
         decimal shopTake = jobCost * s.ShopCutPct / 100m + cos.Sum(c => c.Amount * s.ShopCutPct / 100m);
-        decimal? net     = gross == null ? null : gross - jobCost * s.ShopCutPct / 100m;
+        decimal? net     = gross == null ? null : gross - shopTake;
         decimal? split   = net == null ? null : net * s.ShopSplitPct / 100m;
 
         return new()

@@ -160,6 +160,8 @@ public sealed partial class ApiHost
                 Log.Warning(ex, "Reading a PDF bid invite");
                 throw new UserError("This PDF could not be read. It may be a scan; type the boxes instead.");
             }
+            if (string.IsNullOrWhiteSpace(text))
+                throw new UserError("This PDF could not be read. It may be a scan; type the boxes instead.");
             if (text.Length > 200000)
                 text = text[..200000];
             return new { fields = BidInvite.Parse(null, null, null, text.Replace('\f', '\n'), null), length = text.Length };
