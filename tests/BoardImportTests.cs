@@ -141,6 +141,11 @@ public sealed class BoardImportTests
         Assert.Equal("Carpet tile", ready.GetProperty("pack").GetProperty("rows")[0].GetProperty("description").GetString());
         Assert.Contains("\"lines\":12", ready.GetProperty("revision").GetString());
         Assert.Equal(JsonValueKind.Null, ready.GetProperty("appliedRevision").ValueKind);
+        // Set up in the Estimate Quote, then taken back out (Undo): the delivery goes with it.
+        await app.Call("bb.applied", new { id, applied = true });
+        Assert.Equal(JsonValueKind.String, (await app.Call("bb.readyPack", new { id })).GetProperty("appliedRevision").ValueKind);
+        await app.Call("bb.applied", new { id, applied = false });
+        Assert.Equal(JsonValueKind.Null, (await app.Call("bb.readyPack", new { id })).ValueKind);
     }
 
     [Fact]

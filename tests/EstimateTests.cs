@@ -125,6 +125,25 @@ public sealed class EstimateTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Man_day_rate_sets_list_and_delete_and_the_company_labor_rates_are_saved()
+    {
+        var file = Path.Combine(app.Dir, "spec.csv");
+        File.WriteAllText(file, ManDayRatesCsv.Export("Spec Supply", [new ManDayRate("Install LVT", 500m, "SF")], false));
+        await Call("rates.import", new { path = file });
+
+        var list = await Call("rates.list", new { set = "Spec Supply" });
+        Assert.Equal("Install LVT", Assert.Single(list.GetProperty("rates").EnumerateArray()).GetProperty("laborDescription").GetString());
+        Assert.Equal([AppCore.StandardRates, "Spec Supply"], list.GetProperty("sets").EnumerateArray().Select(s => s.GetProperty("name").GetString()));
+        Assert.Single((await Call("rates.delete", new { set = "Spec Supply" })).GetProperty("sets").EnumerateArray());
+        Assert.Equal("Standard Rates cannot be deleted.", Error(await app.Reply("rates.delete", new { set = AppCore.StandardRates })));
+
+        await Call("rates.laborSave", new { rates = new Lorrazo.Calc.LaborRates { SubStandard = 72, HoursPerDay = 10 } });
+        var labor = await Call("rates.labor");
+        Assert.Equal(72m, labor.GetProperty("subStandard").GetDecimal());
+        Assert.Equal(10m, labor.GetProperty("hoursPerDay").GetDecimal());
+    }
+
+    [Fact]
     public async Task Estimate_out_to_a_lorrazo_file_and_imported_again_comes_back_the_same()
     {
         var d = DocOf(await Call("est.save", new { doc = Sent(await NewWithTwoLines("Round Trip Dental")) }));

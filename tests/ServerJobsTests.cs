@@ -68,15 +68,18 @@ public sealed class ServerJobsTests : IDisposable
         Refused(await app.Reply("license.trial", new { email = "pat@example.com" }));
         Refused(await app.Reply("license.activate", new { key = "ABCD-EFGH-IJKL-MNOP" }));
         Refused(await app.Reply("license.deactivate"));
+        Refused(await app.Reply("license.refresh"));
+        Refused(await app.Reply("license.supportCode", new { code = "123456" }));
         Refused(await app.Reply("team.get"));
         Refused(await app.Reply("team.invite", new { name = "Sam Ortiz", email = "sam@example.com" }));
+        Refused(await app.Reply("team.cover", new { op = "add", @for = "m-2", cover = new { why = "Surgery", note = "Back May 4" } }));
 
         var lic = await app.Call("license.heartbeat");
         Assert.Equal("Not registered", lic.GetProperty("headline").GetString());
         Assert.False(lic.GetProperty("canEdit").GetBoolean());
         Assert.True(lic.GetProperty("showRegisterScreen").GetBoolean());
         Assert.False(File.Exists(Path.Combine(app.Dir, "license.dat")));
-        foreach (var route in new[] { "trial", "activate", "deactivate", "team/get", "team/invite", "checkin" })
+        foreach (var route in new[] { "trial", "activate", "deactivate", "support-code", "team/get", "team/invite", "team/cover", "checkin" })
             Assert.Contains("POST /v1/" + route, server.Requests);
     }
 

@@ -30,6 +30,13 @@ public sealed partial class ApiHost
             case "license.deactivate":
                 return await LicenseCall(l => l.DeactivateAsync());
 
+            // Checks the licence with the server again, or redeems a code from LORRAZO support.
+            case "license.refresh":
+                return await LicenseCall(l => l.RefreshAsync());
+
+            case "license.supportCode":
+                return await LicenseCall(l => l.RedeemSupportCodeAsync(S(a, "code")));
+
             // Take the seat back from another PC using the same credentials.
             case "license.take":
                 return await LicenseCall(l => l.CheckInAsync(true));
@@ -80,6 +87,17 @@ public sealed partial class ApiHost
                     return new { team = spr.Data, sent = smail == null, mailError = smail, sent_to = SalesMailOut(s.Name, scv.GetString()!) };
                 }
                 return new { team = spr.Data };
+
+            // Covering for an absent teammate: the cover's keys, its why and note sealed for the office; then which
+            // of the absent person's ("for") jobs and bids go to which cover (owners: { jobs, bids }).
+            case "team.cover":
+                var cover = new Dictionary<string, object?>();
+                foreach (var k in CoverArgs)
+                    if (a.TryGetProperty(k, out var cv)) cover[k] = k == "cover" ? Hub.SealCover(cv.Clone()) : cv.Clone();
+                var covered = Reply(await Gateway.TeamAsync("cover", cover), refresh: true);
+                var owners = a.TryGetProperty("owners", out var ov) && ov.ValueKind == JsonValueKind.Object ? ov : default;
+                await Hub.PlanCover(S(a, "coverId"), Arg<string?>(owners, "jobs"), Arg<string?>(owners, "bids"), S(a, "for"), Me);
+                return covered;
 
             // Sends a member a fresh code.
             case "team.resend":

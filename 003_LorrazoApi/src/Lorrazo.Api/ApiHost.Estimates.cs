@@ -167,6 +167,7 @@ public sealed partial class ApiHost
                 NeedEstimateEdit();
                 var r = DashBid(Arg<Guid>(a, "id"));
                 core.Estimates.SetIgnored(r.Id, Arg<bool>(a, "ignored"));
+                Hub.QueueHide(r.Id, Arg<bool>(a, "ignored") ? r.BidNumber : null);
                 return DashList(a);
             }
 
@@ -222,6 +223,32 @@ public sealed partial class ApiHost
                 Log.Information("Man-day rates {Set}: {Count} imported from {File}", set, rates.Count, Path.GetFileName(path));
                 return new { set, count = rates.Count, sets = core.ManDayRateSets() };
             }
+
+            // The sets an estimate picks from (mdr.set), with the rates of the set asked for.
+            case "rates.list":
+            {
+                var set = S(a, "set") is { Length: > 0 } s ? s : AppCore.StandardRates;
+                return new { set, rates = core.ManDayRates(set), sets = core.ManDayRateSets() };
+            }
+
+            case "rates.delete":
+            {
+                NeedEdit();
+                NeedAdmin();
+                try { core.DeleteManDayRateSet(S(a, "set")); }
+                catch (InvalidOperationException e) { throw new UserError(e.Message); }
+                return new { sets = core.ManDayRateSets() };
+            }
+
+            // The company's labour rates (Company Setup).
+            case "rates.labor":
+                return core.CompanyLaborRates();
+
+            case "rates.laborSave":
+                NeedEdit();
+                NeedAdmin();
+                core.SaveCompanyLaborRates(Arg<Lorrazo.Calc.LaborRates>(a, "rates") ?? core.CompanyLaborRates());
+                return core.CompanyLaborRates();
         }
         throw new UserError("Unknown request: " + method);
     }

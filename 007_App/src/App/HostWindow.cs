@@ -69,7 +69,9 @@ public sealed class HostWindow : Window
             id = m.TryGetProperty("id", out var i) ? i.Clone() : default;
             var method = m.GetProperty("method").GetString() ?? "";
             var args = m.TryGetProperty("args", out var a) ? a.GetRawText() : null;
-            reply = await api.CallAsync(method, args);
+            reply = method == "mail.compose"
+                ? JsonSerializer.Serialize(new { opened = await Task.Run(() => Compose(a)) }, ApiHost.Json)
+                : await api.CallAsync(method, args);
         }
         catch (Exception ex)
         {
@@ -78,6 +80,14 @@ public sealed class HostWindow : Window
         }
         var idJson = id.ValueKind == JsonValueKind.Undefined ? "null" : id.GetRawText();
         web.CoreWebView2.PostWebMessageAsJson($$"""{"id":{{idJson}},"reply":{{reply}}}""");
+    }
+
+    /// <summary>"Open in my email program": the page's { to, subject, body, file } in a new mail of the
+    /// person's own mail program; true when one opened (else a mailto: link and the file's folder).</summary>
+    private static bool Compose(JsonElement a)
+    {
+        string? S(string name) => a.ValueKind == JsonValueKind.Object && a.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        return MailClient.Compose(S("to") ?? "", S("subject") ?? "", S("body") ?? "", S("file"));
     }
 
     /// <summary>Calls <paramref name="method"/> now and then every <paramref name="period"/>, while the window is open.</summary>

@@ -85,6 +85,13 @@ public sealed partial class ApiHost
             return Board.AddAddendum(Arg<Guid>(a, "id"), Arg<List<string>>(a, "files") ?? [], BbMe);
         }))(),
         "bb.template" => BidBoard.Template(),
+        // The LORRAZO takeoff set up in the Estimate Quote (applied), or taken back out of it (Undo).
+        "bb.applied" => ((Func<object>)(() =>
+        {
+            NeedBoardEdit();
+            Board.MarkApplied(Arg<Guid>(a, "id"), Arg<bool>(a, "applied"), BbMe);
+            return Board.One(Arg<Guid>(a, "id"));
+        }))(),
 
         "bb.quote" => ((Func<object>)(() =>
         {
