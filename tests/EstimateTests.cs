@@ -146,7 +146,9 @@ public sealed class EstimateTests : IAsyncLifetime
     [Fact]
     public async Task Estimate_out_to_a_lorrazo_file_and_imported_again_comes_back_the_same()
     {
-        var d = DocOf(await Call("est.save", new { doc = Sent(await NewWithTwoLines("Round Trip Dental")) }));
+        var sent = await NewWithTwoLines("Round Trip Dental");
+        sent.Main.ProjectNotes = ["Night work only", "", "Floor prep by others"];
+        var d = DocOf(await Call("est.save", new { doc = Sent(sent) }));
         var file = Path.Combine(app.Dir, "round-trip.lorrazo");
         app.Ui.SavePaths.Enqueue(file);
         Assert.Equal(file, (await Call("est.lorrazoOut", new { doc = Sent(d) })).GetString());
@@ -162,6 +164,7 @@ public sealed class EstimateTests : IAsyncLifetime
         static List<KeyValuePair<string, string>> Lines(EstimateDocument x) =>
             FieldMap.ToFields(x).Where(f => f.Key.StartsWith("line[")).OrderBy(f => f.Key, StringComparer.Ordinal).ToList();
         Assert.Equal(Lines(d), Lines(doc));
+        Assert.Equal(["Night work only", "", "Floor prep by others"], doc.Main.ProjectNotes);
         Assert.Equal(Expected, Proposal(back));
         Assert.Equal(1, (await Call("dash.list", new { query = new { } })).GetProperty("total").GetInt32());
 

@@ -152,7 +152,7 @@ public static class FieldMap
 
         // Project notes — each note is written under its own notes[nn] key
         for (var i = 0; i < s.ProjectNotes.Count; i++)
-            Maybe($"notes[{i + 1:00}]", s.ProjectNotes[i]);
+            f[p + $"notes[{i + 1:00}]"] = s.ProjectNotes[i] ?? "";
     }
 
     // ---------------------------------------------------------------------
