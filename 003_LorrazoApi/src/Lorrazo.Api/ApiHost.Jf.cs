@@ -232,6 +232,7 @@ public sealed partial class ApiHost
     private static void JfMove(JobFolder jf, JfFile f, string folder, string name)
     {
         var was = f.Folder;
+        var wasName = f.Name;
         f.Folder = folder;
         if (f.Kind == "link")
         {
@@ -245,7 +246,7 @@ public sealed partial class ApiHost
         jf.Place(f);
         if (folder != was)
             foreach (var x in jf.Live.Where(x => !x.Current && x.Folder == was && x.Kind != "link"
-                         && JobFolder.SameSheet(x.Name, f.Name)))
+                         && JobFolder.SameSheet(x.Name, wasName)))
                 x.Folder = folder;
     }
 
