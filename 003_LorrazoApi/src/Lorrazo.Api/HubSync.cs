@@ -356,7 +356,7 @@ public sealed partial class HubSync
         if (!on)
         {
             core.Settings.Set("hub.emergencyOff", "1");            // this PC refuses to make it, too
-            if (KeyReady) await Call("emergency", new() { ["on"] = false });
+            await Call("emergency", new() { ["on"] = false });
             core.Settings.Set("hub.emergency", "0");
             return;
         }
