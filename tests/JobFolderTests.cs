@@ -92,6 +92,12 @@ public sealed class JobFolderTests : IAsyncLifetime
         Assert.Empty(Files(list, "bin"));
         Assert.False(File.Exists(binned));
         Assert.False(File.Exists(path));
+
+        // A name that is only a copy word has no sheet of its own, and comes back all the same.
+        var copy = (await app.Call("jf.add", new { id = bid, token = await Upload("Copy.txt", Encoding.UTF8.GetBytes("Second walk."), 1) })).GetProperty("id").GetString()!;
+        await app.Call("jf.delete", new { id = bid, fids = new[] { copy } });
+        await app.Call("jf.restore", new { id = bid, fids = new[] { copy } });
+        Assert.Equal(copy, Assert.Single(Files(await List())).GetProperty("id").GetString());
     }
 
     [Fact]
