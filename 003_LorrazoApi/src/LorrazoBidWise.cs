@@ -103,6 +103,8 @@ public sealed partial class ApiHost
             {
                 var pw = AcctLoad() ?? throw new UserError("No Accounting password is set up yet.");
                 var key = S(a, "key");
+                if (key.Length == 0 && pw.LockedUntil is { } lu && DateTime.TryParse(lu, out var until) && until > DateTime.Now)
+                    throw new UserError("Accounting is locked for 15 minutes after too many wrong tries. Try again later.");
                 var code = S(a, "code");
                 var ok = false;
                 if (key.Length > 0)
@@ -111,6 +113,13 @@ public sealed partial class ApiHost
                     ok = Passwords.Verify(code.Trim(), sent.Item1);
                 if (!ok)
                 {
+                    pw.Tries++;
+                    if (pw.Tries >= 5)
+                    {
+                        pw.LockedUntil = DateTime.Now.Add(AcctLockFor).ToString("s");
+                        pw.Tries = 0;
+                    }
+                    AcctSave(pw);
                     AcctLog("A wrong recovery key or code was typed");
                     throw new UserError(key.Length > 0 ? "That recovery key is not right." : "That code is not right or ran out (15 minutes). Send a new one.");
                 }
