@@ -49,9 +49,10 @@ public sealed record MailProblem(string Reason, params string[] Tips)
                 "Or ask your IT person to allow \"Authenticated SMTP\" for this mailbox.",
             ]);
 
-        if (text.Contains("535") || text.Contains("5.7.3") || text.Contains("5.7.8") ||
+        if (!Chain(e).Any(x => x is AuthenticationException) &&
+            (text.Contains("535") || text.Contains("5.7.3") || text.Contains("5.7.8") ||
             text.Contains("Authentication", StringComparison.OrdinalIgnoreCase) ||
-            text.Contains("authenticat", StringComparison.OrdinalIgnoreCase))
+            text.Contains("authenticat", StringComparison.OrdinalIgnoreCase)))
             return new("The server said the user name or password is wrong (" + Short(text) + ").",
             [
                 "Check the user name is your full email address.",
