@@ -222,6 +222,7 @@ public sealed partial class HubSync
         }
         if (remote == null || remote.Stamp <= jf.Index.Stamp) return false;
 
+        bool failed = false;
         foreach (var f in remote.Files.Where(f => f.Kind != "link"))
         {
             var target = jf.PathOf(f);
@@ -248,9 +249,11 @@ public sealed partial class HubSync
                 catch (UserError ex)
                 {
                     Log.Warning("Job Folder file {Name}: {Why}", f.Name, ex.Message);
+                    failed = true;
                 }
             }
         }
+        if (failed) return false;
         foreach (var gone in jf.Index.Files.Where(x => remote.Files.All(r => r.Id != x.Id) && x.SharedSha != null).ToList())
         {
             var path = jf.PathOf(gone);
