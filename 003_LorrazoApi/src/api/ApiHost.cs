@@ -322,8 +322,8 @@ public sealed partial class ApiHost
             foreach (var pr in se.EnumerateArray())
             {
                 r++;
-                var lab = ws.Cell(r, Math.Min(3, head.Count)); lab.Value = pr[0].GetString();
-                var cost = ws.Cell(r, head.Count);
+                var lab = ws.Cell(r, Math.Max(1, Math.Min(3, head.Count - 1))); lab.Value = pr[0].GetString();
+                var cost = ws.Cell(r, Math.Max(2, head.Count));
                 if (pr[1].ValueKind == JsonValueKind.Number) { cost.Value = pr[1].GetDouble(); cost.Style.NumberFormat.Format = "$#,##0.00;[Red]-$#,##0.00"; }
                 else if (pr[1].ValueKind == JsonValueKind.String) { cost.Value = pr[1].GetString(); }
                 if (pr.GetArrayLength() > 2 && pr[2].ValueKind == JsonValueKind.True)
