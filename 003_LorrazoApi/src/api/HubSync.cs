@@ -88,7 +88,7 @@ public sealed partial class HubSync
       }
       return System.Text.Json.JsonSerializer.Deserialize<AreaFile>(HubCrypto.UnlockText(k, text, "company:" + area), ApiHost.Json);
     }
-    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException) { return null; }
   }
 
   private void WriteArea(byte[] k, AreaFile f)
@@ -144,9 +144,14 @@ public sealed partial class HubSync
     var local = LocalFileOf(id, text);
     if (local == null || !File.Exists(local)) return;
     var canFolder = Path.Combine(FilesDir, id.Replace('|', '_') + FileExt);
-    if (File.Exists(canFolder) && File.GetLastWriteTimeUtc(canFolder) >= File.GetLastWriteTimeUtc(local)) return;
-    Directory.CreateDirectory(FilesDir);
-    File.WriteAllText(canFolder, HubCrypto.Lock(k, File.ReadAllBytes(local), "file:" + id));
+    try
+    {
+      if (File.Exists(canFolder) && File.GetLastWriteTimeUtc(canFolder) >= File.GetLastWriteTimeUtc(local)) return;
+      Directory.CreateDirectory(FilesDir);
+      File.WriteAllText(canFolder, HubCrypto.Lock(k, File.ReadAllBytes(local), "file:" + id));
+    }
+    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+    { Log.Information("Paper file {Id} not sent yet: {Msg}", id, ex.Message); }
   }
 
   /// <summary>Brings the folder's copy of a paper's file down to where this machine keeps it; a machine that already has the file there keeps its own. A file that cannot be written here is logged and left for a later round rather than failing this one.</summary>
