@@ -222,7 +222,7 @@ public sealed class SalesLeads
         if (old is null)
         {
             if (all.Count >= MaxLeads) throw new UserError($"BidWise Sales keeps up to {MaxLeads:N0} leads. Delete old Not a fit leads first.");
-            var n = all.Select(x => int.TryParse(new string(x.No.SkipWhile(c => !char.IsDigit(c)).ToArray()), out var v) ? v : 0).DefaultIfEmpty(0).Max() + 1;
+            var n = all.Select(x => int.TryParse(new string(x.No.Reverse().TakeWhile(char.IsDigit).Reverse().ToArray()), out var v) ? v : 0).DefaultIfEmpty(0).Max() + 1;
             l.No = $"{o.Prefix}-{n:0000}";
             l.Log.Add(new() { At = Now(), Kind = "status", Text = "Lead added" + (l.Source is null ? "" : " · from " + l.Source) });
         }
