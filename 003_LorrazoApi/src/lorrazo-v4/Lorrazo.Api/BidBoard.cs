@@ -540,7 +540,7 @@ public sealed class BidBoard
     {
         var b = One(id) ?? throw new UserError("That bid is not on the Job Bid Board any more.");
         if (b.Deleted is not null && act != "restore") throw new UserError("This bid was deleted. The Hub Master can bring it back.");
-        if (b.Status == "Cancelled" && act is not ("uncancel" or "delete" or "review")) throw new UserError(b.No + " is cancelled. Press Undo cancel first.");
+        if (b.Status == "Cancelled" && act is not ("uncancel" or "delete" or "review" or "restore")) throw new UserError(b.No + " is cancelled. Press Undo cancel first.");
         switch (act)
         {
             // the salesperson opened the job-link page — records only that it was looked at
