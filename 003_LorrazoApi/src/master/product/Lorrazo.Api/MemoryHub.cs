@@ -106,8 +106,8 @@ public sealed class MemoryHub
                 if (made) return Fail("key_exists", "Already made.");
                 return Do(() =>
                 {
-                    made = true;
                     var p = pcs[c.MachineId];
+                    made = true;
                     p.Wrapped = S(a, "wrapped"); p.WrapperPub = S(a, "wrapperPub"); p.KeyVer = 1;
                     recovery = Obj(a["recovery"]);
                     emergency = a.GetValueOrDefault("emergency") is { } e ? Obj(e) : null;
@@ -139,6 +139,7 @@ public sealed class MemoryHub
             case "recovery" when c.Master: return Fail("no_key", "Not made.");
             case "recovery": return Fail("not_master", "Master only.");
 
+            case "printed" or "newRecovery" or "emergency" when !c.Master: return Fail("not_master", "Master only.");
             case "printed": return Do(() => recoveryPrinted = DateTime.UtcNow.ToString("o"), () => State(c));
             case "newRecovery": return Do(() => { recovery = Obj(a["recovery"]); recoveryPrinted = null; }, () => State(c));
             case "emergency": return Do(() => emergency = a.GetValueOrDefault("on") is true || S(a, "on") == "true" ? Obj(a["emergency"]) : null, () => State(c));
@@ -313,7 +314,7 @@ public sealed class MemoryHub
             company = Company,
             mergedFrom = MergedFrom,
             emergency = new { has = emergency is not null, pub = (string?)null, by = (string?)null, sealed_ = (string?)null },
-            emergencyPub = e is null ? null : new { pub = e.Value.Wrap, by = e.Value.Pub },
+            emergencyPub = e is null ? null : new { pub = e.Value.Pub, by = e.Value.Wrap },
             mine = new { bids = bids.Values.Count(b => b.Owner == c.MemberId && b.Deleted is null), latest = (string?)null },
         };
     }
