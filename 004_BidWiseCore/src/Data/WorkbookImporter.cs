@@ -71,9 +71,9 @@ public static class WorkbookImporter
                 var v = Val(c.ExcelColumn + r);
                 // In a v3 or later sheet the bill column's cell holds a formula that
                 // adds the add-ons to the base, a view computed fresh from the base
-                // column. Reading that text back would store the formula as a field,
+                // column. Reading that cell back would store the marked-up amount as a field,
                 // and the next recalculation would add the markup onto itself.
-                if (v is not null && !v.StartsWith("=")) one[c.Key] = v;
+                if (v is not null && !v.StartsWith("=") && !ws.Cell(c.ExcelColumn + r).HasFormula) one[c.Key] = v;
             }
             li.Add(one);
         }
