@@ -30,6 +30,11 @@ public sealed class CalcTests
         Assert.Equal(120m, markup.LaborTotal);
         Assert.Equal(384m, markup.ProposalPrice);     // 360 + 24 tax
         Assert.Equal(0.2m, markup.MatProfitPct);
+
+        // A line formula rounding to a digit count Math.Round refuses leaves that column empty.
+        var rounded = Sheet(ProfitMode.Margin);
+        rounded.Formulas = new() { ["AF"] = LineFormulas.Normalize("AF", "ROUND(AD18 + U18, -1)", 18) };
+        Assert.Null(Assert.Single(rounded.Calculate().Lines).LineTotal);
     }
 
     [Fact]

@@ -68,7 +68,7 @@ public static class LineFormulas
             decimal? val;
             if (vs.Count > 0 && vs.All(x => x is null)) val = null;
             else try { val = node.Eval(r => Value(r).GetValueOrDefault()); }
-                catch (DivideByZeroException) { val = null; } catch (OverflowException) { val = null; }
+                catch (DivideByZeroException) { val = null; } catch (OverflowException) { val = null; } catch (ArgumentOutOfRangeException) { val = null; }
             row[col] = val;
             ran = true;
             Recompute(l, row, col, formulas, mode);
