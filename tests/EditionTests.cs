@@ -202,6 +202,9 @@ public sealed class EditionTests : IDisposable
         Assert.Equal(14432m - 6550m, shop.GetProperty("netProfit").GetDecimal());
         await app.Call("sl.bid", new { id = bidId, sub = "$13,750", profit = "25%", mode = "Markup", cos = Array.Empty<object>() });
         Assert.Equal(2750m, (await app.Call("est.open", new { id = bidId })).GetProperty("commission").GetProperty("used").GetProperty("grossProfit").GetDecimal());
+        // A change order at no profit adds to the job, not to its gross profit: 48,500 at 22%.
+        await app.Call("sl.bid", new { id = bidId, sub = "$48,500", profit = "22%", mode = "Margin", cos = new[] { new { kind = "CO", amount = 2000, pct = 0 } } });
+        Assert.Equal(10670m, (await app.Call("est.open", new { id = bidId })).GetProperty("commission").GetProperty("used").GetProperty("grossProfit").GetDecimal());
 
         Assert.Equal("Type the profit % as a number, for example 22.",
             TestApp.Error(await app.Reply("sl.bid", new { id = bidId, profit = "lots" })));

@@ -7,7 +7,8 @@ public static class SalesCommission
     {
         var v = new List<(decimal A, decimal P)> { (jobCost, Math.Abs(jobPct ?? 0m)) };
         v.AddRange(cos.Select(x => (x.Amount, Math.Abs(EstimateCalculator.Pct(x.ProfitPct)))));
-        var legs = v.Where(x => x.A > 0m && x.P > 0m).ToList();
+        var legs = v.Where(x => x.A > 0m).ToList();
+        if (!legs.Any(x => x.P > 0m)) return null;
 
         if (type == ProfitMode.Margin)
         {
