@@ -1,5 +1,0 @@
-namespace Lorrazo.Api;
-
-public sealed partial class DemoSeed
-{
-}
