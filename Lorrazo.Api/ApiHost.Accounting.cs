@@ -239,28 +239,28 @@ public sealed partial class ApiHost
     /// <summary>The accountant pack's cover: the company block, gathered off Settings like the proposal cover.</summary>
     AccountantPackWriter.Company PackCompany()
     {
-        string dip(string k) => Dip(Settings, k);
-        var parts = new[] { string.Join(", ", new[] { dip("street"), dip("city"), string.Join(" ", new[] { dip("state"), dip("zip") }.Where(x => x.Length > 0)) }.Where(x => x.Length > 0)),
-            dip("phone"), dip("email") }.Where(x => x.Length > 0);
+        string Co(string k) => CompanyField(Settings, k);
+        var parts = new[] { string.Join(", ", new[] { Co("street"), Co("city"), string.Join(" ", new[] { Co("state"), Co("zip") }.Where(x => x.Length > 0)) }.Where(x => x.Length > 0)),
+            Co("phone"), Co("email") }.Where(x => x.Length > 0);
         byte[]? logo = null;
-        var du = dip("logo"); var c = du.IndexOf(','); // a data: address, the way the page sends it
+        var du = Co("logo"); var c = du.IndexOf(','); // a data: address, the way the page sends it
         if (du.StartsWith("data:image/") && c > 0)
             try { logo = Convert.FromBase64String(du[(c + 1)..]); } catch { logo = null; }
         var det = new List<(string, string)>();
-        var canada = dip("country") == "Canada";
+        var canada = Co("country") == "Canada";
         void Det(string k, string v) { if (!string.IsNullOrWhiteSpace(v)) det.Add((k, v)); }
-        Det("Company name", core.Settings.CompanyName ?? dip("name"));
-        Det("DBA", dip("dba"));
-        Det("Address", string.Join(", ", new[] { dip("street"), dip("city"), string.Join(" ", new[] { dip("state"), dip("zip") }.Where(x => x.Length > 0)), canada ? "Canada" : "" }.Where(x => x.Length > 0)));
-        Det("Phone", dip("phone")); Det("Mobile", dip("mobile")); Det("Fax", dip("fax"));
-        Det("Main email", dip("email")); Det("Website", dip("website"));
-        Det("Contact person", string.Join(", ", new[] { dip("contact"), dip("title") }.Where(x => x.Length > 0)));
-        Det("License #", dip("license") + (dip("classification").Length > 0 ? " (" + dip("classification") + ")" : ""));
-        var le = dip("licenseExpires");
+        Det("Company name", core.Settings.CompanyName ?? Co("name"));
+        Det("DBA", Co("dba"));
+        Det("Address", string.Join(", ", new[] { Co("street"), Co("city"), string.Join(" ", new[] { Co("state"), Co("zip") }.Where(x => x.Length > 0)), canada ? "Canada" : "" }.Where(x => x.Length > 0)));
+        Det("Phone", Co("phone")); Det("Mobile", Co("mobile")); Det("Fax", Co("fax"));
+        Det("Main email", Co("email")); Det("Website", Co("website"));
+        Det("Contact person", string.Join(", ", new[] { Co("contact"), Co("title") }.Where(x => x.Length > 0)));
+        Det("License #", Co("license") + (Co("classification").Length > 0 ? " (" + Co("classification") + ")" : ""));
+        var le = Co("licenseExpires");
         Det("License expires", DateTime.TryParse(le, CultureInfo.InvariantCulture, DateTimeStyles.None, out var led) ? led.ToString(canada ? "yyyy-MM-dd" : "MM/dd/yyyy", CultureInfo.InvariantCulture) : le);
-        Det("DIR #", dip("dir"));
-        Det("DBE / SBE", dip("dbe"));
-        if (canada) { Det("GST/HST number", dip("gstNo")); Det("PST / QST number", dip("pstNo")); Det("WCB account", dip("wcbNo")); }
+        Det("DIR #", Co("dir"));
+        Det("DBE / SBE", Co("dbe"));
+        if (canada) { Det("GST/HST number", Co("gstNo")); Det("PST / QST number", Co("pstNo")); Det("WCB account", Co("wcbNo")); }
         return new AccountantPackWriter.Company(core.Settings.CompanyName ?? "",
             string.Join(" · ", parts), logo, det);
     }
@@ -412,19 +412,19 @@ public sealed partial class ApiHost
     {
         if (method == "me.away") return AwayOf();
         if (method != "me.awaySet") return null;
-        var neva = new ApiHost.AwayPrefs(
+        var prefs = new ApiHost.AwayPrefs(
             Arg<bool>(a, "on"), S(a, "from"), S(a, "to"), Arg<bool>(a, "pause"),
             Arg<bool>(a, "line"), Arg<bool>(a, "move"), Arg<bool>(a, "show"), Arg<string>(a, "text"));
-        if (neva.On)
+        if (prefs.On)
         {
-            if (!DateTime.TryParseExact(neva.From, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _)
-                || !DateTime.TryParseExact(neva.To, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
+            if (!DateTime.TryParseExact(prefs.From, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _)
+                || !DateTime.TryParseExact(prefs.To, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
                 throw new UserError("Pick the first and last day you are away.");
         }
-        if (neva.On && string.CompareOrdinal(neva.To, neva.From) < 0)
+        if (prefs.On && string.CompareOrdinal(prefs.To, prefs.From) < 0)
             throw new UserError("The last day away is before the first day.");
-        if ((neva.Text ?? "").Length > 400) throw new UserError("Keep the away line under 400 characters.");
-        core.Settings.Set("me.away", JsonSerializer.Serialize(neva), Me!.Id);
-        return neva;
+        if ((prefs.Text ?? "").Length > 400) throw new UserError("Keep the away line under 400 characters.");
+        core.Settings.Set("me.away", JsonSerializer.Serialize(prefs), Me!.Id);
+        return prefs;
     }
 }

@@ -288,24 +288,24 @@ public sealed partial class ApiHost
         if (b.Sections.Count > 0)
             h.Sections = string.Join(", ", b.Sections);
         // The rest of the card: the details typed on it, by name.
-        string? Dit(string k) => MoreValue(b.More, k);
-        h.Architect = Dit("architect") ?? h.Architect;
-        h.InteriorDesigner = Dit("designer") ?? h.InteriorDesigner;
-        h.Addendums = Dit("addendum") ?? h.Addendums;
-        h.JobStart = Dit("start") ?? h.JobStart;
-        h.City = Dit("city") ?? h.City;
-        if (DateTime.TryParseExact(Dit("planDate"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var plan))
+        string? Detail(string k) => MoreValue(b.More, k);
+        h.Architect = Detail("architect") ?? h.Architect;
+        h.InteriorDesigner = Detail("designer") ?? h.InteriorDesigner;
+        h.Addendums = Detail("addendum") ?? h.Addendums;
+        h.JobStart = Detail("start") ?? h.JobStart;
+        h.City = Detail("city") ?? h.City;
+        if (DateTime.TryParseExact(Detail("planDate"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var plan))
             h.PlanDate = plan;
-        h.FobToJobsite = Diu(Dit("fob"), h.FobToJobsite);
-        h.PrevailingWage = Diu(Dit("pw"), h.PrevailingWage);
-        h.FurnishInstalled = Dit("furnish") switch
+        h.FobToJobsite = KnownChoice(Detail("fob"), h.FobToJobsite);
+        h.PrevailingWage = KnownChoice(Detail("pw"), h.PrevailingWage);
+        h.FurnishInstalled = Detail("furnish") switch
         {
-            "Both" or "Furnish" or "Install" => Dit("furnish") == "Furnish" ? "Furnish Only" : Dit("furnish") == "Install" ? "Install Only" : "Both",
+            "Both" or "Furnish" or "Install" => Detail("furnish") == "Furnish" ? "Furnish Only" : Detail("furnish") == "Install" ? "Install Only" : "Both",
             _ => h.FurnishInstalled,
         };
-        h.PerformanceBond = Diu(Dit("bond"), h.PerformanceBond);
-        h.TaxExempt = Diu(Dit("taxExempt"), h.TaxExempt);
-        h.InHouseOrSubs = Dit("inhouse") switch
+        h.PerformanceBond = KnownChoice(Detail("bond"), h.PerformanceBond);
+        h.TaxExempt = KnownChoice(Detail("taxExempt"), h.TaxExempt);
+        h.InHouseOrSubs = Detail("inhouse") switch
         {
             "In-house" => "In-House",
             "Subs" => "Subs",
@@ -313,7 +313,7 @@ public sealed partial class ApiHost
         };
         if (b.DueTime is { Length: > 0 }) d.Extra["bid.due.time"] = b.DueTime;
         if (b.Walk is { Length: > 0 }) d.Extra["bid.walkthrough"] = b.Walk + (b.WalkTime is { Length: > 0 } ? " " + b.WalkTime : "");
-        if (Dit("rfiDue") is { } rd) d.Extra["bid.rfi.due"] = rd;
+        if (Detail("rfiDue") is { } rd) d.Extra["bid.rfi.due"] = rd;
         d.Extra["bid.board.no"] = b.No;     // what a comeback is looked up by
         return d;
     }

@@ -11,13 +11,13 @@ public sealed partial class ApiHost
     /// What a report row of the dashboard reads besides the estimate row itself: the signed-in user, the
     /// bids' fields, payments, outcomes and change orders, each gathered once for the whole list.
     /// </summary>
-    private sealed partial class rp
+    private sealed partial class ReportData
     {
         /// <summary>The signed-in user; his initials go before each bid number.</summary>
         public UserRow me = null!;
 
         /// <summary>The host, for the Job Folder counts.</summary>
-        public ApiHost eqq = null!;
+        public ApiHost host = null!;
 
         /// <summary>The bids' fields: at least <c>gc.email</c>, <c>bid.sent.date</c>, <c>bid.award.amount</c> and <c>jn.list</c>.</summary>
         public Dictionary<Guid, Dictionary<string, string>> fields = null!;
@@ -35,20 +35,20 @@ public sealed partial class ApiHost
         public ILookup<Guid, EstimateStore.CoInfo> cos = null!;
 
         /// <summary>One field of a bid, trimmed; null when blank.</summary>
-        internal string? eqs(Guid id, string key) => FieldOf(fields, id, key);
+        internal string? Field(Guid id, string key) => FieldOf(fields, id, key);
 
         /// <summary>The award amount: the one typed with the award, else the bid's amount.</summary>
-        internal decimal eqr(EstimateRow r) => eqq.AwardOf(r, fields);
+        internal decimal Award(EstimateRow r) => host.AwardOf(r, fields);
 
         /// <summary>The last step taken on a bid: the newest of its notes.</summary>
-        internal string? eqt(Guid id)
+        internal string? LastStep(Guid id)
             => JobNotes(id, "notes", "list")
                 .OrderByDescending(n => UserText(n, "at"), StringComparer.Ordinal)
                 .Select(n => UserText(n, "text"))
                 .FirstOrDefault(t => t.Length > 0);
 
         /// <summary>The next step: the open to-do due first, with its date.</summary>
-        internal string? eqv(Guid id)
+        internal string? NextStep(Guid id)
             => JobNotes(id, "todos")
                 .Where(t => UserText(t, "text").Length > 0 && !(t.TryGetProperty("done", out var d)
                     && (d.ValueKind == JsonValueKind.True || d.ValueKind == JsonValueKind.String && d.GetString() is { Length: > 0 })))
@@ -59,7 +59,7 @@ public sealed partial class ApiHost
         /// <summary>The entries of the named lists in the bid's notes (<c>jn.list</c>).</summary>
         List<JsonElement> JobNotes(Guid id, params string[] lists)
         {
-            var json = eqs(id, "jn.list");
+            var json = Field(id, "jn.list");
             if (json == null) return new List<JsonElement>();
             try
             {
@@ -114,7 +114,7 @@ public sealed partial class ApiHost
     }
 
     /// <summary>What the import page says under a list: how many of its companies are known already.</summary>
-    string ImportHint(ILists l)
+    string ImportHint(ImportList l)
     {
         int n = KnownCompanies(l);
         if (n == 0) return "";

@@ -138,9 +138,9 @@ namespace Lorrazo.Api
                         {
                             return true;
                         }
-                        string enceptKey = "md.log." + MdMe + "." + DateTime.Now.ToString("yyyy-MM", CultureInfo.InvariantCulture);
+                        string monthKey = "md.log." + MdMe + "." + DateTime.Now.ToString("yyyy-MM", CultureInfo.InvariantCulture);
                         JsonArray log;
-                        try { log = JsonNode.Parse(core.Settings.Get(enceptKey) ?? "[]") as JsonArray ?? new JsonArray(); }
+                        try { log = JsonNode.Parse(core.Settings.Get(monthKey) ?? "[]") as JsonArray ?? new JsonArray(); }
                         catch (JsonException) { log = new JsonArray(); }
                         foreach (var it in arr.Take(50))
                         {
@@ -160,7 +160,7 @@ namespace Lorrazo.Api
                         {
                             log.RemoveAt(0);
                         }
-                        core.Settings.Set(enceptKey, ser);
+                        core.Settings.Set(monthKey, ser);
                         return true;
                     }
                 case "md.logs":

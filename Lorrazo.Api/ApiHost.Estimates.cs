@@ -408,13 +408,13 @@ public sealed partial class ApiHost
     }
 
     /// <summary>What the report rows of these bids read, gathered once for the list.</summary>
-    private rp ReportRows(List<EstimateRow> list)
+    private ReportData ReportRows(List<EstimateRow> list)
     {
         var ids = list.Select(e => e.Id).ToList();
-        return new rp
+        return new ReportData
         {
             me = Me,
-            eqq = this,
+            host = this,
             fields = core.Estimates.Fields(ids, "gc.email", EstimateStore.SentKey, "bid.award.amount", "jn.list"),
             paidOf = PaidOf(ids),
             paysOf = PaysOf(ids),

@@ -175,7 +175,7 @@ public sealed partial class ApiHost
     Dictionary<string,object?>? Approval(JsonElement a){
         if(!a.TryGetProperty("approval",out var x)||x.ValueKind!=JsonValueKind.Object)return null;
         bool T(string k)=>x.TryGetProperty(k,out var v)&&v.ValueKind==JsonValueKind.True;
-        var out_=new Dictionary<string,object?>{
+        var approval=new Dictionary<string,object?>{
             ["ticks"]=new{contract=T("contract"),approved=T("approved"),prices=T("prices")},
             ["signed"]=S(x,"signed").Trim(),["initials"]=S(x,"initials").Trim(),["contractDate"]=S(x,"contractDate"),
             ["pc"]=Environment.MachineName,
@@ -186,9 +186,9 @@ public sealed partial class ApiHost
             var bytes=File.ReadAllBytes(file);
             if(bytes.Length>4_000_000)throw new UserError("That file is over 4 MB. Attach a smaller PDF of the contract.");
             var ext=Path.GetExtension(file).ToLowerInvariant();
-            out_["file"]=new{name=Path.GetFileName(file),type=ext==".pdf"?"application/pdf":ext==".png"?"image/png":"image/jpeg",data=Convert.ToBase64String(bytes)};
+            approval["file"]=new{name=Path.GetFileName(file),type=ext==".pdf"?"application/pdf":ext==".png"?"image/png":"image/jpeg",data=Convert.ToBase64String(bytes)};
         }
-        return out_;
+        return approval;
     }
     static object GuestBidOf(BidBoard.Bid b)=>new{
         id=b.Id.ToString(),b.No,b.Project,b.Location,b.Gc,b.Due,b.DueTime,b.Walk,b.WalkTime,

@@ -20,7 +20,7 @@ namespace Lorrazo.Api;
 
 public sealed partial class ApiHost
 {
-  private readonly record struct ILists(string Name, string Kind, List<string> Head, List<List<string>> Rows);
+  private readonly record struct ImportList(string Name, string Kind, List<string> Head, List<List<string>> Rows);
 
   /// <summary>One CSV file per list in a zip, plus a READ ME.txt that names each list and its row count. Returns the rows written.</summary>
   private static int WriteExportZip(string path, List<XSheet> sheets, string company)
@@ -132,15 +132,15 @@ public sealed partial class ApiHost
   }
 
   /// <summary>Every list in the file: CSV/TXT (one list), JSON (our export's <c>{lists:{...}}</c> or a plain object of arrays), xlsx/xlsm (one per sheet, headings = first non-empty row in the top 30). The kind of each list is guessed from its name, then its headings.</summary>
-  private static List<ILists> ImportParse(string path)
+  private static List<ImportList> ImportParse(string path)
   {
     string ext = Path.GetExtension(path).ToLowerInvariant();
-    var all = new List<ILists>();
+    var all = new List<ImportList>();
     if (ext is ".csv" or ".txt")
     {
       var rows = Lorrazo.Data.CsvIo.Parse(File.ReadAllText(path)).Where(r => r.Any(c => !string.IsNullOrWhiteSpace(c))).ToList();
       if (rows.Count > 0)
-        all.Add(new ILists(Path.GetFileNameWithoutExtension(path), "", rows[0].Select(h => h.Trim()).ToList(), rows.Skip(1).ToList()));
+        all.Add(new ImportList(Path.GetFileNameWithoutExtension(path), "", rows[0].Select(h => h.Trim()).ToList(), rows.Skip(1).ToList()));
     }
     else if (ext == ".json")
     {
@@ -155,7 +155,7 @@ public sealed partial class ApiHost
         var grid = rows.Select(x => head.Select(h => x.TryGetProperty(h, out var v)
               ? v.ValueKind switch { JsonValueKind.String => v.GetString() ?? "", JsonValueKind.Null => "", _ => v.ToString() }
               : "").ToList()).ToList();
-        all.Add(new ILists(p.Name, "", head, grid));
+        all.Add(new ImportList(p.Name, "", head, grid));
       }
     }
     else if (ext is ".xlsx" or ".xlsm")
@@ -173,7 +173,7 @@ public sealed partial class ApiHost
         var head = Rw(hr);
         while (head.Count > 0 && head[^1].Length == 0) head.RemoveAt(head.Count - 1);
         var rows = Enumerable.Range(hr + 1, Math.Max(0, lastRow - hr)).Select(Rw).Where(r => r.Any(x => x.Length > 0)).Select(r => r.Take(head.Count).ToList()).ToList();
-        all.Add(new ILists(ws.Name, "", head, rows));
+        all.Add(new ImportList(ws.Name, "", head, rows));
       }
     }
     else throw new UserError("Pick an Excel (.xlsx), CSV or JSON file.");
@@ -208,7 +208,7 @@ public sealed partial class ApiHost
   {
     string path = ImportPath(json);
     if (path.Length == 0) return null;
-    List<ILists> lists;
+    List<ImportList> lists;
     try { lists = ImportParse(path); }
     catch (UserError) { throw; }
     catch (IOException) { throw new UserError(Path.GetFileName(path) + " is open in another program (Excel?). Close it and try again."); }

@@ -160,8 +160,8 @@ public sealed partial class ApiHost
         switch (method)
         {
             case "bill.mine":                     // estimator: every own Won job with a Ready to bill
-                var out_ = new Dictionary<string, JsonObject>();
-                if (!TeamBilling) return out_;
+                var readyJobs = new Dictionary<string, JsonObject>();
+                if (!TeamBilling) return readyJobs;
                 {
                 var mine = core.Estimates.AllFor(Me.Id).Where(e => e.Status == "Won").Select(e => e.Id).ToHashSet();
                 foreach (var key in core.Db.Settings.Where(x => x.UserId == null && x.Key.StartsWith(BReady))
@@ -169,10 +169,10 @@ public sealed partial class ApiHost
                     if (Guid.TryParseExact(key[BReady.Length..], "N", out var id) && mine.Contains(id))
                     {
                         var n = ReadyNode(id, RecOf(id));
-                        if (n is not null) out_[id.ToString()] = n;
+                        if (n is not null) readyJobs[id.ToString()] = n;
                     }
                 }
-                return out_;
+                return readyJobs;
             case "bill.ready":                    // the sales rep's deliberate ask
             {
                 if (core.Limited) throw new UserError(LimitedMessage);

@@ -12,7 +12,7 @@ namespace Lorrazo.Api;
 
 public sealed partial class ApiHost
 {
-    private sealed partial class rp
+    private sealed partial class ReportData
     {
         /// <summary>One estimate as a report row, with its payments, files, outcome and change orders.</summary>
         internal object ReportRow(EstimateRow r)
@@ -29,16 +29,16 @@ public sealed partial class ApiHost
                 gc = r.GcName ?? "",
                 contact = r.GcContact ?? "",
                 salesman = r.Salesman ?? "",
-                gcEmail = eqs(r.Id, "gc.email") ?? "",
-                sentDate = eqs(r.Id, "bid.sent.date"),
-                lastStep = eqt(r.Id),
-                nextStep = eqv(r.Id),
+                gcEmail = Field(r.Id, "gc.email") ?? "",
+                sentDate = Field(r.Id, "bid.sent.date"),
+                lastStep = LastStep(r.Id),
+                nextStep = NextStep(r.Id),
                 amount = r.Amount,
-                award = r.Status == "Won" ? eqr(r) : (decimal?)null,
+                award = r.Status == "Won" ? Award(r) : (decimal?)null,
                 paid = r.Status == "Won" ? paidOf.GetValueOrDefault(r.Id) : (decimal?)null,
-                balance = r.Status == "Won" ? eqr(r) - paidOf.GetValueOrDefault(r.Id) : (decimal?)null,
+                balance = r.Status == "Won" ? Award(r) - paidOf.GetValueOrDefault(r.Id) : (decimal?)null,
                 payments = paysOf.GetValueOrDefault(r.Id)?.Count ?? 0,
-                files = eqq.JfCount(r.Id),
+                files = host.JfCount(r.Id),
                 outcome = outcomes.GetValueOrDefault(r.Id),
                 status = r.Status,
                 ignored = r.Ignored,
@@ -61,18 +61,18 @@ public sealed partial class ApiHost
     private sealed class FlagLookup
     {
         public Guid id;
-        public rp rows = null!;
+        public ReportData rows = null!;
 
         internal bool IsSet(string key)
         {
-            return rows.eqs(id, key) != null && rows.eqs(id, key) != "0";
+            return rows.Field(id, key) != null && rows.Field(id, key) != "0";
         }
     }
 
     private sealed class ChangeOrderRow
     {
         public EstimateRow r = null!;
-        public rp rows = null!;
+        public ReportData rows = null!;
 
         internal object Of(EstimateStore.CoInfo c)
         {
@@ -463,7 +463,7 @@ public sealed partial class ApiHost
                     {
                         if (qty is not decimal amount)
                             continue;
-                        string sumKey = j + djy(product.Length > 0 ? product : "unnamed") + "." + djy(units.Length > 0 ? units : "u");
+                        string sumKey = j + Slug(product.Length > 0 ? product : "unnamed") + "." + Slug(units.Length > 0 ? units : "u");
                         if (!combined.TryGetValue(sumKey, out var sum))
                         {
                             sum = (j, product, units, 0m, 0m, new HashSet<decimal>());

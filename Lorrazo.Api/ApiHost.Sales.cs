@@ -73,12 +73,12 @@ public sealed partial class ApiHost
         var safe = new string([.. name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)]).Trim();
         if (safe.Length > 60) safe = safe.Substring(0, 60);
         var path = Path.Combine(dir, (safe.Length > 0 ? safe : "BidWise dates") + ".ics");
-        File.WriteAllText(path, Ics.Build(ev, organizer, Arg0(core.Settings.Get("smtp.fromName")), attendees, "BidWise Sales"),
+        File.WriteAllText(path, Ics.Build(ev, organizer, NullIfBlank(core.Settings.Get("smtp.fromName")), attendees, "BidWise Sales"),
             new UTF8Encoding(false));
         return path;
     }
 
-    private static string Arg0(string s) => string.IsNullOrWhiteSpace(s) ? null : s;
+    private static string NullIfBlank(string s) => string.IsNullOrWhiteSpace(s) ? null : s;
 
     private SalesLicense SalesLic() =>
         core.License as SalesLicense

@@ -257,7 +257,7 @@ public sealed partial class ApiHost
         string tabName = new string(S(a, "sheet").Where(c => c != '[' && c != ']' && c != ':' && c != '*' && c != '?' && c != '/' && c != '\\').ToArray()).Trim();
         tabName = tabName.Length == 0 ? "Sheet1" : tabName.Length > 31 ? tabName[..31] : tabName;
         var taken = wb.Worksheets.Select(w => w.Name).ToHashSet(System.StringComparer.OrdinalIgnoreCase);
-        string Co(string jf) => core.Settings.Get("company." + jf) ?? "";
+        string Co(string k) => core.Settings.Get("company." + k) ?? "";
         var banner = Co("logo");
         { var root = tabName; for (int n = 2; taken.Contains(tabName); n++) { tabName = $"{root[..Math.Min(root.Length, 26)]} ({n})"; } }
         var ws = wb.Worksheets.Add(tabName);

@@ -355,7 +355,7 @@ public sealed partial class ApiHost
     }
 
     /// <summary>One field of the company profile, "" when not set.</summary>
-    static string Dip(SettingsService s, string k)
+    static string CompanyField(SettingsService s, string k)
     {
         return s.Get("company." + k, null) ?? "";
     }
@@ -378,7 +378,7 @@ public sealed partial class ApiHost
         return b;
     }
 
-    internal static string Diu(string? v, string d)
+    internal static string KnownChoice(string? v, string d)
     {
         return v is "Yes" or "No" or "Both" or "Subs" or "Furnish" or "Install" or "In-house" ? v : d;
     }
@@ -437,7 +437,7 @@ public sealed partial class ApiHost
         return (s ?? "").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ').Replace("\"", "'").Trim();
     }
 
-    int KnownCompanies(ILists l)
+    int KnownCompanies(ImportList l)
     {
         int ci = l.Head.FindIndex(h => h.Equals("Company", StringComparison.OrdinalIgnoreCase)
                                     || h.Equals("Vendor", StringComparison.OrdinalIgnoreCase));
@@ -502,7 +502,7 @@ public sealed partial class ApiHost
     }
 
     /// <summary>A name as a key part: lower case, runs of anything else than a-z and 0-9 as one dash.</summary>
-    internal static string djy(string t)
+    internal static string Slug(string t)
     {
         string a = Regex.Replace(t.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
         return a.Length != 0 ? a : "x";

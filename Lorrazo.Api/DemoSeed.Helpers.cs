@@ -29,7 +29,7 @@ public sealed partial class DemoSeed
     internal static object FullSub(string id, string name, string kind, string contact, string scope, List<string> lines) =>
         new { id, name, kind, contact, phone = "", scope, lines };
 
-    internal static CoSpec dlh(string name, string st, string what, params (string, decimal, string, string, decimal)[] lines) =>
+    internal static CoSpec Co(string name, string st, string what, params (string, decimal, string, string, decimal)[] lines) =>
         new CoSpec(name, st, what, lines);
 
     // SalesData's leads: the number of the last one, the stamp they carry and the list so far.

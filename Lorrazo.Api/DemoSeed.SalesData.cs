@@ -88,14 +88,14 @@ public sealed partial class DemoSeed
             var qidS = qid.ToString();
             var lkSd = core.RateLookup(doc.Get("mdr.set"));
             var taxSd = head.TaxExempt == "Yes" ? (decimal?)0 : null;
-            var tdocs = doc.ChangeOrders.Select(c => Lorrazo.Calc.EstimateCalculator.Calculate(c, lkSd, taxSd)).ToList();
+            var coResults = doc.ChangeOrders.Select(c => Lorrazo.Calc.EstimateCalculator.Calculate(c, lkSd, taxSd)).ToList();
             var cos = new System.Text.Json.Nodes.JsonArray();
-            foreach (var cInfo in EstimateStore.Cos(doc)) cos.Add(ApiHost.SdCoEntry(cInfo, tdocs.ElementAtOrDefault(cInfo.N - 1)));
+            foreach (var cInfo in EstimateStore.Cos(doc)) cos.Add(ApiHost.SdCoEntry(cInfo, coResults.ElementAtOrDefault(cInfo.N - 1)));
             if (cos.Count > 0) cosOut[qidS] = cos;
             if (r.Status == "Won")
             {
                 var sub = Lorrazo.Calc.EstimateCalculator.Calculate(doc.Main, lkSd, taxSd);
-                var inp = ApiHost.SalesInputs(doc, sub, tdocs);
+                var inp = ApiHost.SalesInputs(doc, sub, coResults);
                 qs[qidS] = inp.Item1;
                 if (inp.Item2 is { } p) profit[qidS] = Math.Round(p * 100, 10);
                 if (r.Award.Year == T.Year) wonOurs += EstimateStore.TotalWithCo(doc);

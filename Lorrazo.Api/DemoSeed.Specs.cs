@@ -40,9 +40,9 @@ public sealed partial class DemoSeed
             Sf = 24000, Detailed = true, Arch = 0, Status = "Won", Phase = "done", Sm = "Mark Delgado",
             Addenda = 2, Prevailing = true, SubName = "LevelLine Concrete Prep", SubAmt = 9800m,
             Crew = "A", Note = "Summer install while school is out. Moisture test every slab (12 tests).",
-            Cos = { dlh("Alternate #1","Accepted","Alt 1: sheet vinyl in the library workroom instead of VCT", ("SV-1 Corvane Hygiena – library workroom (Alt 1)",60,"sy",SVC,34.50m), ("VCT-1 Tilecraft – library workroom deleted (Alt 1)",-520,"sf",VCT,1.08m)),
-                    dlh("Alternate #2","Denied","Alt 2: rubber flooring in all corridors", ("Tessera Endurance rubber – corridors (Alt 2)",3800,"sf",RUB,4.95m)),
-                    dlh("Change Order #1","Accepted","+ Add: carpet tile in the teachers' lounge (RFI 07)", ("CPT-1 Kestrel Mills Chalkboard – teachers' lounge",85,"sy",CT,23.95m),("RB-1 Northbay 4\" base",140,"lf",RB4,0.92m)) }
+            Cos = { Co("Alternate #1","Accepted","Alt 1: sheet vinyl in the library workroom instead of VCT", ("SV-1 Corvane Hygiena – library workroom (Alt 1)",60,"sy",SVC,34.50m), ("VCT-1 Tilecraft – library workroom deleted (Alt 1)",-520,"sf",VCT,1.08m)),
+                    Co("Alternate #2","Denied","Alt 2: rubber flooring in all corridors", ("Tessera Endurance rubber – corridors (Alt 2)",3800,"sf",RUB,4.95m)),
+                    Co("Change Order #1","Accepted","+ Add: carpet tile in the teachers' lounge (RFI 07)", ("CPT-1 Kestrel Mills Chalkboard – teachers' lounge",85,"sy",CT,23.95m),("RB-1 Northbay 4\" base",140,"lf",RB4,0.92m)) }
         });
         A(new Proj
         {
@@ -50,8 +50,8 @@ public sealed partial class DemoSeed
             Street = "3000 Willow Creek Pkwy, Suite 200", Town = "Riverbend", Gc = "Bluestone Construction", Kit = "medical",
             Sf = 9000, Detailed = true, Arch = 3, Status = "Won", Phase = "done", Sm = "Jenna Price",
             Addenda = 1, Crew = "B", Payer = "ACH", Note = "Occupied building: noisy work after 6 PM only.",
-            Cos = { dlh("Change Order #1","Accepted","+ Add LVT in break room 214 and copy 216", ("LVT-1 Ridgeline Meadow Ash – break room 214 and copy 216",420,"sf",LVT,3.45m),("RB-1 Northbay 4\" base",160,"lf",RB4,0.98m)),
-                    dlh("Change Order #2","Accepted","– Deduct: owner furnishes carpet in Suite 240", ("CPT-1 Kestrel Quietude – Suite 240 deleted (owner furnished)",-60,"sy",CT,24.10m)) }
+            Cos = { Co("Change Order #1","Accepted","+ Add LVT in break room 214 and copy 216", ("LVT-1 Ridgeline Meadow Ash – break room 214 and copy 216",420,"sf",LVT,3.45m),("RB-1 Northbay 4\" base",160,"lf",RB4,0.98m)),
+                    Co("Change Order #2","Accepted","– Deduct: owner furnishes carpet in Suite 240", ("CPT-1 Kestrel Quietude – Suite 240 deleted (owner furnished)",-60,"sy",CT,24.10m)) }
         });
         A(new Proj { Name = "Brewhouse Coffee – Lakemont Store #12", Street = "2795 Lakeshore Blvd, Suite 140", Town = "Lakemont", Gc = "Silver Fern Construction", Kit = "retail", Sf = 1900,
             Status = "Won", Phase = "done", Sm = "Tony Ruiz", Ret = 0, Full = true, Payer = "Credit card", Note = "Night work 10 PM – 6 AM." });
@@ -61,7 +61,7 @@ public sealed partial class DemoSeed
             Street = "8800 Juniper Ridge Rd", Town = "Pinecrest", Gc = "Granite Peak Contractors", Kit = "multifamily",
             Sf = 7500, Detailed = true, Arch = 2, Status = "Won", Phase = "ret", Sm = "Jenna Price",
             Addenda = 1, Crew = "A",
-            Cos = { dlh("Change Order #1","Accepted","– Deduct: leasing office 104 changed to LVT by the owner", ("CPT-1 Brightloom Commons – office 104 deleted",-40,"sy",BL,21.50m),("LVT-1 Ridgeline Cascade – office 104 added",360,"sf",LVT,2.95m)) }
+            Cos = { Co("Change Order #1","Accepted","– Deduct: leasing office 104 changed to LVT by the owner", ("CPT-1 Brightloom Commons – office 104 deleted",-40,"sy",BL,21.50m),("LVT-1 Ridgeline Cascade – office 104 added",360,"sf",LVT,2.95m)) }
         });
         A(new Proj { Name = "Pinecrest Dental Group – Suite 140", Street = "1420 Cedar Bluff Way, Suite 140", Town = "Pinecrest", Gc = "Cobalt Ridge Builders", Kit = "medical", Sf = 3200, Status = "Won", Phase = "ret", Sm = "Tony Ruiz", Crew = "B", Payer = "ACH" });
         A(new Proj
@@ -70,8 +70,8 @@ public sealed partial class DemoSeed
             Street = "4005 Harbor Light Way", Town = "Riverbend", Gc = "Harborview Builders", Kit = "office",
             Sf = 14000, Detailed = true, Arch = 3, Status = "Won", Phase = "bill", Sm = "Jenna Price",
             Addenda = 2, Crew = "A", Payer = "ACH",
-            Cos = { dlh("Alternate #1","Accepted","Alt 1: carpet planks in the boardroom instead of LVT", ("CPT-1 Kestrel Fieldstone – boardroom (Alt 1)",70,"sy",CTP,27.40m),("LVT-1 Ridgeline Harbor Oak – boardroom deleted (Alt 1)",-600,"sf",LVT,3.35m)),
-                    dlh("Change Order #1","Accepted","+ Add: tenant suite 610 (ASI 3)", ("CPT-1 Kestrel Fieldstone – suite 610",140,"sy",CTP,27.40m),("RB-1 Northbay 4\" base",260,"lf",RB4,0.95m)) }
+            Cos = { Co("Alternate #1","Accepted","Alt 1: carpet planks in the boardroom instead of LVT", ("CPT-1 Kestrel Fieldstone – boardroom (Alt 1)",70,"sy",CTP,27.40m),("LVT-1 Ridgeline Harbor Oak – boardroom deleted (Alt 1)",-600,"sf",LVT,3.35m)),
+                    Co("Change Order #1","Accepted","+ Add: tenant suite 610 (ASI 3)", ("CPT-1 Kestrel Fieldstone – suite 610",140,"sy",CTP,27.40m),("RB-1 Northbay 4\" base",260,"lf",RB4,0.95m)) }
         });
         A(new Proj { Name = "Lakemont Public Library – Children's Room", Street = "891 Story Lane", Town = "Lakemont", Gc = "Meridian General Contractors", Kit = "office", Sf = 3800, Status = "Won", Phase = "bill", Sm = "Mark Delgado", Prevailing = true, Crew = "B" });
         A(new Proj
@@ -79,7 +79,7 @@ public sealed partial class DemoSeed
             Name = "Stonegate Fitness Center – Weight Room & Studios",
             Street = "1625 Ironworks Rd", Town = "Stonegate", Gc = "Granite Peak Contractors", Kit = "fitness",
             Sf = 9500, Detailed = true, Arch = 1, Status = "Won", Phase = "punch", Sm = "Tony Ruiz", Crew = "A",
-            Cos = { dlh("Change Order #1","Submitted","+ Add: rubber flooring in the spin studio (owner request)", ("Tessera Endurance 8mm – spin studio",900,"sf",RUB,4.95m)) }
+            Cos = { Co("Change Order #1","Submitted","+ Add: rubber flooring in the spin studio (owner request)", ("Tessera Endurance 8mm – spin studio",900,"sf",RUB,4.95m)) }
         });
         A(new Proj { Name = "Oak Hollow Pediatrics – New Clinic", Street = "9250 Laurel Springs Dr", Town = "Oak Hollow", Gc = "Bluestone Construction", Kit = "medical", Sf = 6200, Status = "Won", Phase = "punch", Sm = "Jenna Price", Crew = "B", Payer = "ACH" });
         A(new Proj
@@ -89,10 +89,10 @@ public sealed partial class DemoSeed
             Sf = 52000, Detailed = true, Arch = 0, Status = "Won", Phase = "install", Sm = "Jenna Price",
             Addenda = 3, Labor = "In & Subs", SubName = "Brightwater Tile & Stone", SubAmt = 186500m,
             Crew = "C", Payer = "ACH", Note = "Floors 1–5 released one floor at a time. Restroom and shower tile by Brightwater Tile & Stone.",
-            Cos = { dlh("Alternate #1","Accepted","Alt 1: LVT in the lounges instead of carpet", ("LVT-1 Ridgeline Cascade – lounges (Alt 1)",3200,"sf",LVT,2.95m),("CPT-1 Brightloom Commons – lounges deleted (Alt 1)",-355,"sy",BL,21.50m)),
-                    dlh("Alternate #2","Denied","Alt 2: rubber flooring in all corridors", ("Tessera Endurance – corridors (Alt 2)",9400,"sf",RUB,4.95m)),
-                    dlh("Change Order #1","Accepted","+ Add: RA offices 110, 210, 310 to carpet (RFI 22)", ("CPT-1 Brightloom Commons – RA offices",96,"sy",BL,21.50m)),
-                    dlh("Change Order #2","Accepted","+ Add: moisture mitigation on floor 3", ("Moisture mitigation, SmoothSet MVR sealer (floor 3)",9200,"sf",LVT,2.65m)) }
+            Cos = { Co("Alternate #1","Accepted","Alt 1: LVT in the lounges instead of carpet", ("LVT-1 Ridgeline Cascade – lounges (Alt 1)",3200,"sf",LVT,2.95m),("CPT-1 Brightloom Commons – lounges deleted (Alt 1)",-355,"sy",BL,21.50m)),
+                    Co("Alternate #2","Denied","Alt 2: rubber flooring in all corridors", ("Tessera Endurance – corridors (Alt 2)",9400,"sf",RUB,4.95m)),
+                    Co("Change Order #1","Accepted","+ Add: RA offices 110, 210, 310 to carpet (RFI 22)", ("CPT-1 Brightloom Commons – RA offices",96,"sy",BL,21.50m)),
+                    Co("Change Order #2","Accepted","+ Add: moisture mitigation on floor 3", ("Moisture mitigation, SmoothSet MVR sealer (floor 3)",9200,"sf",LVT,2.65m)) }
         });
         A(new Proj
         {
@@ -100,15 +100,15 @@ public sealed partial class DemoSeed
             Street = "9100 Chapel Hill Rd", Town = "Willowbrook", Gc = "Silver Fern Construction", Kit = "church",
             Sf = 8800, Detailed = true, Arch = 1, Status = "Won", Phase = "install", Sm = "Tony Ruiz", Crew = "B",
             Note = "Work Monday–Thursday only (services Friday–Sunday).",
-            Cos = { dlh("Change Order #1","Accepted","+ Add: nursery and classrooms 4–6 carpet tile", ("CPT-2 Kestrel Mills Chalkboard tile – nursery and classrooms 4–6",260,"sy",CT,23.95m),("RB-1 Northbay 4\" base",340,"lf",RB4,0.98m)),
-                    dlh("Change Order #2","Draft","– Deduct: owner keeps existing base in the fellowship hall", ("RB-1 rubber base – fellowship hall deleted",-620,"lf",RB4,0.98m)) }
+            Cos = { Co("Change Order #1","Accepted","+ Add: nursery and classrooms 4–6 carpet tile", ("CPT-2 Kestrel Mills Chalkboard tile – nursery and classrooms 4–6",260,"sy",CT,23.95m),("RB-1 Northbay 4\" base",340,"lf",RB4,0.98m)),
+                    Co("Change Order #2","Draft","– Deduct: owner keeps existing base in the fellowship hall", ("RB-1 rubber base – fellowship hall deleted",-620,"lf",RB4,0.98m)) }
         });
         A(new Proj
         {
             Name = "Northwind Corporate Campus – Building C Lobby",
             Street = "500 Commerce Circle", Town = "Maple Grove", Gc = "Northwind Builders", Kit = "wood",
             Sf = 6400, Detailed = true, Arch = 4, Status = "Won", Phase = "sched", Sm = "Jenna Price", Crew = "A", Tag = "sched",
-            Cos = { dlh("Change Order #1","Submitted","+ Add: wood at the reception desk platform", ("WD-1 Timberway white oak – reception platform",180,"sf",WOOD,6.85m)) }
+            Cos = { Co("Change Order #1","Submitted","+ Add: wood at the reception desk platform", ("WD-1 Timberway white oak – reception platform",180,"sf",WOOD,6.85m)) }
         });
         A(new Proj { Name = "Riverbend Animal Hospital", Street = "77 Paw Print Ln", Town = "Riverbend", Gc = "Harborview Builders", Kit = "medical", Sf = 4100, Status = "Won", Phase = "sched", Sm = "Tony Ruiz", Crew = "B" });
         A(new Proj { Name = "Lakemont City Hall – Council Chambers", Street = "1 Civic Plaza", Town = "Lakemont", Gc = "Meridian General Contractors", Kit = "office", Sf = 5200, Detailed = true, Arch = 2, Status = "Won", Phase = "ready", Sm = "Mark Delgado", Prevailing = true, Addenda = 1, Crew = "A" });

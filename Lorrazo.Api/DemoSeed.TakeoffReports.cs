@@ -29,8 +29,8 @@ public sealed partial class DemoSeed
     private static readonly string[] DraftBoard = { "Taking Off", "Costing", "Prep", "New", "Revision" };
     private const decimal TX = 8.25m;
 
-    Person dkz((string, bool, decimal) p) { var d = new Person(Uid(), p.Item1, p.Item2, p.Item3, 34) { prev = p.Item3 + 22m }; d.level = p.Item2 ? "Foreman" : p.Item3 < 30 ? "Apprentice" : "Journeyman"; d.appPct = p.Item2 || p.Item3 >= 30 ? null : (p.Item3 < 28 ? 60 : 70); return d; }
-    decimal dla(Person p) => PersonCost(p, 8, 0);
+    Person CrewMember((string, bool, decimal) p) { var d = new Person(Uid(), p.Item1, p.Item2, p.Item3, 34) { prev = p.Item3 + 22m }; d.level = p.Item2 ? "Foreman" : p.Item3 < 30 ? "Apprentice" : "Journeyman"; d.appPct = p.Item2 || p.Item3 >= 30 ? null : (p.Item3 < 28 ? 60 : 70); return d; }
+    decimal DayCost(Person p) => PersonCost(p, 8, 0);
 
     // CALLIDUS style ("… - Summary Report.pdf"): company header, job header,
     // tile / roll / linear-foot items with area counts, plan total, footer;

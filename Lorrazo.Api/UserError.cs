@@ -35,12 +35,12 @@ public sealed class UserError : Exception
 /// </summary>
 internal sealed class DemoUi : IHostUi
 {
-    private readonly IHostUi dkl;
-    public DemoUi(IHostUi ui) { dkl = ui; }
+    private readonly IHostUi inner;
+    public DemoUi(IHostUi ui) { inner = ui; }
     /// <summary>
     /// What is actually on the screen underneath.
     /// </summary>
-    public IHostUi Inner => dkl;
+    public IHostUi Inner => inner;
     public const string ExportWhat = "Exporting files";
     public const string ImportWhat = "Importing files";
 
@@ -50,9 +50,9 @@ internal sealed class DemoUi : IHostUi
     public string? OpenFile(string title, string filter, string? initialDir) => throw Off(ImportWhat);
     public string[]? OpenFiles(string title, string filter, string? initialDir) => throw Off(ImportWhat);
     public string? SaveFile(string title, string filter, string? fileName, string? initialDir) => throw Off(ExportWhat);
-    public void Open(string pathOrUrl) => dkl.Open(pathOrUrl);
-    public string? PickFolder(string title, string? initialDir) => dkl.PickFolder(title, initialDir);
+    public void Open(string pathOrUrl) => inner.Open(pathOrUrl);
+    public string? PickFolder(string title, string? initialDir) => inner.PickFolder(title, initialDir);
     public List<string>? OutlookDragged(string? droppedName, string saveDir) => throw Off(ImportWhat);
-    public string? SignerOf(string path) => dkl.SignerOf(path);
-    public void RunInstaller(string path) => dkl.RunInstaller(path);
+    public string? SignerOf(string path) => inner.SignerOf(path);
+    public void RunInstaller(string path) => inner.RunInstaller(path);
 }
