@@ -78,14 +78,14 @@ public sealed partial class ApiHost
                     return new { ok = true };
                 }
                 pw.Tries++;
-                var locked = pw.Tries >= 5;
+                var locked = pw.Tries >= AcctTries;
                 if (locked)
                 {
                     pw.LockedUntil = DateTime.Now.Add(AcctLockFor).ToString("s");
                     pw.Tries = 0;
                 }
                 AcctSave(pw);
-                AcctLog(locked ? $"Accounting locked for 15 minutes after {5} wrong passwords" : "Wrong Accounting password");
+                AcctLog(locked ? $"Accounting locked for 15 minutes after {AcctTries} wrong passwords" : "Wrong Accounting password");
                 if (locked)
                 {
                     var alertTo = S(a, "alertTo");
@@ -97,7 +97,7 @@ public sealed partial class ApiHost
                         if (err is not null) Serilog.Log.Warning("Accounting lock email not sent: {Err}", err);
                     }
                 }
-                return new { ok = false, locked, until = pw.LockedUntil, left = locked ? 0 : 5 - pw.Tries };
+                return new { ok = false, locked, until = pw.LockedUntil, left = locked ? 0 : AcctTries - pw.Tries };
             }
             case "acct.recover":
             {
@@ -114,7 +114,7 @@ public sealed partial class ApiHost
                 if (!ok)
                 {
                     pw.Tries++;
-                    if (pw.Tries >= 5)
+                    if (pw.Tries >= AcctTries)
                     {
                         pw.LockedUntil = DateTime.Now.Add(AcctLockFor).ToString("s");
                         pw.Tries = 0;

@@ -83,7 +83,7 @@ public sealed partial class DemoSeed
             if (p.SubName != null) SubQ(d.Main, 0, p.SubName, $"{new string(p.SubName.Where(char.IsUpper).ToArray())}-{1000 + p.N * 7}", p.SubAmt, 0.12m);
             d.Main.ProjectNotes = new[] { p.Note, p.Prevailing ? "Public works · prevailing wage. Certified payroll weekly." : null }.Where(x => x != null).Select(x => x!).ToList();
         } else d.Main.ProjectNotes = [p.Note ?? ""];
-        foreach (var c in d.ChangeOrders) { c.TaxPct = 8.25m; c.BondPct = dir; c.BurdenPct = 3.5m; c.ContingencyPct = 0; c.LaborTaxPct = doc; }
+        foreach (var c in d.ChangeOrders) { c.TaxPct = TX; c.BondPct = dir; c.BurdenPct = 3.5m; c.ContingencyPct = 0; c.LaborTaxPct = doc; }
         var slot = new Dictionary<string, int> { ["Alternate #1"] = 0, ["Alternate #2"] = 1, ["Change Order #1"] = 2, ["Change Order #2"] = 3 };
         foreach (var c in p.Cos)
         {

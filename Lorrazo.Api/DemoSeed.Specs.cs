@@ -10,7 +10,7 @@ public sealed partial class DemoSeed
     {
         Mode = ProfitMode.Margin,
         Lines = lines,
-        TaxPct = 8.25m, LaborTaxPct = 2m, BondPct = 1m, ContingencyPct = 0, BurdenPct = 3.5m,
+        TaxPct = TX, LaborTaxPct = 2m, BondPct = 1m, ContingencyPct = 0, BurdenPct = 3.5m,
         Subs = new() { new(), new() },
         Misc = MiscItem.Defaults(), Commission = CommissionSystem.TierIncentive
     };
