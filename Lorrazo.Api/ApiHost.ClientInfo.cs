@@ -83,7 +83,7 @@ public sealed partial class ApiHost
         {
             var matched = est.Where(e => Same(e.GcName, c.Company)).ToList();
             // Salesman is free text but everyone types the same name. Group case-insensitively
-            // and keep the most common spelling (#66 review -- first-seen could surface a typo).
+            // and keep the most common spelling (first-seen could surface a typo).
             var salesmen = matched.Where(e => !string.IsNullOrWhiteSpace(e.Salesman))
                 .GroupBy(e => e.Salesman.Trim(), StringComparer.OrdinalIgnoreCase)
                 .OrderByDescending(g => g.Count()).Select(g => g.First().Salesman.Trim()).ToList();

@@ -39,7 +39,7 @@ public sealed class Updater
     /// <summary>The folder the installer is downloaded to.</summary>
     public string Folder { get; }
 
-    /// <summary>This build's version (r35-05).</summary>
+    /// <summary>This build's version.</summary>
     public string Current { get; }
 
     /// <summary>idle, downloading, ready or failed.</summary>
@@ -56,7 +56,7 @@ public sealed class Updater
     /// <paramref name="publicKeySpki"/> is the build's release public key
     /// (<see cref="LicenseOptions"/>), against which the signed list is checked.
     /// <paramref name="clock"/> decides what an expiry means; the live service uses the real
-    /// time, a test a fixed instant (r45).
+    /// time, a test a fixed instant.
     /// </summary>
     public Updater(Uri listUrl, string publicKeySpki, string folder, string current = "4.4.30", TimeProvider? clock = null)
     {
@@ -114,7 +114,7 @@ public sealed class Updater
 
     // -- Check -------------------------------------------------------------------------------
 
-    /// <summary>r35-07/08: the newest release, or null when this build is current.</summary>
+    /// <summary>The newest release, or null when this build is current.</summary>
     public async Task<Release?> CheckAsync(CancellationToken ct = default)
     {
         using var http = new HttpClient(Handler());
@@ -165,7 +165,7 @@ public sealed class Updater
 
     // -- Download ----------------------------------------------------------------------------
 
-    /// <summary>r35-06: download in the background, verify the published SHA-256, and refuse the installer outright unless its signer is the publisher.</summary>
+    /// <summary>Download in the background, verify the published SHA-256, and refuse the installer outright unless its signer is the publisher.</summary>
     public void StartDownload(Release r, Func<string, string?> signerOf, bool signatureOnly = false)
     {
         if (r.Url is null || (!signatureOnly && r.Sha256 is null))
@@ -235,11 +235,11 @@ public sealed class Updater
         });
     }
 
-    /// <summary>r35-06: into the updates folder, SHA-256 before it is used, deleted on a mismatch.</summary>
+    /// <summary>Into the updates folder, SHA-256 before it is used, deleted on a mismatch.</summary>
     private async Task<string> DownloadAsync(Release r, CancellationToken ct)
     {
         Directory.CreateDirectory(Folder);
-        // Older downloads are cleared first (r35-06/09).
+        // Older downloads are cleared first.
         foreach (var old in Directory.EnumerateFiles(Folder))
         {
             TryDelete(old);

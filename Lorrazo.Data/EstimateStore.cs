@@ -330,7 +330,7 @@ public sealed class EstimateStore
         ("jn.list", "jn.at"),
     ];
 
-    // ---------- list / search / filter / sort / paginate (step 13) ----------
+    // ---------- list / search / filter / sort / paginate ----------
 
     /// <summary>
     /// A new bid number, above every number on the estimator's own bids. Starts at 100001.
@@ -347,7 +347,7 @@ public sealed class EstimateStore
 
     /// <summary>
     /// A copy of a bid as a new draft — same project, gets a new bid number, labelled "Duplicated
-    /// from ...". Payments are not copied. Step 64.
+    /// from ...". Payments are not copied.
     /// </summary>
     public EstimateDocument Duplicate(Guid id, Guid ownerId, string username)
     {
@@ -357,7 +357,7 @@ public sealed class EstimateStore
 
         // Every line gets its own identity, and the fields that point at a line by that identity are
         // pointed at the copy's identity, not the original's — otherwise there would be two lines
-        // claiming one id and any lookup by id would silently take the wrong one. Step 68.
+        // claiming one id and any lookup by id would silently take the wrong one.
         var lineMap = new Dictionary<Guid, Guid>();
         foreach (var line in copy.Main.Lines.Concat(copy.ChangeOrders.SelectMany(c => c.Lines)))
         {
