@@ -217,8 +217,7 @@ namespace Lorrazo.Api
         {
             if (x.File is null) { return null; }
             string root = PapersRoot(x.Owner);
-            string full = Path.GetFullPath(Path.Combine(root, x.File));
-            return full;
+            return Path.GetFullPath(Path.Combine(root, x.File));
         }
 
         /// <summary>会社ごとの要件: 既定の要件から非表示のものを除き、その会社の追加要件を後ろに足す</summary>

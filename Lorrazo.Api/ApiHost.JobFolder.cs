@@ -405,7 +405,7 @@ public sealed partial class ApiHost
         { Serilog.Log.Debug(ex, "Job Folder owner check"); }
         // A marked job file written before this check existed (a shared
         // company folder): the record this PC has for it.
-        var known = ((IEnumerable<string>)core.Settings.KeysWithValue("jf.dir.", dir, Me.Id)).FirstOrDefault();
+        var known = core.Settings.KeysWithValue("jf.dir.", dir, Me.Id).FirstOrDefault();
         return known is null || known == JfKey(id);
     }
 

@@ -78,7 +78,7 @@ public sealed partial class DemoSeed
                 [
                     new BidBoard.LogLine { At = At(r.Created, 9, 0).ToString("yyyy-MM-ddTHH:mm:ss", IC), By = r.Sm, Kind = "add", Text = "Bid added" },
                     new BidBoard.LogLine { At = At(Past(r.Created.AddDays(1)), 10, 0).ToString("yyyy-MM-ddTHH:mm:ss", IC),
-                        By = sent ? ME : ME, Kind = sent ? "send" : "take",
+                        By = ME, Kind = sent ? "send" : "take",
                         Text = sent ? "Sent out to LORRAZO Estimating Service" : "Taken by " + ME },
                 ],
             };

@@ -303,7 +303,7 @@ public sealed class MemoryHub
             keyExists = made,
             keyVer = made ? 1 : (int?)null,
             master = c.Master,
-            memberId = c.MemberId, hasPc = p is not null, myPub = (string?)p?.Pub,
+            memberId = c.MemberId, hasPc = p is not null, myPub = p?.Pub,
             key = wrapped ? new { wrapped = p!.Wrapped, wrapperPub = p.WrapperPub, ver = 1 } : null,
             pcPubs = wrapped
                 ? pcs.Where(p => p.Value.Wrapped is null && live.Contains(p.Value.MemberId))
