@@ -295,7 +295,7 @@ public sealed partial class ApiHost
                     ["retry"] = Arg<bool>(a, "retry"),
                     ["canMore"] = true,
                     ["today"] = DateTime.Now.ToString("yyyy-MM-dd dddd", CultureInfo.InvariantCulture),
-                    ["appVersion"] = "4.4.30",
+                    ["appVersion"] = AppCore.Version,
                 };
                 var ask = await Gateway.AiAsync("ask", args);
                 if (!ask.Ok) return new { ok = true, offline = ask.ErrorCode == "offline", message = ask.Message ?? "Ask BidWise AI could not answer just now." };

@@ -93,7 +93,7 @@ public sealed partial class ApiHost
             .Where(s => AdminPrefixes.Any(s.Key.StartsWith) && !s.Key.StartsWith("smtp.") && !s.Key.StartsWith("backup.g"))
             .ToDictionary(s => s.Key, s => s.Value);
         File.WriteAllText(path, JsonSerializer.Serialize(
-            new { app = "LORRAZO Estimating", version = "V4.4.30", exported = DateTime.Now, values },
+            new { app = "LORRAZO Estimating", version = AppCore.VersionLabel, exported = DateTime.Now, values },
             new JsonSerializerOptions(Json) { WriteIndented = true }));
         return path;
     }
@@ -447,7 +447,7 @@ public sealed partial class ApiHost
                 {
                     DemoSeed.Build(core, DemoMode.Today, s.Name);
                     if (renewed)
-                        Log.Information("Demo: sample jobs built fresh for {V}", "4.4.30");
+                        Log.Information("Demo: sample jobs built fresh for {V}", AppCore.Version);
                 }
                 core.Settings.Set("test.viewAs", s.View ?? view);
                 if (core.License is DemoLicense pinger)

@@ -14,7 +14,7 @@ public sealed partial class ApiHost
                 var r=await Gateway.FeedbackAsync("rate",new(){["username"]=u.Username,["stars"]=stars,["comment"]=S(a,"comment"),["uses"]=Arg<List<string>>(a,"uses")??[],
                     ["showName"]=S(a,"showName"),["publicOk"]=Arg<bool>(a,"publicOk"),["contactOk"]=Arg<bool>(a,"contactOk"),["role"]=S(a,"role"),
                     ["firstName"]=u.FirstName,["lastName"]=u.LastName,["email"]=u.Email,["company"]=core.Settings.Get("company.name"),
-                    ["signIns"]=usage.SignIns,["quotes"]=usage.Quotes,["daysUsed"]=usage.Days,["appVersion"]="4.4.30"});
+                    ["signIns"]=usage.SignIns,["quotes"]=usage.Quotes,["daysUsed"]=usage.Days,["appVersion"]=AppCore.Version});
                 if(!r.Ok)throw new UserError(r.Message??"Your rating could not be sent. Try again.");
                 Log.Information("Rate Me: {Stars} stars sent",stars);
                 return await RateMeState(r.Data);

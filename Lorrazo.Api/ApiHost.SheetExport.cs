@@ -352,7 +352,7 @@ public sealed partial class ApiHost
         wb.Properties.Company = company;
         wb.Properties.Author = core.User?.FullName is { Length: > 0 } fullName ? fullName : core.User?.Username ?? company;
         wb.Properties.Manager = company;
-        wb.Properties.Comments = $"Exported from LORRAZO BidWise V4.4.30 by {company}.";
+        wb.Properties.Comments = $"Exported from LORRAZO BidWise {AppCore.VersionLabel} by {company}.";
         if (a.TryGetProperty("doc", out var docEl) && docEl.ValueKind == JsonValueKind.Object)
         {
             var doc = Doc(a);

@@ -34,7 +34,7 @@ public sealed partial class DemoSeed
     {
         if (string.IsNullOrEmpty(core.Settings.Get("demo.seeded", default(Guid?))))
             return true;
-        return core.Settings.Get("demo.seedApp", default(Guid?)) != "4.4.30";
+        return core.Settings.Get("demo.seedApp", default(Guid?)) != AppCore.Version;
     }
 
     /// <summary>Replace whatever is installed with the sandbox. Destructive on purpose.</summary>
@@ -63,7 +63,7 @@ public sealed partial class DemoSeed
             d.SalesData();
             d.Closeout();
             core.Settings.Set("demo.seeded", today.ToString("yyyy-MM-dd", IC), default(Guid?));
-            core.Settings.Set("demo.seedApp", "4.4.30", default(Guid?));
+            core.Settings.Set("demo.seedApp", AppCore.Version, default(Guid?));
             Log.Information("Demo: sample jobs built from {Day} in {Ms} ms",
                 today.ToString("yyyy-MM-dd", IC), sw.ElapsedMilliseconds);
         }

@@ -58,7 +58,7 @@ public sealed class Updater
     /// <paramref name="clock"/> decides what an expiry means; the live service uses the real
     /// time, a test a fixed instant.
     /// </summary>
-    public Updater(Uri listUrl, string publicKeySpki, string folder, string current = "4.4.30", TimeProvider? clock = null)
+    public Updater(Uri listUrl, string publicKeySpki, string folder, string current = AppCore.Version, TimeProvider? clock = null)
     {
         this.listUrl = listUrl;
         verifier = new LicenseVerifier(publicKeySpki);

@@ -81,7 +81,7 @@ public static class Program
         QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
         var paths = new AppPaths();              // %Documents%\CFE Estimating
         AppCore.StartLog(paths);
-        Serilog.Log.Information("LORRAZO BidWise {Version} starting", "V4.4.30");
+        Serilog.Log.Information("LORRAZO BidWise {Version} starting", AppCore.VersionLabel);
         Boot.Note("Data folder: " + paths.Root);
 
         var core = new AppCore(paths, new DpapiBox());
