@@ -117,7 +117,7 @@ public sealed partial class ApiHost
                 labor = l.LaborDescription,
                 atticTotal = r?.AtticTotal,
                 atticPct = l.AtticPct,
-                unitPrice = l.Qty
+                unitPrice = l.Qty is { } qn && qn != 0 ? r?.LineTotal / qn : null
             });
         }
 

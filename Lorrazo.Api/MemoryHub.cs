@@ -208,7 +208,7 @@ public sealed class MemoryHub
             case "hide":
                 return Do(() =>
                 {
-                    if (!bids.TryGetValue(Clean(S(a, "bidId")), out var b)) return;
+                    if (!bids.TryGetValue(Clean(S(a, "bidId")), out var b) || !c.Master && b.Owner != c.MemberId) return;
                     b.HiddenBy = c.Name;
                     Note("hidden", c.Name, new { bidIds = new[] { b.Id }, label = S(a, "label") }, 1);
                 });

@@ -57,6 +57,9 @@ public sealed class JobMoneyTests : IAsyncLifetime
         Assert.Equal("Maple Court Clinic", job.GetProperty("project").GetString());
         Assert.Equal(5000m, job.GetProperty("amount").GetDecimal());
         Assert.Equal(invoices, job.GetProperty("values").GetProperty("inv.list").GetString());
+        // The proposal's unit price is the line's sell price over its quantity (100 sf).
+        var line = Assert.Single(job.GetProperty("detail").GetProperty("proposal").EnumerateArray());
+        Assert.Equal(3m, line.GetProperty("unitPrice").GetDecimal());
         var all = await Call("job.all", new { keys = new[] { "inv.list" } });
         Assert.Equal(d.Id, Assert.Single(all.GetProperty("jobs").EnumerateArray()).GetProperty("id").GetGuid());
 
